@@ -436,6 +436,18 @@ public partial class Runner : MonoBehaviour
         GUI.Label(box, "CONTROLLERS\n" + hint, text);
     }
 
+    // The backpack whose filled slots are counted: a wearer's bag (AutoTest keeps one across its
+    // put-in and take-out checks) or a held one.
+    private struct BagLocals
+    {
+        public BackpackReference bag;
+    }
+
+    private struct HeldBagLocals
+    {
+        public BackpackReference bag;
+    }
+
     private static int FilledSlots(ref BagLocals a) => a.bag.GetData().itemSlots.Count(s => s != null && !s.IsEmpty());
 
     private static int FilledSlots(ref HeldBagLocals a) => a.bag.GetData().itemSlots.Count(x => x != null && !x.IsEmpty());

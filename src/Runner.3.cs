@@ -19,16 +19,25 @@ namespace PeakSplitScreen
     {
         internal IEnumerator AutoTest(Button soloButton)
         {
-            var checks = new ai();
-            checks.report = new List<string>();
+            var report = new List<string>();
             var dir = Application.persistentDataPath;
 
             // Flags must match a command-line argument exactly and case-sensitively.
             bool HasArg(string name) => Environment.GetCommandLineArgs().Contains(name);
-            // The JSON is assembled by hand, so every entry in checks.report must already be a
+            // The JSON is assembled by hand, so every entry in report must already be a
             // complete JSON object. An empty list gives "steps":[]. The file is overwritten on
             // each call.
-            void WriteReport() => File.WriteAllText(Path.Combine(dir, "splitscreen-test.json"), "{\"version\":1,\"steps\":[" + string.Join(",", checks.report) + "]}");
+            void WriteReport() => File.WriteAllText(Path.Combine(dir, "splitscreen-test.json"), "{\"version\":1,\"steps\":[" + string.Join(",", report) + "]}");
+            // Records one step as a complete JSON object, in the same shape as the -setup-shot
+            // report, and logs it as AutoTestSolo does. passed is a lowercase JSON boolean; only
+            // backslashes and double quotes are escaped in the texts.
+            void Note(string name, bool passed, string detail)
+            {
+                string Json(string text) => (text ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
+                var line = "{\"step\":\"" + Json(name) + "\",\"passed\":" + (passed ? "true" : "false") + ",\"detail\":\"" + Json(detail) + "\"}";
+                Debug.Log("[SplitScreen] test " + line);
+                report.Add(line);
+            }
             void Finish()
             {
                 WriteReport();
@@ -62,7 +71,7 @@ namespace PeakSplitScreen
             {
                 // Clamped to 2–4, so "-players 1" runs with 2 and "-players 6" with 4.
                 var setupPlayers = Mathf.Clamp(ArgInt("-players", 2), 2, 4);
-                var setupPads = Enumerable.Range(1, setupPlayers).Select(ah.fx.jg).ToList();
+                var setupPads = Enumerable.Range(1, setupPlayers).Select(i => InputSystem.AddDevice<Gamepad>("SplitTestPad" + i)).ToList();
                 yield return new WaitForSeconds(6f);
                 BeginSetup(soloButton);
                 yield return new WaitForSeconds(0.5f);
@@ -125,7 +134,7 @@ namespace PeakSplitScreen
             {
                 yield return null;
             }
-            checks.mm("spawn", Split.AllSpawned && Split.ViewsReady, string.Format("{0} players: {1}, views ready {2}, after {3:0.0} s", players, Split.SpawnReport(), Split.ViewsReady, Time.realtimeSinceStartup - started));
+            Note("spawn", Split.AllSpawned && Split.ViewsReady, string.Format("{0} players: {1}, views ready {2}, after {3:0.0} s", players, Split.SpawnReport(), Split.ViewsReady, Time.realtimeSinceStartup - started));
             yield return new WaitForSeconds(5f);
 
             // These modes run their test only when everyone spawned, but always finish. A spawn
@@ -137,7 +146,7 @@ namespace PeakSplitScreen
                 for (var i = 1; i <= players; i++) chars[i] = Split.CharOf(i);
                 if (Split.AllSpawned)
                 {
-                    yield return HudBars(players, checks.mm, dir, chars);
+                    yield return HudBars(players, Note, dir, chars);
                 }
                 Finish();
                 yield break;
@@ -147,7 +156,7 @@ namespace PeakSplitScreen
             {
                 if (Split.AllSpawned)
                 {
-                    yield return HazardTest(pads, players, checks.mm, dir);
+                    yield return HazardTest(pads, players, Note, dir);
                 }
                 Finish();
                 yield break;
@@ -157,7 +166,7 @@ namespace PeakSplitScreen
             {
                 if (Split.AllSpawned)
                 {
-                    yield return ClimbTest(pads, players, checks.mm, dir);
+                    yield return ClimbTest(pads, players, Note, dir);
                 }
                 Finish();
                 yield break;
@@ -184,7 +193,7 @@ namespace PeakSplitScreen
                         yield return null;
                     }
                     fogSince = Time.realtimeSinceStartup;
-                    while (Enumerable.Range(1, players).Any(ah.fx.jh) && Time.realtimeSinceStartup - fogSince < 40f)
+                    while (Enumerable.Range(1, players).Any(k => !Split.CharOf(k)) && Time.realtimeSinceStartup - fogSince < 40f)
                     {
                         yield return null;
                     }
@@ -194,7 +203,7 @@ namespace PeakSplitScreen
                     yield return new WaitForSeconds(1.5f);
                 }
                 // Passes whenever a kiosk exists. The fog result itself is only in the log.
-                checks.mm("fog check", kiosk != null, kiosk == null ? "no check-in kiosk" : "island reached; see the fog check lines in the log");
+                Note("fog check", kiosk != null, kiosk == null ? "no check-in kiosk" : "island reached; see the fog check lines in the log");
                 WriteReport();
                 Application.Quit();
                 yield break;
@@ -202,28 +211,27 @@ namespace PeakSplitScreen
 
             if (HasArg("-pass-shot"))
             {
-                var passView = new aj();
-                passView.pass = GUIManager.instance.boardingPass;
+                var pass = GUIManager.instance.boardingPass;
                 // Looked up by name, so if no Open method is found, AccessTools returns null and
                 // Invoke throws.
-                AccessTools.Method(typeof(MenuWindow), "Open").Invoke(passView.pass, null);
+                AccessTools.Method(typeof(MenuWindow), "Open").Invoke(pass, null);
                 yield return new WaitForSeconds(1.5f);
                 var corners = new Vector3[4];
                 // Falls back to the pass's own rect when no child matches.
-                var paper = passView.pass.GetComponentsInChildren<RectTransform>(true).FirstOrDefault(ah.fx.ji) ?? passView.pass.GetComponent<RectTransform>();
+                var paper = pass.GetComponentsInChildren<RectTransform>(true).FirstOrDefault(rt => rt.name.IndexOf("paper", StringComparison.OrdinalIgnoreCase) >= 0) ?? pass.GetComponent<RectTransform>();
                 paper.GetWorldCorners(corners);
                 var middle = (corners[0].x + corners[2].x) / 2f;
                 // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right, so [0].x
                 // and [2].x are the left and right edges. These are compared directly with screen
                 // pixels. The middle must sit within 2% of the screen width of the centre (±38.4
                 // px at 1920), and both edges must be on screen with 1 px slack.
-                checks.mm("boarding pass centred", Mathf.Abs(middle - Screen.width / 2f) < Screen.width * 0.02f && corners[0].x >= -1f && corners[2].x <= Screen.width + 1, string.Format("boarding pass from x {0:0} to {1:0}, middle {2:0} (screen middle {3})", corners[0].x, corners[2].x, middle, Screen.width / 2));
-                foreach (var part in passView.pass.GetComponentsInChildren<RectTransform>(true).Where(passView.mo))
+                Note("boarding pass centred", Mathf.Abs(middle - Screen.width / 2f) < Screen.width * 0.02f && corners[0].x >= -1f && corners[2].x <= Screen.width + 1, string.Format("boarding pass from x {0:0} to {1:0}, middle {2:0} (screen middle {3})", corners[0].x, corners[2].x, middle, Screen.width / 2));
+                foreach (var part in pass.GetComponentsInChildren<RectTransform>(true).Where(rt => rt != pass.transform))
                 {
                     part.GetWorldCorners(corners);
-                    Debug.Log(string.Format("[SplitScreen] pass part {0}/{1}: anchors {2}-{3} pos {4} size {5} scale {6:0.##} x {7:0}-{8:0} components {9}", part.parent.name, part.name, part.anchorMin, part.anchorMax, part.anchoredPosition, part.sizeDelta, part.localScale.x, corners[0].x, corners[2].x, string.Join(",", part.GetComponents<Component>().Select(ah.fx.jj))));
+                    Debug.Log(string.Format("[SplitScreen] pass part {0}/{1}: anchors {2}-{3} pos {4} size {5} scale {6:0.##} x {7:0}-{8:0} components {9}", part.parent.name, part.name, part.anchorMin, part.anchorMax, part.anchoredPosition, part.sizeDelta, part.localScale.x, corners[0].x, corners[2].x, string.Join(",", part.GetComponents<Component>().Select(c => c.GetType().Name))));
                 }
-                Debug.Log("[SplitScreen] pass parents: " + string.Join(" / ", passView.pass.GetComponentsInParent<Transform>(true).Select(ah.fx.jk)));
+                Debug.Log("[SplitScreen] pass parents: " + string.Join(" / ", pass.GetComponentsInParent<Transform>(true).Select(t => t.name)));
                 ScreenCapture.CaptureScreenshot(Path.Combine(dir, "splitscreen-test-pass.png"));
                 yield return new WaitForSeconds(1.5f);
                 WriteReport();
@@ -235,22 +243,20 @@ namespace PeakSplitScreen
             if (Split.AllSpawned)
             {
                 yield return Hold(pads[1], 2.5f, Vector2.up, null);
-                var steer = new am();
-                for (steer.k = 1; steer.k <= players; steer.k++)
+                for (var k = 1; k <= players; k++)
                 {
-                    var read = new an();
-                    read.got = new float[players + 1];
+                    var got = new float[players + 1];
                     // directions is indexed by seat: 1 up, 2 down, 3 left, 4 right. Index 0 is
                     // unused, and at most 4 players keeps the index in range.
-                    yield return HoldAndRead(pads[steer.k], 1.5f, directions[steer.k], players, read.got);
+                    yield return HoldAndRead(pads[k], 1.5f, directions[k], players, got);
                     // A seat passes when its own reading exceeds 0.5 and every other seat also
                     // meets the per-seat condition.
-                    var only = read.got[steer.k] > 0.5f && Enumerable.Range(1, players).Where(steer.mu).All(read.mv);
-                    checks.mm(string.Format("player {0} controller steers only player {1}", steer.k, steer.k), only, string.Join(", ", Enumerable.Range(1, players).Select(read.mw)));
+                    var only = got[k] > 0.5f && Enumerable.Range(1, players).Where(other => other != k).All(other => got[other] < 0.5f);
+                    Note(string.Format("player {0} controller steers only player {1}", k, k), only, string.Join(", ", Enumerable.Range(1, players).Select(other => string.Format("player {0}: {1:0.00}", other, got[other]))));
                 }
             }
 
-            checks.mm("split cameras", Split.ViewsReady, Split.CameraReport());
+            Note("split cameras", Split.ViewsReady, Split.CameraReport());
             if (probe) UiProbe.Hud();
             ScreenCapture.CaptureScreenshot(Path.Combine(dir, "splitscreen-test.png"));
             yield return new WaitForSeconds(2f);
@@ -295,7 +301,7 @@ namespace PeakSplitScreen
                 var cam = Split.CamOf(seat);
                 if (point == null || cam == null)
                 {
-                    checks.mm(string.Format("player {0} points at the middle of their view", seat), false, point == null ? "no point appeared (nothing solid in the middle of the view?)" : "no camera");
+                    Note(string.Format("player {0} points at the middle of their view", seat), false, point == null ? "no point appeared (nothing solid in the middle of the view?)" : "no camera");
                     continue;
                 }
                 var onView = cam.WorldToViewportPoint(point.transform.position);
@@ -306,7 +312,7 @@ namespace PeakSplitScreen
                 // Viewport coordinates run 0..1, and z > 0 means the point is in front of the
                 // camera. The tolerance is 0.06 across and 0.08 up and down. A point at 0.55, 0.46
                 // passes; one at 0.57, 0.50 fails.
-                checks.mm(string.Format("player {0} points at the middle of their view", seat), onView.z > 0f && Mathf.Abs(onView.x - 0.5f) < 0.06f && Mathf.Abs(onView.y - 0.5f) < 0.08f, string.Format("the point is at {0:0.00}, {1:0.00} of player {2}'s view (middle is 0.50, 0.50)", onView.x, onView.y, seat));
+                Note(string.Format("player {0} points at the middle of their view", seat), onView.z > 0f && Mathf.Abs(onView.x - 0.5f) < 0.06f && Mathf.Abs(onView.y - 0.5f) < 0.08f, string.Format("the point is at {0:0.00}, {1:0.00} of player {2}'s view (middle is 0.50, 0.50)", onView.x, onView.y, seat));
                 yield return new WaitForSeconds(0.7f);
             }
 
@@ -314,20 +320,19 @@ namespace PeakSplitScreen
             // within player 1's half.
             if (Split.Count == 2 && !HasArg("-horizontal"))
             {
-                var bar = new ao();
                 var gui = GUIManager.instance;
-                bar.barR = eo(gui.bar.GetComponent<RectTransform>());
-                var slots = eo(gui.items[0].transform.parent as RectTransform);
-                checks.mm("vertical split HUD: stamina bar and item slots apart", !bar.barR.Overlaps(slots), string.Format("bar {0:0}-{1:0} x {2:0}-{3:0}, slots {4:0}-{5:0} x {6:0}-{7:0} (screen pixels, player 1's half)", bar.barR.xMin, bar.barR.xMax, bar.barR.yMin, bar.barR.yMax, slots.xMin, slots.xMax, slots.yMin, slots.yMax));
-                var itemNames = gui.items[0].transform.parent.parent.GetComponentsInChildren<TMP_Text>().Where(ah.fx.jm).ToList();
-                var underBar = itemNames.Where(bar.mx).Select(ah.fx.jn).ToList();
-                checks.mm("vertical split HUD: item names clear of the stamina bar", underBar.Count == 0, underBar.Count != 0 ? "under the bar: " + string.Join(", ", underBar) : string.Format("{0} item names checked", itemNames.Count));
-                var otherGui = Object.FindObjectsByType<GUIManager>(FindObjectsSortMode.None).FirstOrDefault(ah.fx.jo);
-                var otherBar = otherGui != null ? eo(otherGui.bar.GetComponent<RectTransform>()) : default(Rect);
-                checks.mm("vertical split HUD: both stamina bars level", otherGui != null && Mathf.Abs(otherBar.yMin - bar.barR.yMin) < 2f, otherGui == null ? "player 2's HUD not found" : string.Format("player 1's bar at y {0:0}-{1:0}, player 2's at y {2:0}-{3:0}", bar.barR.yMin, bar.barR.yMax, otherBar.yMin, otherBar.yMax));
+                var barR = ScreenRect(gui.bar.GetComponent<RectTransform>());
+                var slots = ScreenRect(gui.items[0].transform.parent as RectTransform);
+                Note("vertical split HUD: stamina bar and item slots apart", !barR.Overlaps(slots), string.Format("bar {0:0}-{1:0} x {2:0}-{3:0}, slots {4:0}-{5:0} x {6:0}-{7:0} (screen pixels, player 1's half)", barR.xMin, barR.xMax, barR.yMin, barR.yMax, slots.xMin, slots.xMax, slots.yMin, slots.yMax));
+                var itemNames = gui.items[0].transform.parent.parent.GetComponentsInChildren<TMP_Text>().Where(t => t.enabled && !string.IsNullOrWhiteSpace(t.text)).ToList();
+                var underBar = itemNames.Where(t => ScreenRect((RectTransform)t.transform).Overlaps(barR)).Select(t => t.text).ToList();
+                Note("vertical split HUD: item names clear of the stamina bar", underBar.Count == 0, underBar.Count != 0 ? "under the bar: " + string.Join(", ", underBar) : string.Format("{0} item names checked", itemNames.Count));
+                var otherGui = Object.FindObjectsByType<GUIManager>(FindObjectsSortMode.None).FirstOrDefault(g => Owners.Of(g) == 2);
+                var otherBar = otherGui != null ? ScreenRect(otherGui.bar.GetComponent<RectTransform>()) : default(Rect);
+                Note("vertical split HUD: both stamina bars level", otherGui != null && Mathf.Abs(otherBar.yMin - barR.yMin) < 2f, otherGui == null ? "player 2's HUD not found" : string.Format("player 1's bar at y {0:0}-{1:0}, player 2's at y {2:0}-{3:0}", barR.yMin, barR.yMax, otherBar.yMin, otherBar.yMax));
             }
 
-            var hurtGui = Object.FindObjectsByType<GUIManager>(FindObjectsSortMode.None).FirstOrDefault(ah.fx.jp);
+            var hurtGui = Object.FindObjectsByType<GUIManager>(FindObjectsSortMode.None).FirstOrDefault(g => Owners.Of(g) == 2);
             if (hurtGui != null && hurtGui.injurySVFX != null)
             {
                 hurtGui.injurySVFX.Play(1f, false);
@@ -339,7 +344,6 @@ namespace PeakSplitScreen
 
             if (Split.AllSpawned)
             {
-                var sounds = new ap();
                 // Counts are cleared so only sounds from the item tests below are checked.
                 Array.Clear(Extras.SoundsBySeat, 0, Extras.SoundsBySeat.Length);
                 for (var seat = 1; seat <= players; seat++)
@@ -348,7 +352,7 @@ namespace PeakSplitScreen
                     var ground = NearestGroundItem(thrower);
                     if (ground == null)
                     {
-                        checks.mm(string.Format("player {0} throws", seat), false, "no item found");
+                        Note(string.Format("player {0} throws", seat), false, "no item found");
                         continue;
                     }
                     var groundName = ground.name;
@@ -363,7 +367,7 @@ namespace PeakSplitScreen
                     var held = thrower.data.currentItem;
                     if (held == null)
                     {
-                        checks.mm(string.Format("player {0} throws", seat), false, "could not pick up " + groundName);
+                        Note(string.Format("player {0} throws", seat), false, "could not pick up " + groundName);
                         continue;
                     }
                     var heldName = held.name;
@@ -384,10 +388,10 @@ namespace PeakSplitScreen
                     var onGroundAfter = GroundItems();
                     // Passes when the hand is empty and the count of items on the ground rose by
                     // at least one.
-                    checks.mm(string.Format("player {0} throws", seat), thrower.data.currentItem == null && onGroundAfter >= onGround + 1, string.Format("picked up {0} and threw it: hand {1}, items on the ground {2} -> {3}, Y seen {4}, charge {5:0.00}, wheel open {6}", heldName, thrower.data.currentItem == null ? "empty" : "still full", onGround, onGroundAfter, dropSeen, charge, thrower.data.usingBackpackWheel || thrower.data.usingEmoteWheel));
+                    Note(string.Format("player {0} throws", seat), thrower.data.currentItem == null && onGroundAfter >= onGround + 1, string.Format("picked up {0} and threw it: hand {1}, items on the ground {2} -> {3}, Y seen {4}, charge {5:0.00}, wheel open {6}", heldName, thrower.data.currentItem == null ? "empty" : "still full", onGround, onGroundAfter, dropSeen, charge, thrower.data.usingBackpackWheel || thrower.data.usingEmoteWheel));
                 }
-                sounds.s = Extras.SoundsBySeat;
-                checks.mm("sounds near every player", Enumerable.Range(1, players).All(sounds.my), "sounds played during the item tests: " + string.Join(", ", Enumerable.Range(1, players).Select(sounds.mz)));
+                var sounds = Extras.SoundsBySeat;
+                Note("sounds near every player", Enumerable.Range(1, players).All(k => sounds[k] > 0), "sounds played during the item tests: " + string.Join(", ", Enumerable.Range(1, players).Select(k => string.Format("player {0}: {1}", k, sounds[k]))));
                 ScreenCapture.CaptureScreenshot(Path.Combine(dir, "splitscreen-test-items.png"));
                 yield return new WaitForSeconds(2f);
             }
@@ -411,13 +415,13 @@ namespace PeakSplitScreen
                 var moved = Vector3.Distance(rejoinFrom, rejoiner.Center);
                 // Passes only when the prompt appeared, is gone again, and the new pad moved the
                 // player more than 0.5 m.
-                checks.mm(string.Format("player {0} reconnects", players), promptShown && Split.RepairText == null && moved > 0.5f, string.Format("prompt shown {0}, prompt gone {1}, new controller moved player {2} {3:0.00} m", promptShown, Split.RepairText == null, players, moved));
+                Note(string.Format("player {0} reconnects", players), promptShown && Split.RepairText == null && moved > 0.5f, string.Format("prompt shown {0}, prompt gone {1}, new controller moved player {2} {3:0.00} m", promptShown, Split.RepairText == null, players, moved));
             }
 
             var checkIn = Object.FindAnyObjectByType<AirportCheckInKiosk>();
             if (checkIn != null && !HasArg("-airport-only"))
             {
-                var errors = new aq();
+                int errors;
                 var airport = SceneManager.GetActiveScene().name;
                 checkIn.StartGame(0);
                 var since = Time.realtimeSinceStartup;
@@ -434,51 +438,50 @@ namespace PeakSplitScreen
                     yield return null;
                 }
                 yield return new WaitForSeconds(8f);
-                checks.mm("island spawn", Split.AllSpawned && Split.ViewsReady, "scene " + island + ", " + Split.SpawnReport() + ", " + Split.CameraReport());
+                Note("island spawn", Split.AllSpawned && Split.ViewsReady, "scene " + island + ", " + Split.SpawnReport() + ", " + Split.CameraReport());
                 ScreenCapture.CaptureScreenshot(Path.Combine(dir, "splitscreen-test-island.png"));
                 yield return new WaitForSeconds(2f);
 
-                errors.errors = 0;
+                errors = 0;
                 // The error listener is attached before the frame-rate runs and removed only after
                 // the walk and the 3 s pause, so errors from all of those are counted.
-                Application.LogCallback countErrors = errors.na;
+                Application.LogCallback countErrors = (message, stackTrace, type) => { if (type == LogType.Error || type == LogType.Exception) errors++; };
                 Application.logMessageReceived += countErrors;
                 yield return MeasureFps(15f);
                 // fpsAvg > 0 only shows that a measurement ran. The figures in the detail text are
                 // for reading, not for passing.
-                checks.mm("island frame rate", fpsAvg > 0f, string.Format("{0} players: average {1:0.0} fps, slowest frame {2:0} ms over 15 s", players, fpsAvg, fpsWorstMs));
+                Note("island frame rate", fpsAvg > 0f, string.Format("{0} players: average {1:0.0} fps, slowest frame {2:0} ms over 15 s", players, fpsAvg, fpsWorstMs));
                 // Extra cameras are off only for this second measurement and are switched back on
                 // before any later view checks.
                 Split.ExtraCamerasEnabled(false);
                 yield return MeasureFps(10f);
                 Split.ExtraCamerasEnabled(true);
-                checks.mm("island frame rate with only player 1's camera", fpsAvg > 0f, string.Format("average {0:0.0} fps, slowest frame {1:0} ms over 10 s", fpsAvg, fpsWorstMs));
+                Note("island frame rate with only player 1's camera", fpsAvg > 0f, string.Format("average {0:0.0} fps, slowest frame {1:0} ms over 10 s", fpsAvg, fpsWorstMs));
 
                 if (Split.AllSpawned)
                 {
-                    var walk = new ar();
                     var walkSince = Time.realtimeSinceStartup;
-                    while (Enumerable.Range(1, players).Any(ah.fx.jq) && Time.realtimeSinceStartup - walkSince < 40f)
+                    while (Enumerable.Range(1, players).Any(k => !Split.CharOf(k) || !Split.CharOf(k).data.isGrounded) && Time.realtimeSinceStartup - walkSince < 40f)
                     {
                         yield return null;
                     }
-                    walk.start = Enumerable.Range(1, players).Select(ah.fx.jr).ToArray();
+                    var start = Enumerable.Range(1, players).Select(k => Split.CharOf(k).Center).ToArray();
                     // The other pads hold as parallel coroutines while pad 1 is awaited, so all
                     // seats walk during the same 4 s.
                     for (var i = 2; i <= players; i++) StartCoroutine(Hold(pads[i], 4f, Vector2.up, null));
                     yield return Hold(pads[1], 4f, Vector2.up, null);
                     yield return new WaitForSeconds(0.5f);
-                    var walked = Enumerable.Range(1, players).Select(walk.nb).ToArray();
-                    checks.mm("island everyone moves", walked.All(ah.fx.js), "walking together for 4 s: " + string.Join(", ", walked.Select(ah.fx.jt)));
+                    var walked = Enumerable.Range(1, players).Select(k => Vector3.Distance(start[k - 1], Split.CharOf(k).Center)).ToArray();
+                    Note("island everyone moves", walked.All(m => m > 1f), "walking together for 4 s: " + string.Join(", ", walked.Select((m, i) => string.Format("player {0} {1:0.0} m", i + 1, m))));
                 }
                 yield return new WaitForSeconds(3f);
                 Application.logMessageReceived -= countErrors;
-                checks.mm("island errors", errors.errors == 0, string.Format("{0} errors logged during 25 s of {1}-player play on the island", errors.errors, players));
+                Note("island errors", errors == 0, string.Format("{0} errors logged during 25 s of {1}-player play on the island", errors, players));
 
                 if (Split.AllSpawned)
                 {
-                    var backpackItem = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.itemLookup.Values.FirstOrDefault(ah.fx.ju);
-                    var pack = default(au);
+                    var backpackItem = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.itemLookup.Values.FirstOrDefault(i => i is Backpack);
+                    var pack = default(BagLocals);
                     for (var wearerSeat = 2; wearerSeat <= players && backpackItem != null; wearerSeat++)
                     {
                         var wearer = Split.CharOf(wearerSeat);
@@ -495,7 +498,7 @@ namespace PeakSplitScreen
                         var backpack = packObject != null ? packObject.GetComponent<Backpack>() : null;
                         if (backpack == null)
                         {
-                            checks.mm(string.Format("player {0} wears a backpack", wearerSeat), false, "could not place a backpack");
+                            Note(string.Format("player {0} wears a backpack", wearerSeat), false, "could not place a backpack");
                             continue;
                         }
                         // The hold starts 0.25 s before the interact and lasts 2 s, so X and
@@ -525,7 +528,7 @@ namespace PeakSplitScreen
                         yield return new WaitForSeconds(0.8f);
 
                         var worn = !wearer.player.backpackSlot.IsEmpty();
-                        checks.mm(string.Format("player {0} wears a backpack (hold X, stick down)", wearerSeat), worn, (worn ? "backpack on player " + wearerSeat + "'s back" : "no backpack on the back") + (worn ? "" : ";" + wheelLog));
+                        Note(string.Format("player {0} wears a backpack (hold X, stick down)", wearerSeat), worn, (worn ? "backpack on player " + wearerSeat + "'s back" : "no backpack on the back") + (worn ? "" : ";" + wheelLog));
                         if (!worn) continue;
 
                         // Default warp target is 1.8 m above the wearer. The loop tries six spots
@@ -553,7 +556,7 @@ namespace PeakSplitScreen
                         yield return new WaitForSeconds(1.5f);
                         Debug.Log(string.Format("[SplitScreen] test warp of player {0}: from {1} to {2}, now {3}, {4:0.0} m from player {5}", giverSeat, giverFrom, warpTo, giver.Center, Vector3.Distance(giver.Center, wearer.Center), wearerSeat));
 
-                        var giftItem = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.itemLookup.Values.FirstOrDefault(ah.fx.jv);
+                        var giftItem = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.itemLookup.Values.FirstOrDefault(i => i is not Backpack && i.UIData != null && i.UIData.canBackpack);
                         Item gift = null;
                         if (giftItem != null)
                         {
@@ -571,14 +574,14 @@ namespace PeakSplitScreen
 
                         if (giver.data.currentItem == null)
                         {
-                            checks.mm(string.Format("player {0} puts an item in player {1}'s backpack", giverSeat, wearerSeat), false, "player " + giverSeat + " has nothing to put in");
+                            Note(string.Format("player {0} puts an item in player {1}'s backpack", giverSeat, wearerSeat), false, "player " + giverSeat + " has nothing to put in");
                             continue;
                         }
                         var giftName = giver.data.currentItem.name;
                         // pack is reset to default at the end of each iteration, so a bag from an
                         // earlier wearer is never counted again.
                         pack.bag = BackpackReference.GetFromEquippedBackpack(wearer);
-                        var countBefore = ep(ref pack);
+                        var countBefore = FilledSlots(ref pack);
                         aim = Vector2.zero;
                         StartCoroutine(HoldAim(pads[giverSeat], 2f, GamepadButton.West));
                         yield return new WaitForSeconds(0.25f);
@@ -602,8 +605,8 @@ namespace PeakSplitScreen
                         }
                         yield return new WaitForSeconds(0.9f);
 
-                        var countAfter = ep(ref pack);
-                        checks.mm(string.Format("player {0} puts an item in player {1}'s backpack (hold X, aim at slot 1)", giverSeat, wearerSeat),
+                        var countAfter = FilledSlots(ref pack);
+                        Note(string.Format("player {0} puts an item in player {1}'s backpack (hold X, aim at slot 1)", giverSeat, wearerSeat),
                             giver.data.currentItem == null && countAfter == countBefore + 1,
                             string.Format("{0}: player {1}'s hand {2}, backpack items {3} -> {4}", giftName, giverSeat, giver.data.currentItem == null ? "empty" : "still full", countBefore, countAfter));
                         // Taking the item out is only tried after a confirmed put-in, so the count
@@ -618,22 +621,24 @@ namespace PeakSplitScreen
                         finally { Ctx.Enter(1); }
                         yield return new WaitForSeconds(3f);
 
-                        var countTaken = ep(ref pack);
-                        checks.mm(string.Format("player {0} takes it out of player {1}'s backpack", giverSeat, wearerSeat),
+                        var countTaken = FilledSlots(ref pack);
+                        Note(string.Format("player {0} takes it out of player {1}'s backpack", giverSeat, wearerSeat),
                             giver.data.currentItem != null && countTaken == countAfter - 1,
                             string.Format("player {0} holds {1}, backpack items {2} -> {3}", giverSeat, giver.data.currentItem == null ? "nothing" : giver.data.currentItem.name, countAfter, countTaken));
-                        pack = default(au);
+                        pack = default(BagLocals);
                     }
                     // With no backpack item, the loop above never runs, so a single failing step
                     // is recorded here instead.
                     if (backpackItem == null)
                     {
-                        checks.mm("backpacks", false, "no backpack in the item list");
+                        Note("backpacks", false, "no backpack in the item list");
                     }
 
-                    checks.mm("everyone looks different", Outfits.AllDifferent(players, out var outfitDetail), outfitDetail);
-                    var wearers = Enumerable.Range(2, players - 1).Where(ah.fx.jx).Select(ah.fx.jy).ToList();
-                    checks.mm("backpacks show on players' backs", wearers.Count > 0 && wearers.All(ah.fx.jz), wearers.Count != 0 ? string.Join(", ", wearers) : "nobody wears a backpack");
+                    Note("everyone looks different", Outfits.AllDifferent(players, out var outfitDetail), outfitDetail);
+                    // A worn backpack shows when the view of the pack on the wearer's back is active.
+                    bool BackpackShown(Character c) => c.refs.backpackHandler && c.refs.backpackHandler.backpackVisuals && c.refs.backpackHandler.backpackVisuals.view && c.refs.backpackHandler.backpackVisuals.view.activeInHierarchy;
+                    var wearers = Enumerable.Range(2, players - 1).Where(k => !Split.CharOf(k).player.backpackSlot.IsEmpty()).Select(k => new { player = k, onBack = BackpackShown(Split.CharOf(k)) }).ToList();
+                    Note("backpacks show on players' backs", wearers.Count > 0 && wearers.All(w => w.onBack), wearers.Count != 0 ? string.Join(", ", wearers) : "nobody wears a backpack");
 
                     for (var seat = 2; seat <= players; seat++)
                     {
@@ -660,19 +665,18 @@ namespace PeakSplitScreen
                     }
                     yield return new WaitForSeconds(1.2f);
 
-                    var shown = default(at);
-                    shown.bars = Object.FindObjectsByType<StaminaBar>(FindObjectsSortMode.None);
+                    var bars = Object.FindObjectsByType<StaminaBar>(FindObjectsSortMode.None);
                     for (var seat = 2; seat <= players; seat++)
                     {
-                        var seatBars = new ak();
-                        seatBars.seat = seat;
+                        // One of this seat's stamina bars has the part for the status active.
+                        bool Shows(CharacterAfflictions.STATUSTYPE type) => bars.Any(b => Owners.Of(b) == seat && b.afflictions != null && b.afflictions.Any(a => a && a.afflictionType == type && a.gameObject.activeInHierarchy));
                         var who = Split.CharOf(seat);
                         var canHunger = who.refs.afflictions.canGetHungry;
                         // Where a character cannot get hungry, only poison is required to show.
                         // The detail text marks that case.
-                        checks.mm(string.Format("player {0}'s stamina bar shows hunger and poison", seat),
-                            seatBars.mp(CharacterAfflictions.STATUSTYPE.Poison, ref shown) && (seatBars.mp(CharacterAfflictions.STATUSTYPE.Hunger, ref shown) || !canHunger),
-                            string.Format("hunger {0:0.00} shown {1}{2}, poison {3:0.00} shown {4}", who.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger), seatBars.mp(CharacterAfflictions.STATUSTYPE.Hunger, ref shown), !canHunger ? " (by a campfire: no hunger there)" : "", who.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison), seatBars.mp(CharacterAfflictions.STATUSTYPE.Poison, ref shown)));
+                        Note(string.Format("player {0}'s stamina bar shows hunger and poison", seat),
+                            Shows(CharacterAfflictions.STATUSTYPE.Poison) && (Shows(CharacterAfflictions.STATUSTYPE.Hunger) || !canHunger),
+                            string.Format("hunger {0:0.00} shown {1}{2}, poison {3:0.00} shown {4}", who.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger), Shows(CharacterAfflictions.STATUSTYPE.Hunger), !canHunger ? " (by a campfire: no hunger there)" : "", who.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison), Shows(CharacterAfflictions.STATUSTYPE.Poison)));
                     }
 
                     for (var seat = 2; seat <= players; seat++)
@@ -690,17 +694,17 @@ namespace PeakSplitScreen
                         finally { Ctx.Enter(1); }
                     }
 
-                    var binocularItem = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.itemLookup.Values.FirstOrDefault(ah.fx.ka);
+                    var binocularItem = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.itemLookup.Values.FirstOrDefault(i => i.GetComponentInChildren<Action_ShowBinocularOverlay>(true) != null || i.name.Contains("Binocular"));
                     // FirstOrDefault on an int sequence gives 0 when no seat matches. That is why
                     // the branch below tests looker < 2 rather than testing for null.
-                    var looker = Enumerable.Range(2, players - 1).FirstOrDefault(ah.fx.kb);
+                    var looker = Enumerable.Range(2, players - 1).FirstOrDefault(k => !Split.CharOf(k).data.currentItem);
                     if (binocularItem == null)
                     {
-                        checks.mm("binoculars", false, "no binoculars in the item list");
+                        Note("binoculars", false, "no binoculars in the item list");
                     }
                     else if (looker < 2)
                     {
-                        checks.mm("binoculars", false, "every player's hands are full");
+                        Note("binoculars", false, "every player's hands are full");
                     }
                     else
                     {
@@ -741,7 +745,7 @@ namespace PeakSplitScreen
                         // Passes when the overlay was found and the report while looking has one
                         // entry (no comma) naming this looker. After the second RunAction, the
                         // report must read "none".
-                        checks.mm(string.Format("binoculars only for player {0}", looker), overlay != null && whileLooking.EndsWith(string.Format("for player {0}", looker)) && !whileLooking.Contains(",") && putDown == "none",
+                        Note(string.Format("binoculars only for player {0}", looker), overlay != null && whileLooking.EndsWith(string.Format("for player {0}", looker)) && !whileLooking.Contains(",") && putDown == "none",
                             overlay == null ? "player " + looker + " could not hold the binoculars" : "while looking: " + whileLooking + "; put down: " + putDown);
                     }
                 }

@@ -13,13 +13,6 @@ namespace PeakSplitScreen
 {
     public partial class Runner : MonoBehaviour
     {
-        private enum Step
-        {
-            Idle,
-            Join,
-            Layout
-        }
-
         private IEnumerator HudBars(int n, Action<string, bool, string> note, string dir, Character[] cs)
         {
             // Index 0 stays null so guis[k] is player k's GUIManager; a player with no match also
@@ -34,7 +27,7 @@ namespace PeakSplitScreen
                 // parent when that has no parent.
                 Transform row = guis[1].items[0].transform.parent;
                 Transform hudRoot = row.parent ? row.parent : row;
-                Debug.Log("[SplitScreen] hud tree under " + hudRoot.name + " (row " + row.name + "):" + Runner.er(hudRoot, 0));
+                Debug.Log("[SplitScreen] hud tree under " + hudRoot.name + " (row " + row.name + "):" + Runner.ChildTree(hudRoot, 0));
                 Vector3[] corners = new Vector3[4];
                 foreach (InputIcon ico in guis[1].GetComponentsInChildren<InputIcon>(true))
                 {

@@ -23,7 +23,7 @@ namespace PeakSplitScreen
         internal static Runner I;
         void Awake() { I = this; }
 
-        enum Step { Idle, Join, Menu, Play, Pause, Climb, Drink, Ghost, Loot, Sit }
+        enum Step { Idle, Join, Layout, Menu, Play, Pause, Climb, Drink, Ghost, Loot, Sit }
         Step step = Step.Idle;
         int beganFrame;
         Button solo;

@@ -1,0 +1,388 @@
+// Stand-in for the engine's plain components and assets: cameras, canvases, audio, renderers,
+// materials, textures, physics (casts hit nothing), IMGUI (prints what is drawn) and screenshots.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+    public partial class Camera : Behaviour
+    {
+        public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
+        public float depth { get; set; }
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public int cullingMask { get; set; } = -1;
+        public bool orthographic { get; set; }
+        public float aspect => rect.width * Screen.width / Math.Max(1f, rect.height * Screen.height);
+        public Color backgroundColor { get; set; }
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public RenderTexture targetTexture { get; set; }
+        public Rect pixelRect => new Rect(rect.x * Screen.width, rect.y * Screen.height, rect.width * Screen.width, rect.height * Screen.height);
+        public int pixelWidth => (int)pixelRect.width;
+        public int pixelHeight => (int)pixelRect.height;
+        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        public static Camera current { get; internal set; }
+
+        // Perspective projection into this camera's viewport: 0..1 across its part of the screen, z the distance ahead.
+        public Vector3 WorldToViewportPoint(Vector3 p)
+        {
+            var local = transform.InverseTransformPoint(p);
+            var s = transform.lossyScale;
+            local = new Vector3(local.x * s.x, local.y * s.y, local.z * s.z);
+            if (Math.Abs(local.z) < 1e-6f) return new Vector3(0.5f, 0.5f, 0f);
+            float t = Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
+            return new Vector3(0.5f + local.x / (local.z * t * aspect) / 2f, 0.5f + local.y / (local.z * t) / 2f, local.z);
+        }
+        public Vector3 WorldToScreenPoint(Vector3 p)
+        {
+            var v = WorldToViewportPoint(p);
+            var r = pixelRect;
+            return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z);
+        }
+        public Vector3 ViewportToWorldPoint(Vector3 v)
+        {
+            float t = Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
+            return transform.TransformPoint(new Vector3((v.x - 0.5f) * 2f * v.z * t * aspect, (v.y - 0.5f) * 2f * v.z * t, v.z));
+        }
+        public Ray ViewportPointToRay(Vector3 v) => new Ray(transform.position, ViewportToWorldPoint(new Vector3(v.x, v.y, 1f)) - transform.position);
+        public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(new Vector3((p.x - pixelRect.x) / pixelRect.width, (p.y - pixelRect.y) / pixelRect.height, 0));
+        public void Render() { }
+    }
+
+    public class AudioListener : Behaviour { public static float volume { get; set; } = 1f; }
+    public class AudioClip : Object { public float length { get; set; } }
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public float spatialBlend { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; }
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public bool isPlaying { get; private set; }
+        public float time { get; set; }
+        public void Play() => isPlaying = true;
+        public void Stop() => isPlaying = false;
+        public void Pause() => isPlaying = false;
+        public void PlayOneShot(AudioClip c) { }
+        public void PlayOneShot(AudioClip c, float v) { }
+    }
+
+    public class Shader : Object
+    {
+        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+        static readonly Dictionary<int, float> globals = new Dictionary<int, float>();
+        public static int PropertyToID(string n) => ids.TryGetValue(n, out var i) ? i : ids[n] = ids.Count + 1;
+        public static float GetGlobalFloat(string n) => GetGlobalFloat(PropertyToID(n));
+        public static float GetGlobalFloat(int id) => globals.TryGetValue(id, out var v) ? v : 0f;
+        public static void SetGlobalFloat(string n, float v) => globals[PropertyToID(n)] = v;
+        public static void SetGlobalFloat(int id, float v) => globals[id] = v;
+        public static Shader Find(string n) => new Shader { name = n };
+    }
+
+    public class Material : Object
+    {
+        readonly Dictionary<int, float> floats = new Dictionary<int, float>();
+        public Shader shader { get; set; }
+        public Color color { get; set; } = Color.white;
+        public Material(Shader s) { shader = s; }
+        public Material(Material m) { shader = m?.shader; name = m?.name; if (m != null) foreach (var kv in m.floats) floats[kv.Key] = kv.Value; }
+        public float GetFloat(string n) => GetFloat(Shader.PropertyToID(n));
+        public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
+        public void SetFloat(string n, float v) => SetFloat(Shader.PropertyToID(n), v);
+        public void SetFloat(int id, float v) => floats[id] = v;
+        public bool HasProperty(string n) => true;
+        public bool HasProperty(int id) => true;
+        public void SetColor(string n, Color c) { }
+        public void SetColor(int id, Color c) { }
+        public Color GetColor(string n) => color;
+        public void SetVector(string n, Vector4 v) { }
+        public void SetTexture(string n, Texture t) { }
+        public void EnableKeyword(string k) { }
+        public void DisableKeyword(string k) { }
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        readonly Dictionary<int, float> floats = new Dictionary<int, float>();
+        public void Clear() => floats.Clear();
+        public void SetFloat(string n, float v) => floats[Shader.PropertyToID(n)] = v;
+        public void SetFloat(int id, float v) => floats[id] = v;
+        public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
+        public float GetFloat(string n) => GetFloat(Shader.PropertyToID(n));
+        public void SetColor(string n, Color c) { }
+        public void SetColor(int id, Color c) { }
+        public bool isEmpty => floats.Count == 0;
+        internal void CopyTo(MaterialPropertyBlock o) { o.floats.Clear(); foreach (var kv in floats) o.floats[kv.Key] = kv.Value; }
+    }
+
+    public class Renderer : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
+        public Material[] sharedMaterials { get; set; } = new Material[0];
+        bool own;
+        public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
+        public Material[] materials
+        {
+            get
+            {
+                if (!own) { sharedMaterials = sharedMaterials.Select(m => m ? new Material(m) : m).ToArray(); own = true; }
+                return sharedMaterials;
+            }
+            set => sharedMaterials = value;
+        }
+        [NonSerialized] readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
+        public void GetPropertyBlock(MaterialPropertyBlock b) => block.CopyTo(b);
+        public void SetPropertyBlock(MaterialPropertyBlock b) { if (b == null) block.Clear(); else b.CopyTo(block); }
+        public Bounds bounds => new Bounds(transform.position, Vector3.one);
+        public int sortingOrder { get; set; }
+        public bool forceRenderingOff { get; set; }
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
+    }
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { }
+    public class LineRenderer : Renderer { }
+    public class ParticleSystemRenderer : Renderer { }
+    public class MeshFilter : Component { }
+    public class Light : Behaviour { public float intensity { get; set; } = 1f; public Color color { get; set; } = Color.white; }
+    public class Animator : Behaviour
+    {
+        public void SetBool(string n, bool v) { }
+        public void SetFloat(string n, float v) { }
+        public void SetTrigger(string n) { }
+        public void Play(string n) { }
+    }
+
+    public struct Bounds
+    {
+        public Vector3 center, size;
+        public Bounds(Vector3 c, Vector3 s) { center = c; size = s; }
+        public Vector3 extents => size / 2f;
+        public Vector3 min => center - extents;
+        public Vector3 max => center + extents;
+    }
+
+    public class Texture : Object { public virtual int width { get; set; } public virtual int height { get; set; } }
+    public class RenderTexture : Texture { }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public class Texture2D : Texture
+    {
+        Color32[] px;
+        public Texture2D(int w, int h) { width = w; height = h; px = new Color32[w * h]; }
+        public Texture2D(int w, int h, TextureFormat f, bool mips) : this(w, h) { }
+        static Texture2D white;
+        public static Texture2D whiteTexture => white ??= Filled(4, 4, Color.white);
+        public static Texture2D blackTexture => Filled(4, 4, Color.black);
+        static Texture2D Filled(int w, int h, Color c) { var t = new Texture2D(w, h); for (int i = 0; i < t.px.Length; i++) t.px[i] = c; return t; }
+        public Color32[] GetPixels32() => (Color32[])px.Clone();
+        public Color GetPixel(int x, int y) => px[y * width + x];
+        public void SetPixel(int x, int y, Color c) => px[y * width + x] = c;
+        public void Apply() { }
+        public byte[] EncodeToPNG() => Png.Encode(width, height, px);
+    }
+    public class Sprite : Object { public Texture2D texture { get; set; } public Rect rect { get; set; } }
+
+    // A blank image of the screen's size; the engine draws nothing here.
+    public static class ScreenCapture
+    {
+        public static void CaptureScreenshot(string path)
+        {
+            try { File.WriteAllBytes(path, Png.Encode(Screen.width / 8, Screen.height / 8, null)); }
+            catch (Exception e) { Debug.LogWarning("screenshot not written: " + e.Message); }
+        }
+        public static Texture2D CaptureScreenshotAsTexture() => new Texture2D(Screen.width, Screen.height);
+    }
+
+    // A minimal PNG writer (stored, uncompressed deflate blocks), for the blank placeholder images.
+    internal static class Png
+    {
+        internal static byte[] Encode(int w, int h, Color32[] px)
+        {
+            var raw = new MemoryStream();
+            for (int y = h - 1; y >= 0; y--)
+            {
+                raw.WriteByte(0);
+                for (int x = 0; x < w; x++)
+                {
+                    var c = px != null ? px[y * w + x] : new Color32(0, 0, 0, 255);
+                    raw.WriteByte(c.r); raw.WriteByte(c.g); raw.WriteByte(c.b); raw.WriteByte(255);
+                }
+            }
+            var data = raw.ToArray();
+            var z = new MemoryStream();
+            z.WriteByte(0x78); z.WriteByte(0x01);
+            for (int i = 0; i < data.Length || i == 0; i += 65535)
+            {
+                int n = Math.Min(65535, data.Length - i);
+                z.WriteByte((byte)(i + n >= data.Length ? 1 : 0));
+                z.WriteByte((byte)n); z.WriteByte((byte)(n >> 8)); z.WriteByte((byte)~n); z.WriteByte((byte)(~n >> 8));
+                z.Write(data, i, n);
+            }
+            uint a = 1, b = 0;
+            foreach (var d in data) { a = (a + d) % 65521; b = (b + a) % 65521; }
+            Be(z, (b << 16) | a);
+            var o = new MemoryStream();
+            o.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
+            var hdr = new MemoryStream(); Be(hdr, (uint)w); Be(hdr, (uint)h); hdr.Write(new byte[] { 8, 6, 0, 0, 0 }, 0, 5);
+            Chunk(o, "IHDR", hdr.ToArray()); Chunk(o, "IDAT", z.ToArray()); Chunk(o, "IEND", new byte[0]);
+            return o.ToArray();
+        }
+        static void Be(Stream s, uint v) { s.WriteByte((byte)(v >> 24)); s.WriteByte((byte)(v >> 16)); s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v); }
+        static void Chunk(Stream s, string type, byte[] d)
+        {
+            Be(s, (uint)d.Length);
+            var td = System.Text.Encoding.ASCII.GetBytes(type).Concat(d).ToArray();
+            s.Write(td, 0, td.Length);
+            uint crc = 0xffffffff;
+            foreach (var x in td) { crc ^= x; for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xedb88320 ^ (crc >> 1) : crc >> 1; }
+            Be(s, ~crc);
+        }
+    }
+
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+
+    public struct LayerMask
+    {
+        public int value;
+        public static implicit operator int(LayerMask m) => m.value;
+        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
+        public static int GetMask(params string[] names) => names.Aggregate(0, (m, n) => m | 1 << NameToLayer(n));
+        public static int NameToLayer(string n) => Math.Abs(n.GetHashCode()) % 31;
+    }
+
+    public struct Ray
+    {
+        public Vector3 origin, direction;
+        public Ray(Vector3 o, Vector3 d) { origin = o; direction = d.normalized; }
+        public Vector3 GetPoint(float d) => origin + direction * d;
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+        public Transform transform => collider ? collider.transform : null;
+        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        public Bounds bounds => new Bounds(transform.position, Vector3.one);
+        public Vector3 ClosestPoint(Vector3 p) => transform.position;
+    }
+    public class BoxCollider : Collider { }
+    public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; }
+    public class CapsuleCollider : Collider { }
+    public class MeshCollider : Collider { }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 velocity { get; set; }
+        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
+        public Vector3 angularVelocity { get; set; }
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public float mass { get; set; } = 1f;
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public void AddForce(Vector3 f, ForceMode m = ForceMode.Force) { }
+        public void MovePosition(Vector3 p) => transform.position = p;
+    }
+
+    public class Collision
+    {
+        public Collider collider { get; set; }
+        public GameObject gameObject => collider ? collider.gameObject : null;
+        public Transform transform => collider ? collider.transform : null;
+    }
+
+    // No physics here: casts hit nothing.
+    public static class Physics
+    {
+        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
+        public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = default; return false; }
+        public static bool Raycast(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = -1) => false;
+        public static bool Raycast(Ray r, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = default; return false; }
+        public static bool Linecast(Vector3 a, Vector3 b) => false;
+        public static bool Linecast(Vector3 a, Vector3 b, out RaycastHit hit, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = default; return false; }
+        public static RaycastHit[] RaycastAll(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = -1) => new RaycastHit[0];
+        public static bool SphereCast(Vector3 o, float r, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = default; return false; }
+        public static Collider[] OverlapSphere(Vector3 p, float r, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
+    }
+
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
+    public class GUIStyle
+    {
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other) { if (other != null) { alignment = other.alignment; wordWrap = other.wordWrap; fontSize = other.fontSize; fontStyle = other.fontStyle; } }
+        public TextAnchor alignment { get; set; }
+        public bool wordWrap { get; set; }
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public bool richText { get; set; } = true;
+        public GUIStyleState normal { get; set; } = new GUIStyleState();
+    }
+    public class GUIStyleState { public Color textColor { get; set; } = Color.white; public Texture2D background { get; set; } }
+    public class GUISkin
+    {
+        public GUIStyle label { get; } = new GUIStyle();
+        public GUIStyle box { get; } = new GUIStyle();
+        public GUIStyle button { get; } = new GUIStyle();
+    }
+    public class GUIContent { public string text; public GUIContent(string t) { text = t; } }
+
+    // What a frame draws with IMGUI; the screen's stand-in prints it when it changes.
+    public static class GUI
+    {
+        static readonly List<string> frame = new List<string>();
+        static string last = "";
+        public static GUISkin skin { get; } = new GUISkin();
+        public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
+        public static Color contentColor { get; set; } = Color.white;
+        public static int depth { get; set; }
+        public static bool enabled { get; set; } = true;
+        // Called with every changed screen (each drawn text on a line); printed to the console by default.
+        public static Action<string> Shown = s => Console.WriteLine(s.Length == 0 ? "[screen] (nothing drawn)" : "[screen]\n" + s);
+        public static string Drawn => last;
+        internal static void BeginFrame() => frame.Clear();
+        internal static void EndFrame()
+        {
+            var now = string.Join("\n", frame);
+            if (now != last) { last = now; Shown?.Invoke(now); }
+        }
+        static void Put(Rect r, string text) { if (!string.IsNullOrEmpty(text)) frame.Add(text); }
+        public static void Label(Rect r, string text) => Put(r, text);
+        public static void Label(Rect r, string text, GUIStyle s) => Put(r, text);
+        public static void Box(Rect r, string text) => Put(r, text);
+        public static void Box(Rect r, string text, GUIStyle s) => Put(r, text);
+        public static bool Button(Rect r, string text) { Put(r, "[" + text + "]"); return false; }
+        public static void DrawTexture(Rect r, Texture t) { }
+        public static void DrawTexture(Rect r, Texture t, ScaleMode m) { }
+    }
+    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public static class GUILayout
+    {
+        public static void Label(string text, params GUILayoutOption[] o) => GUI.Label(default, text);
+        public static void BeginArea(Rect r) { }
+        public static void EndArea() { }
+    }
+    public class GUILayoutOption { }
+}

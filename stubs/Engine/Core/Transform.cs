@@ -1,0 +1,195 @@
+// Stand-in for the engine's Transform and RectTransform: the hierarchy, local and world
+// placement, and the UI rectangles on a screen-space canvas.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum Space { World, Self }
+
+    public partial class Transform : Component, IEnumerable
+    {
+        [NonSerialized] internal Transform parentT;
+        [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
+        internal Vector3 lp;
+        internal Quaternion lr = Quaternion.identity;
+        internal Vector3 ls = Vector3.one;
+
+        public Transform parent { get => parentT; set => SetParent(value); }
+        public Transform root => parentT == null ? this : parentT.root;
+        public int childCount => children.Count;
+        public Transform GetChild(int i) => children[i];
+        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
+        public int GetSiblingIndex() => parentT == null ? GameObject.all.Where(g => g.transform.parentT == null).ToList().IndexOf(gameObject) : parentT.children.IndexOf(this);
+        public void SetSiblingIndex(int i)
+        {
+            if (parentT == null) return;
+            parentT.children.Remove(this);
+            parentT.children.Insert(Mathf.Clamp(i, 0, parentT.children.Count), this);
+        }
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
+
+        public void SetParent(Transform p) => SetParent(p, true);
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (ReferenceEquals(p, null) || !p) p = null;
+            Vector3 wp = position; Quaternion wr = rotation; Vector3 wsc = lossyScale;
+            parentT?.children.Remove(this);
+            parentT = p;
+            p?.children.Add(this);
+            if (worldPositionStays)
+            {
+                position = wp; rotation = wr;
+                var ps = p ? p.lossyScale : Vector3.one;
+                ls = new Vector3(Div(wsc.x, ps.x), Div(wsc.y, ps.y), Div(wsc.z, ps.z));
+            }
+        }
+        static float Div(float a, float b) => Math.Abs(b) < 1e-8f ? a : a / b;
+
+        public Transform Find(string path)
+        {
+            Transform t = this;
+            foreach (var part in path.Split('/'))
+            {
+                t = t.children.FirstOrDefault(c => c.name == part);
+                if (t == null) return null;
+            }
+            return t;
+        }
+
+        internal virtual Vector3 LocalPos { get => lp; set => lp = value; }
+        public Vector3 localPosition { get => LocalPos; set => LocalPos = value; }
+        public Quaternion localRotation { get => lr; set => lr = value; }
+        public Vector3 localScale { get => ls; set => ls = value; }
+        public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
+
+        public Matrix4x4 localToWorldMatrix => parentT == null ? Matrix4x4.TRS(localPosition, lr, ls) : parentT.localToWorldMatrix * Matrix4x4.TRS(localPosition, lr, ls);
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+        public Vector3 position
+        {
+            get => parentT == null ? localPosition : parentT.localToWorldMatrix.MultiplyPoint3x4(localPosition);
+            set => localPosition = parentT == null ? value : parentT.worldToLocalMatrix.MultiplyPoint3x4(value);
+        }
+        public Quaternion rotation
+        {
+            get => parentT == null ? lr : parentT.rotation * lr;
+            set => lr = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
+        }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 lossyScale => parentT == null ? ls : Vector3.Scale(parentT.lossyScale, ls);
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 right => rotation * Vector3.right;
+
+        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; lr = r; }
+        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
+        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
+        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
+        public void Translate(Vector3 d) => position += rotation * d;
+        public void Rotate(Vector3 e) => lr = lr * Quaternion.Euler(e);
+        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+        public void LookAt(Vector3 p) => rotation = Quaternion.LookRotation(p - position);
+        public void LookAt(Transform t) => LookAt(t.position);
+
+        internal IEnumerable<T> FindIn<T>(bool inactive, bool self)
+        {
+            if (!inactive && !gameObject.activeInHierarchy) yield break;
+            foreach (var c in gameObject.components.ToList()) if (!c.destroyed && c is T t) yield return t;
+            foreach (var child in children.ToList())
+                foreach (var x in child.FindIn<T>(inactive, true)) yield return x;
+        }
+        internal IEnumerable<T> FindUp<T>(bool inactive)
+        {
+            for (var t = this; t != null; t = t.parentT)
+                if (inactive || t.gameObject.activeInHierarchy)
+                    foreach (var c in t.gameObject.components.ToList()) if (!c.destroyed && c is T x) yield return x;
+        }
+    }
+
+    public partial class RectTransform : Transform
+    {
+        public enum Edge { Left, Right, Top, Bottom }
+        public enum Axis { Horizontal, Vertical }
+        internal Vector2 amin = new Vector2(0.5f, 0.5f), amax = new Vector2(0.5f, 0.5f), piv = new Vector2(0.5f, 0.5f), apos, size = new Vector2(100, 100);
+        internal float z;
+
+        public Vector2 anchorMin { get { Canvas.Fit(this); return amin; } set => amin = value; }
+        public Vector2 anchorMax { get { Canvas.Fit(this); return amax; } set => amax = value; }
+        public Vector2 pivot { get { Canvas.Fit(this); return piv; } set => piv = value; }
+        public Vector2 anchoredPosition { get { Canvas.Fit(this); return apos; } set => apos = value; }
+        public Vector2 sizeDelta { get { Canvas.Fit(this); return size; } set => size = value; }
+        public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, z); set { apos = value; z = value.z; } }
+        public Vector2 offsetMin
+        {
+            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
+            set { var d = value - offsetMin; size -= d; apos += Vector2.Scale(d, Vector2.one - piv); }
+        }
+        public Vector2 offsetMax
+        {
+            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
+            set { var d = value - offsetMax; size += d; apos += Vector2.Scale(d, piv); }
+        }
+
+        Rect ParentRect => parentT is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
+
+        public Rect rect
+        {
+            get
+            {
+                Canvas.Fit(this);
+                var pr = ParentRect;
+                var s = Vector2.Scale(amax - amin, pr.size) + size;
+                return new Rect(-piv.x * s.x, -piv.y * s.y, s.x, s.y);
+            }
+        }
+
+        internal override Vector3 LocalPos
+        {
+            get
+            {
+                Canvas.Fit(this);
+                var pr = ParentRect;
+                var anchor = pr.position + Vector2.Scale(pr.size, Vector2.Lerp(amin, amax, 0) + Vector2.Scale(amax - amin, piv));
+                var p = anchor + apos;
+                return new Vector3(p.x, p.y, z);
+            }
+            set
+            {
+                var pr = ParentRect;
+                var anchor = pr.position + Vector2.Scale(pr.size, amin + Vector2.Scale(amax - amin, piv));
+                apos = new Vector2(value.x, value.y) - anchor;
+                z = value.z;
+            }
+        }
+
+        public void GetLocalCorners(Vector3[] c)
+        {
+            var r = rect;
+            c[0] = new Vector3(r.xMin, r.yMin); c[1] = new Vector3(r.xMin, r.yMax);
+            c[2] = new Vector3(r.xMax, r.yMax); c[3] = new Vector3(r.xMax, r.yMin);
+        }
+        public void GetWorldCorners(Vector3[] c)
+        {
+            GetLocalCorners(c);
+            var m = localToWorldMatrix;
+            for (int i = 0; i < 4; i++) c[i] = m.MultiplyPoint3x4(c[i]);
+        }
+        public void SetSizeWithCurrentAnchors(Axis axis, float v)
+        {
+            var pr = ParentRect;
+            int i = (int)axis;
+            var s = size; s[i] = v - pr.size[i] * (amax[i] - amin[i]); size = s;
+        }
+        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float s) { }
+        public void ForceUpdateRectTransforms() { }
+    }
+}
