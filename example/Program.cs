@@ -1,0 +1,85 @@
+// The host's part for the plug-in: opens the stand-in game's title scene, adds the plug-in's
+// component as the loader does and runs engine frames. Without -splitscreen-autotest it reads
+// what a person does from standard input, one action a line:
+//   pad add NAME | pad remove NAME | press NAME BUTTON | hold NAME BUTTON FRAMES
+//   stick NAME X Y | key KEY | click OBJECT | frames N | quit
+// BUTTON is a GamepadButton (A, B, X, Y, Start, Select, DpadLeft, ...); KEY is a Key (Escape, ...).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+var pads = new Dictionary<string, (Gamepad pad, Vector2 stick)>();
+var budget = 200_000;
+var i = Array.IndexOf(args, "-frame-budget");
+if (i >= 0 && i + 1 < args.Length) budget = int.Parse(args[i + 1]);
+int frames = 0;
+
+void Run(int n)
+{
+    for (int k = 0; k < n && !EngineLoop.QuitRequested && frames < budget; k++, frames++) EngineLoop.Frame();
+}
+
+void Queue(string name, GamepadButton? button)
+{
+    var (pad, stick) = pads[name];
+    var s = new GamepadState { leftStick = stick };
+    if (button is { } b) s = s.WithButton(b);
+    InputSystem.QueueStateEvent(pad, s);
+}
+
+SceneManager.sceneBuilder = GameScenes.Build;
+Console.WriteLine("[host] data folder " + Application.persistentDataPath);
+System.IO.Directory.CreateDirectory(Application.persistentDataPath);
+SceneManager.LoadScene("Title");
+var loader = new GameObject("BepInEx_Manager");
+UnityEngine.Object.DontDestroyOnLoad(loader);
+loader.AddComponent<PeakSplitScreen.Plugin>();
+
+if (args.Contains("-splitscreen-autotest"))
+{
+    Run(budget);
+    Console.WriteLine(EngineLoop.QuitRequested ? $"[host] the game quit after {frames} frames" : $"[host] frame budget of {budget} frames ran out");
+    return;
+}
+
+Run(2);
+string line;
+while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
+{
+    var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    if (w.Length == 0 || w[0].StartsWith("#")) continue;
+    Console.WriteLine("[host] > " + line);
+    try
+    {
+        switch (w[0])
+        {
+            case "pad" when w[1] == "add": pads[w[2]] = (InputSystem.AddDevice<Gamepad>(w[2]), Vector2.zero); Run(1); break;
+            case "pad" when w[1] == "remove": InputSystem.RemoveDevice(pads[w[2]].pad); pads.Remove(w[2]); Run(1); break;
+            case "press": Queue(w[1], Enum.Parse<GamepadButton>(w[2], true)); Run(1); Queue(w[1], null); Run(1); break;
+            case "hold":
+                for (int k = 0; k < int.Parse(w[3]); k++) { Queue(w[1], Enum.Parse<GamepadButton>(w[2], true)); Run(1); }
+                Queue(w[1], null); Run(1); break;
+            case "stick":
+                pads[w[1]] = (pads[w[1]].pad, new Vector2(float.Parse(w[2]), float.Parse(w[3])));
+                Queue(w[1], null); Run(1); break;
+            case "key": InputSystem.QueueKeyPress(Enum.Parse<Key>(w[1], true)); Run(2); break;
+            case "click":
+                var button = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None).FirstOrDefault(b => b.name == w[1]);
+                if (button) button.onClick.Invoke(); else Console.WriteLine("[host] no button named " + w[1]);
+                Run(1); break;
+            case "frames": Run(int.Parse(w[1])); break;
+            case "quit": Application.Quit(); break;
+            default: Console.WriteLine("[host] unknown action: " + w[0]); break;
+        }
+    }
+    catch (Exception e) when (e is IndexOutOfRangeException or KeyNotFoundException or FormatException or ArgumentException)
+    {
+        Console.WriteLine("[host] could not read that line: " + e.Message);
+    }
+}
+Console.WriteLine($"[host] done after {frames} frames");

@@ -1,0 +1,339 @@
+// Stand-in for the game's own types: the character, its parts, its input and the player behind it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Peak.Afflictions;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Zorro.Core;
+
+// A player's body in the world. Characters are looked up by their view's owner (PlayerHandler);
+// the one owned by the local player is Character.localCharacter.
+public class Character : MonoBehaviour
+{
+    public static Character localCharacter;
+
+    public CharacterData data;
+    public CharacterRefs refs;
+    public CharacterInput input;
+    public Player player;
+
+    [NonSerialized] private PhotonView view;
+    public PhotonView photonView => view ? view : view = GetComponent<PhotonView>();
+
+    public bool IsLocal => photonView && photonView.IsMine;
+    public Vector3 Center => transform.position + Vector3.up;
+
+    private void Awake() => PlayerHandler.Register(this);
+
+    private void Start()
+    {
+        if (IsLocal) localCharacter = this;
+    }
+
+    private void Update()
+    {
+        if (!IsLocal) return;
+        input.Sample();
+        var move = input.movementInput;
+        transform.position += new Vector3(move.x, 0f, move.y) * (4f * Time.deltaTime);
+    }
+
+    private void OnDestroy()
+    {
+        PlayerHandler.Unregister(this);
+        if (localCharacter == this) localCharacter = null;
+    }
+
+    [PunRPC]
+    public void WarpPlayerRPC(Vector3 position, bool poof) => transform.position = position - Vector3.up;
+
+    [PunRPC]
+    public void RPCA_Die() => data.dead = true;
+}
+
+// What the character's parts are.
+[Serializable]
+public class CharacterRefs
+{
+    public CharacterAfflictions afflictions;
+    public CharacterBackpackHandler backpackHandler;
+    public CharacterCarrying carriying;
+    public CharacterItems items;
+    public CharacterMovement movement;
+    public CharacterCustomization customization;
+}
+
+// The character's state.
+public class CharacterData : MonoBehaviour
+{
+    public Character carriedPlayer;
+    public Character carrier;
+    public Item currentItem;
+    public float currentStamina = 1f;
+    public bool dead;
+    public float fallSeconds;
+    public bool passedOut;
+    public bool fullyPassedOut;
+    public float passOutValue;
+    public float lastPassedOut;
+    public Vector3 groundPos;
+    public bool isCarried;
+    public bool isClimbing;
+    public bool isGrounded = true;
+    public bool isInFog;
+    public Vector3 lookDirection = Vector3.forward;
+    public Vector2 lookValues;
+    public float sinceClimbJump = 10f;
+    public bool usingBackpackWheel;
+    public bool usingEmoteWheel;
+}
+
+// The player's controls. The actions are shared statics taken from the game's action asset by Init;
+// Sample reads them into this character's inputs every frame.
+public class CharacterInput : MonoBehaviour
+{
+    public static InputAction action_move;
+    public static InputAction action_look;
+    public static InputAction action_jump;
+    public static InputAction action_sprint;
+    public static InputAction action_interact;
+    public static InputAction action_drop;
+    public static InputAction action_usePrimary;
+    public static InputAction action_ping;
+    public static InputAction[] action_selectSlot;
+
+    public Vector2 movementInput;
+    public Vector2 lookInput;
+    public bool jumpIsPressed;
+    public bool sprintIsPressed;
+    public bool interactIsPressed;
+    public bool dropIsPressed;
+    public bool usePrimaryIsPressed;
+    public bool pingIsPressed;
+
+    private void Start() => Init();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Init()
+    {
+        var actions = InputSystem.actions;
+        if (!actions) return;
+        action_move = actions.FindAction("Move");
+        action_look = actions.FindAction("Look");
+        action_jump = actions.FindAction("Jump");
+        action_sprint = actions.FindAction("Sprint");
+        action_interact = actions.FindAction("Interact");
+        action_drop = actions.FindAction("Drop");
+        action_usePrimary = actions.FindAction("UsePrimary");
+        action_ping = actions.FindAction("Ping");
+        action_selectSlot = new[] { actions.FindAction("Slot1"), actions.FindAction("Slot2"), actions.FindAction("Slot3") };
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Sample()
+    {
+        movementInput = action_move != null ? action_move.ReadValue<Vector2>() : Vector2.zero;
+        lookInput = action_look != null ? action_look.ReadValue<Vector2>() : Vector2.zero;
+        jumpIsPressed = action_jump != null && action_jump.IsPressed();
+        sprintIsPressed = action_sprint != null && action_sprint.IsPressed();
+        interactIsPressed = action_interact != null && action_interact.IsPressed();
+        dropIsPressed = action_drop != null && action_drop.IsPressed();
+        usePrimaryIsPressed = action_usePrimary != null && action_usePrimary.IsPressed();
+        pingIsPressed = action_ping != null && action_ping.IsPressed();
+    }
+}
+
+// The game's player (not the network's): inventory slots and the platform user id. The one owned by
+// the local player is Player.localPlayer.
+public class Player : MonoBehaviour
+{
+    public static Player localPlayer;
+
+    public ItemSlot[] itemSlots = { new ItemSlot(), new ItemSlot(), new ItemSlot() };
+    public BackpackSlot backpackSlot = new BackpackSlot();
+    public ulong userID;
+
+    [NonSerialized] private PhotonView view;
+    public PhotonView photonView => view ? view : view = GetComponent<PhotonView>();
+
+    private void Start()
+    {
+        if (!photonView.IsMine) return;
+        localPlayer = this;
+        AssignUserID((ulong)photonView.OwnerActorNr);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AssignUserID(ulong userID) => this.userID = userID;
+
+    public bool HasEmptySlot(ushort itemID) => itemSlots.Any(s => s.IsEmpty());
+}
+
+// The characters in the room, by the actor number of their view's owner.
+public static class PlayerHandler
+{
+    private static readonly List<Character> characters = new List<Character>();
+
+    internal static void Register(Character c) => characters.Add(c);
+    internal static void Unregister(Character c) => characters.Remove(c);
+
+    public static bool TryGetCharacter(int actorNumber, out Character character)
+    {
+        characters.RemoveAll(c => !c);
+        character = characters.FirstOrDefault(c => c.photonView && c.photonView.OwnerActorNr == actorNumber);
+        return character;
+    }
+}
+
+// Statuses (a level per kind) and afflictions (timed effects).
+public class CharacterAfflictions : MonoBehaviour
+{
+    public enum STATUSTYPE { Injury, Hunger, Cold, Poison, Drowsy, Thorns }
+
+    public Character character;
+    public bool canGetHungry = true;
+    public List<Affliction> afflictionList = new List<Affliction>();
+    public SFX_Instance injurySmall, injuryPoison, injuryIce;
+
+    private readonly Dictionary<STATUSTYPE, float> statuses = new Dictionary<STATUSTYPE, float>();
+
+    public float GetCurrentStatus(STATUSTYPE statusType) => statuses.TryGetValue(statusType, out var v) ? v : 0f;
+
+    public void SetStatus(STATUSTYPE statusType, float amount, bool pushStatus = true) => statuses[statusType] = Mathf.Clamp01(amount);
+
+    public void AddStatus(STATUSTYPE statusType, float amount, bool fromRPC = false, bool playEffects = true,
+        bool notify = true, bool ignoreImmunity = false, bool ignoreLimit = false)
+        => SetStatus(statusType, GetCurrentStatus(statusType) + amount);
+
+    public void AddAffliction(Affliction affliction, bool fromRPC)
+    {
+        affliction.character = character;
+        afflictionList.Add(affliction);
+    }
+}
+
+// The held item and the inventory slot in hand.
+public class CharacterItems : MonoBehaviour
+{
+    public Optionable<byte> currentSelectedSlot;
+    public float lastEquippedSlotTime;
+    public float throwChargeLevel;
+
+    private void EquipSlot(Optionable<byte> slotID)
+    {
+        currentSelectedSlot = slotID;
+        lastEquippedSlotTime = Time.time;
+    }
+
+    public void OnPickupAccepted(byte slotID) => EquipSlot(Optionable<byte>.Some(slotID));
+}
+
+public class CharacterMovement : MonoBehaviour
+{
+    public bool rocketActive;
+}
+
+// Carrying another (passed out) character.
+public class CharacterCarrying : MonoBehaviour
+{
+    public Character character;
+
+    private void StartCarry(Character target)
+    {
+        character.data.carriedPlayer = target;
+        target.data.isCarried = true;
+        target.data.carrier = character;
+    }
+
+    private void Drop(Character target)
+    {
+        character.data.carriedPlayer = null;
+        target.data.isCarried = false;
+        target.data.carrier = null;
+    }
+}
+
+// The packs worn on the character's back, hidden from their own wearer's view.
+public class CharacterBackpackHandler : MonoBehaviour
+{
+    public Character character;
+    public BackpackOnBackVisuals backpackVisuals, fannypackVisuals, jetpackVisuals, rocketpackVisuals;
+
+    private void LateUpdate()
+    {
+        bool shown = !character.photonView.IsMine;
+        if (backpackVisuals && backpackVisuals.view)
+            backpackVisuals.view.SetActive(shown && !character.player.backpackSlot.IsEmpty());
+    }
+}
+
+// Hides the local player's own body from their first-person view.
+public class HideTheBody : MonoBehaviour
+{
+    [SerializeField] private Character character;
+    public bool isDummy;
+    public Renderer body, headRend, sash, medal;
+    public Renderer[] costumes;
+    public Transform face;
+    public CustomizationRefs refs;
+    public GameObject shadowCaster, shadowCasterHat;
+
+    private void Update() => Toggle(character && character.IsLocal);
+
+    public void Toggle(bool hide)
+    {
+        if (body) body.enabled = !hide;
+        if (headRend) headRend.enabled = !hide;
+    }
+}
+
+// The renderers that show a character's look.
+public class CustomizationRefs : MonoBehaviour
+{
+    public Renderer[] playerHats;
+}
+
+// A dead player's ghost, watching another character.
+public class PlayerGhost : MonoBehaviour
+{
+    public Character m_owner;
+    public Character m_target;
+    public Renderer[] PlayerRenderers;
+    public Renderer[] EyeRenderers;
+    public Renderer mouthRenderer;
+    public Renderer accessoryRenderer;
+    public GameObject thirdEye;
+
+    [PunRPC]
+    public void RPCA_InitGhost(PhotonView owner, PhotonView target)
+    {
+        m_owner = owner ? owner.GetComponent<Character>() : null;
+        m_target = target ? target.GetComponent<Character>() : null;
+    }
+}
+
+// A tick that bites the character it is attached to.
+public class Bugfix : MonoBehaviour
+{
+    public static Dictionary<Bugfix, Character> AllAttachedBugs = new Dictionary<Bugfix, Character>();
+
+    [SerializeField] private Character targetCharacter;
+    [SerializeField] private float counter;
+
+    public void AttachBug(int targetViewID)
+    {
+        var view = PhotonView.Find(targetViewID);
+        targetCharacter = view ? view.GetComponent<Character>() : null;
+        if (targetCharacter) AllAttachedBugs[this] = targetCharacter;
+    }
+
+    private void LateUpdate()
+    {
+        if (targetCharacter) counter += Time.deltaTime;
+    }
+
+    private void OnDestroy() => AllAttachedBugs.Remove(this);
+}
