@@ -67,7 +67,8 @@ while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
             case "stick":
                 pads[w[1]] = (pads[w[1]].pad, new Vector2(float.Parse(w[2]), float.Parse(w[3])));
                 Queue(w[1], null); Run(1); break;
-            case "key": InputSystem.QueueKeyPress(Enum.Parse<Key>(w[1], true)); Run(2); break;
+            case "key": InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(Enum.Parse<Key>(w[1], true))); Run(1);
+                InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState()); Run(1); break;
             case "click":
                 var button = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None).FirstOrDefault(b => b.name == w[1]);
                 if (button) button.onClick.Invoke(); else Console.WriteLine("[host] no button named " + w[1]);

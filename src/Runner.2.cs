@@ -320,7 +320,7 @@ public partial class Runner : MonoBehaviour
     /// <summary>
     /// Skips keys whose bug object has been destroyed.
     /// </summary>
-    internal static Bugfix BugOn(Character c) => Bugfix.AllAttachedBugs.Where(kv => kv.Key && kv.Value == c).Select(kv => kv.Key).FirstOrDefault();
+    internal static Bugfix TickOn(Character c) => Bugfix.AllAttachedBugs.Where(kv => kv.Key && kv.Value == c).Select(kv => kv.Key).FirstOrDefault();
 
     /// <summary>
     /// Stops below depth 4 and indents two spaces per level.

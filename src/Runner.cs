@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using Debug = UnityEngine.Debug;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -244,7 +245,7 @@ namespace PeakSplitScreen
         }
 
         static void Want(int k, Vector2 stick, params InputControl[] press) { wantStick[k] = stick; wantPress[k] = press; }
-        void WantAll(int n, Vector2 stick, InputControl[] climb, params InputControl[][] more)
+        void WantAll(int n, Vector2 stick, InputControl[] climb = null, params InputControl[][] more)
         {
             // climb may be null. Its null entries are skipped when the pad state is built.
             for (int k = 1; k <= n; k++) Want(k, stick, new InputControl[] { climb?[k] }.Concat(more.Select(m => m[k])).ToArray());

@@ -50,6 +50,14 @@ public class Character : MonoBehaviour
     [PunRPC]
     public void WarpPlayerRPC(Vector3 position, bool poof) => transform.position = position - Vector3.up;
 
+    public void PassOutInstantly()
+    {
+        data.passedOut = data.fullyPassedOut = true;
+        data.passOutValue = 1f;
+        data.lastPassedOut = Time.time;
+        data.isClimbing = false;
+    }
+
     [PunRPC]
     public void RPCA_Die() => data.dead = true;
 }
@@ -228,6 +236,7 @@ public class CharacterItems : MonoBehaviour
         lastEquippedSlotTime = Time.time;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPickupAccepted(byte slotID) => EquipSlot(Optionable<byte>.Some(slotID));
 }
 
@@ -283,6 +292,7 @@ public class HideTheBody : MonoBehaviour
 
     private void Update() => Toggle(character && character.IsLocal);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Toggle(bool hide)
     {
         if (body) body.enabled = !hide;

@@ -1,4 +1,4 @@
-// Stand-in for the game's own types: the Zorro.* helpers (singletons, optional values, controller support).
+// Stand-in for the game's own types: the Zorro.* helpers (singletons, optional values, controller support) and HelperFunctions.
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -54,5 +54,21 @@ namespace Zorro.ControllerSupport
             return handler && handler.PlayerInput && handler.PlayerInput.currentControlScheme == "Gamepad"
                 ? InputScheme.Gamepad : InputScheme.KeyboardMouse;
         }
+    }
+}
+
+// Shared helpers: the game's physics layers and line checks against them.
+public static class HelperFunctions
+{
+    public enum LayerType { AllPhysical, TerrainMap }
+
+    public static LayerMask ToLayerMask(this LayerType layerType) =>
+        layerType == LayerType.TerrainMap ? LayerMask.GetMask("Terrain", "Map") : -1;
+
+    public static RaycastHit LineCheck(Vector3 from, Vector3 to, LayerType layerType, float radius = 0f,
+        QueryTriggerInteraction triggerInteraction = QueryTriggerInteraction.UseGlobal)
+    {
+        Physics.Linecast(from, to, out RaycastHit hit, layerType.ToLayerMask(), triggerInteraction);
+        return hit;
     }
 }

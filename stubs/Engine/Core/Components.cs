@@ -60,6 +60,7 @@ namespace UnityEngine
     {
         public AudioClip clip { get; set; }
         public float spatialBlend { get; set; }
+        public float panStereo { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
@@ -85,6 +86,9 @@ namespace UnityEngine
         public static void SetGlobalFloat(string n, float v) => globals[PropertyToID(n)] = v;
         public static void SetGlobalFloat(int id, float v) => globals[id] = v;
         public static Shader Find(string n) => new Shader { name = n };
+        public int GetPropertyCount() => 0;
+        public string GetPropertyName(int i) => "";
+        public Rendering.ShaderPropertyType GetPropertyType(int i) => Rendering.ShaderPropertyType.Float;
     }
 
     public class Material : Object
@@ -92,6 +96,9 @@ namespace UnityEngine
         readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
+        public int renderQueue { get; set; } = 2000;
+        public int passCount => 1;
+        public string[] shaderKeywords { get; set; } = new string[0];
         public Material(Shader s) { shader = s; }
         public Material(Material m) { shader = m?.shader; name = m?.name; if (m != null) foreach (var kv in m.floats) floats[kv.Key] = kv.Value; }
         public float GetFloat(string n) => GetFloat(Shader.PropertyToID(n));
@@ -143,6 +150,7 @@ namespace UnityEngine
         [NonSerialized] readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
         public void GetPropertyBlock(MaterialPropertyBlock b) => block.CopyTo(b);
         public void SetPropertyBlock(MaterialPropertyBlock b) { if (b == null) block.Clear(); else b.CopyTo(block); }
+        public bool HasPropertyBlock() => !block.isEmpty;
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
         public int sortingOrder { get; set; }
         public bool forceRenderingOff { get; set; }
@@ -152,7 +160,13 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer { }
     public class LineRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer { }
-    public class MeshFilter : Component { }
+    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+    public class Mesh : Object { public int vertexCount { get; set; } }
+    public static class SystemInfo
+    {
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        public static bool graphicsUVStartsAtTop => false;
+    }
     public class Light : Behaviour { public float intensity { get; set; } = 1f; public Color color { get; set; } = Color.white; }
     public class Animator : Behaviour
     {

@@ -267,6 +267,8 @@ namespace TMPro
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
     public struct ScriptableRenderContext { }
 
     // The render callbacks the frame raises for each enabled camera, by depth.
@@ -300,8 +302,11 @@ namespace UnityEngine.Rendering.Universal
         public bool isActive { get; private set; } = true;
         public void SetActive(bool on) => isActive = on;
     }
+    public enum CameraRenderType { Base, Overlay }
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
+        public CameraRenderType renderType { get; set; }
+        public List<Camera> cameraStack { get; } = new List<Camera>();
         public bool renderPostProcessing { get; set; }
         public int volumeLayerMask { get; set; } = 1;
         public Transform volumeTrigger { get; set; }

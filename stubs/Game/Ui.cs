@@ -1,0 +1,173 @@
+// Stand-in for the game's own types: the main menu, the HUD (GUIManager and its parts) and menu windows.
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Zorro.Core;
+
+// The title screen's menu: "play solo" opens an offline room and goes to the airport.
+public class MainMenu : MonoBehaviour
+{
+    public Button playSoloButton;
+
+    private void Start() => playSoloButton.onClick.AddListener(PlaySoloClicked);
+
+    public void PlaySoloClicked()
+    {
+        PhotonNetwork.OfflineMode = true;
+        PhotonNetwork.CreateRoom("solo");
+        SceneManager.LoadScene(GameScenes.Airport);
+    }
+}
+
+// The player's HUD.
+public class GUIManager : MonoBehaviour
+{
+    public static GUIManager instance;
+
+    public StaminaBar bar;
+    public InventoryItemUI[] items;
+    public BoardingPass boardingPass;
+    public BackpackWheel backpackWheel;
+    public ScreenVFX injurySVFX;
+
+    private void Awake() => instance = this;
+
+    public void OpenBackpackWheel(BackpackReference backpackReference, int slotCount, int backpackType)
+    {
+        backpackWheel.gameObject.SetActive(true);
+        if (Character.localCharacter) Character.localCharacter.data.usingBackpackWheel = true;
+    }
+}
+
+// The local character's stamina, with a part per status.
+public class StaminaBar : MonoBehaviour
+{
+    public BarAffliction[] afflictions;
+
+    private void Update() => ChangeBar();
+
+    public void ChangeBar()
+    {
+        var me = Character.localCharacter;
+        if (afflictions == null || !me) return;
+        foreach (var part in afflictions)
+            if (part) part.size = me.refs.afflictions.GetCurrentStatus(part.afflictionType);
+    }
+}
+
+// One status's part of the stamina bar.
+public class BarAffliction : MonoBehaviour
+{
+    public CharacterAfflictions.STATUSTYPE afflictionType;
+    public float size;
+}
+
+// An inventory slot in the HUD.
+public class InventoryItemUI : MonoBehaviour
+{
+}
+
+// A key or button hint.
+public class InputIcon : MonoBehaviour
+{
+}
+
+// A radial menu picked with the stick.
+public class UIWheel : MonoBehaviour
+{
+    private void Update() => TestGamepadInput();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void TestGamepadInput()
+    {
+        var wheel = InputSystem.actions ? InputSystem.actions.FindAction("NavigateWheel") : null;
+        TestSelectSliceGamepad(wheel != null ? wheel.ReadValue<Vector2>() : Vector2.zero);
+    }
+
+    protected virtual void TestSelectSliceGamepad(Vector2 direction)
+    {
+    }
+}
+
+// The wheel for a backpack's slots.
+public class BackpackWheel : UIWheel
+{
+    public BackpackWheelSlice[] slices;
+    public Optionable<BackpackWheelSlice.SliceData> chosenSlice;
+
+    protected override void TestSelectSliceGamepad(Vector2 direction)
+    {
+        if (direction.magnitude < 0.5f || slices == null || slices.Length == 0) return;
+        var best = slices.Where(s => s).OrderBy(s => Vector2.Angle(direction, s.GetUpVector())).FirstOrDefault();
+        if (best) chosenSlice = Optionable<BackpackWheelSlice.SliceData>.Some(best.data);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Choose()
+    {
+        gameObject.SetActive(false);
+        chosenSlice = Optionable<BackpackWheelSlice.SliceData>.None;
+    }
+}
+
+// One slice of the backpack wheel.
+public class BackpackWheelSlice : MonoBehaviour
+{
+    [System.Serializable]
+    public struct SliceData
+    {
+        public bool isStashSlice;
+        public bool isBackpackWear;
+        public byte slotID;
+        public BackpackReference backpackReference;
+    }
+
+    public SliceData data;
+
+    public Vector2 GetUpVector() => transform.up;
+}
+
+// A window of the menus.
+public class MenuWindow : MonoBehaviour
+{
+    public bool isOpen;
+
+    public void Open()
+    {
+        isOpen = true;
+        gameObject.SetActive(true);
+    }
+}
+
+// The boarding pass shown at the check-in kiosk.
+public class BoardingPass : MenuWindow
+{
+}
+
+// The settings window.
+public class CustomOptionsWindow : MenuWindow
+{
+}
+
+// A full-screen effect (injury edge and the like).
+public class ScreenVFX : MonoBehaviour
+{
+    public Renderer renderer;
+
+    public void Play(float intensity, bool fromOthers)
+    {
+        if (renderer) renderer.enabled = intensity > 0f;
+    }
+}
+
+// Fades between scenes.
+public class Transitions : MonoBehaviour
+{
+    public static Transitions instance;
+
+    private void Awake() => instance = this;
+}

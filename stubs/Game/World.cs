@@ -1,0 +1,300 @@
+// Stand-in for the game's own types: the camera rig, sound, spawning and the world's fixtures.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.SceneManagement;
+using Zorro.Core;
+
+// The player's camera.
+public class MainCamera : MonoBehaviour
+{
+    public static MainCamera instance;
+
+    private void Awake() => instance = this;
+}
+
+// Moves the camera rig with the local character and where it looks.
+public class MainCameraMovement : Singleton<MainCameraMovement>
+{
+    private void LateUpdate()
+    {
+        var me = Character.localCharacter;
+        if (!me) return;
+        transform.SetPositionAndRotation(me.Center + Vector3.up * 0.6f,
+            Quaternion.Euler(-me.data.lookValues.y, me.data.lookValues.x, 0f));
+    }
+}
+
+// Screen shake and other feedback for the local player.
+public class GamefeelHandler : MonoBehaviour
+{
+    public static GamefeelHandler instance;
+    public PerlinShake perlin;
+
+    private void Awake() => instance = this;
+}
+
+// Shakes the camera it sits on.
+public class PerlinShake : MonoBehaviour
+{
+    private float shake;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddShake(float amount, float duration, float scale) => shake = Mathf.Max(shake, amount);
+}
+
+// What the local player is looking at and can interact with.
+public class Interaction : MonoBehaviour
+{
+    public static Interaction instance;
+
+    private void Awake() => instance = this;
+}
+
+// A quad that covers its camera's view (fog, overlays).
+public class CameraQuad : MonoBehaviour
+{
+    [SerializeField] private Camera cam;
+    [SerializeField] private float distance = 0.5f;
+
+    private void LateUpdate()
+    {
+        if (cam) transform.SetPositionAndRotation(cam.transform.position + cam.transform.forward * distance, cam.transform.rotation);
+    }
+}
+
+// The falling effect, weighted by how long the local character has been falling.
+public class FallPost : MonoBehaviour
+{
+    private void Update()
+    {
+        var me = Character.localCharacter;
+        var volume = GetComponent<Volume>();
+        if (volume) volume.weight = me && me.data.fallSeconds > 0f ? 1f : 0f;
+    }
+}
+
+// The passing-out effect, weighted by the local character's pass-out value.
+public class PassOutPost : MonoBehaviour
+{
+    private void Update()
+    {
+        var me = Character.localCharacter;
+        var volume = GetComponent<Volume>();
+        if (volume) volume.weight = me ? me.data.passOutValue : 0f;
+    }
+}
+
+// Switches an item's renderer feature (the binocular view, for one).
+public class ItemRenderFeatureManager : MonoBehaviour
+{
+    [SerializeField] private ScriptableRendererFeature rendererFeature;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void setFeatureActive(bool active)
+    {
+        if (rendererFeature != null) rendererFeature.SetActive(active);
+    }
+}
+
+// A sound: its clips and how it plays.
+public class SFX_Instance : ScriptableObject
+{
+    public AudioClip[] clips = new AudioClip[0];
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlayFromSource(Vector3 position, AudioSource source)
+    {
+        source.transform.position = position;
+        if (clips.Length > 0) source.clip = clips[0];
+        source.Play();
+    }
+}
+
+// Plays sounds on a pool of sources.
+public class SFX_Player : MonoBehaviour
+{
+    [Serializable]
+    public class SFX_Source
+    {
+        public AudioSource source;
+        public bool isPlaying;
+    }
+
+    public List<SFX_Source> sources = new List<SFX_Source>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static SFX_Source PlaySFX(SFX_Instance SFX, Vector3 position)
+    {
+        var player = FindAnyObjectByType<SFX_Player>();
+        var free = player ? player.sources.FirstOrDefault(s => s.source && !s.isPlaying) : null;
+        if (free == null || !SFX) return null;
+        free.isPlaying = true;
+        SFX.PlayFromSource(position, free.source);
+        return free;
+    }
+}
+
+// Pings a point in the world from the local player's view.
+public class PointPinger : MonoBehaviour
+{
+    public Character character;
+    [SerializeField] private float _timeLastPinged = -10f;
+
+    private void Update()
+    {
+        if (character && character.IsLocal && character.input.pingIsPressed && Time.time - _timeLastPinged > 0.5f) DoPing();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DoPing()
+    {
+        var cam = MainCamera.instance;
+        if (!cam || !Physics.Raycast(cam.transform.position, cam.transform.forward, out RaycastHit hit)) return;
+        _timeLastPinged = Time.time;
+        GetComponent<PhotonView>().RPC("ReceivePoint_Rpc", RpcTarget.All, hit.point, hit.normal);
+    }
+
+    [PunRPC]
+    public void ReceivePoint_Rpc(Vector3 point, Vector3 normal) =>
+        new GameObject("PointPing", typeof(PointPing)).transform.position = point;
+}
+
+// A pinged point.
+public class PointPing : MonoBehaviour
+{
+}
+
+// The voice chat client, given the local player.
+public class VoiceClientHandler : MonoBehaviour
+{
+    private Player localPlayer;
+
+    private void LocalPlayerAssigned(Player player) => localPlayer = player;
+}
+
+// Something that does something to the character that touches it.
+public class CollisionModifier : MonoBehaviour
+{
+    public float damage;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Collide(Character character)
+    {
+        if (character && damage > 0f) character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, damage);
+    }
+}
+
+// A plant that holds and poisons the character it bites.
+public class VenusFlyTrap : MonoBehaviour
+{
+    [SerializeField] private Character _targetPlayer;
+
+    private void FixedUpdate()
+    {
+        if (_targetPlayer && _targetPlayer.IsLocal)
+            _targetPlayer.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 0.01f);
+    }
+
+    [PunRPC]
+    public void RPC_BitePlayer(PhotonView view) => _targetPlayer = view ? view.GetComponent<Character>() : null;
+}
+
+// An orb that makes the local character drowsy while they are near it.
+public class OrbThatMakesYouSleepy : MonoBehaviour
+{
+    public Transform orb;
+    public Transform fakeBerry;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Tick()
+    {
+        var me = Character.localCharacter;
+        if (me && Vector3.Distance(me.Center, orb ? orb.position : transform.position) < 10f)
+            me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Drowsy, 0.05f);
+    }
+}
+
+// The fog that closes in over the island.
+public class OrbFogHandler : MonoBehaviour
+{
+    public float currentSize = 500f;
+    public bool hasArrived;
+    public bool isMoving;
+}
+
+public class FogSphere : MonoBehaviour
+{
+    public float ENABLE = 1f;
+}
+
+// Puts a tick on a character that walks by.
+public class TickTrigger : MonoBehaviour
+{
+    public float tickChance = 0.1f;
+}
+
+// Gives a status to characters within its radius.
+public class StatusEmitter : MonoBehaviour
+{
+    public CharacterAfflictions.STATUSTYPE statusType;
+    public float amount;
+    public float radius = 1f;
+    public bool inZoneWarning;
+    public float extraWarningTime;
+}
+
+// Where characters appear.
+public class SpawnPoint : MonoBehaviour
+{
+    public static List<SpawnPoint> allSpawnPoints = new List<SpawnPoint>();
+
+    private void Awake() => allSpawnPoints.Add(this);
+
+    private void OnDestroy() => allSpawnPoints.Remove(this);
+}
+
+// Spawns the local player's character once the room is there.
+public class CharacterSpawner : MonoBehaviour
+{
+    public enum SpawnFlavor { Elevator, Island }
+
+    public SpawnFlavor flavor;
+    private bool hasSpawnedPlayer;
+    private bool isSpawningPlayer;
+    private bool waitingForIslandInit;
+    private float _timeLastLocalSpawnStarted;
+    private int _frameMapHandlerStarted = -1;
+
+    public bool CanSpawnCharacters => PhotonNetwork.InRoom && !waitingForIslandInit && !isSpawningPlayer;
+
+    private void Start() => _frameMapHandlerStarted = Time.frameCount;
+
+    private void Update()
+    {
+        if (!hasSpawnedPlayer && CanSpawnCharacters) SpawnMyPlayerCharacter(flavor, null);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SpawnMyPlayerCharacter(SpawnFlavor spawnFlavor, Transform spawnOverride)
+    {
+        if (hasSpawnedPlayer || PhotonNetwork.LocalPlayer == null) return;
+        isSpawningPlayer = true;
+        _timeLastLocalSpawnStarted = Time.time;
+        var at = spawnOverride ? spawnOverride : SpawnPoint.allSpawnPoints.Where(p => p).Select(p => p.transform).FirstOrDefault();
+        PhotonNetwork.Instantiate(GameScenes.CharacterPrefab, at ? at.position : Vector3.zero, at ? at.rotation : Quaternion.identity);
+        hasSpawnedPlayer = true;
+        isSpawningPlayer = false;
+    }
+}
+
+// The airport's check-in: starts the climb on an island.
+public class AirportCheckInKiosk : MonoBehaviour
+{
+    public void StartGame(int levelIndex) => SceneManager.LoadScene(GameScenes.Island(levelIndex));
+}
