@@ -45,6 +45,13 @@ namespace UnityEngine.InputSystem
             foreach (var k in kids) k.Track(frame);
         }
 
+        internal void Forget()
+        {
+            held = false;
+            pressedFrame = releasedFrame = -1;
+            foreach (var k in kids) k.Forget();
+        }
+
         internal InputControl Child(string childName) => kids.Find(k => string.Equals(k.name, childName, System.StringComparison.OrdinalIgnoreCase));
 
         public override string ToString() => GetType().Name + ":" + path;

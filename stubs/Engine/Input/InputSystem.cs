@@ -63,6 +63,18 @@ namespace UnityEngine.InputSystem
             device.OnRemoved();
         }
 
+        // A disabled device is reset and takes no state until it is enabled again.
+        public static void DisableDevice(InputDevice device)
+        {
+            if (!device.enabled) return;
+            device.enabled = false;
+            queue.RemoveAll(e => e.device == device);
+            device.Apply(Activator.CreateInstance(device.StateType));
+            device.Forget();
+        }
+
+        public static void EnableDevice(InputDevice device) => device.enabled = true;
+
         // The state reaches the device at the start of the next frame (Update).
         public static void QueueStateEvent<TState>(InputDevice device, TState state) where TState : struct
         {
