@@ -3,6 +3,7 @@
 // what a person does from standard input, one action a line:
 //   pad add NAME | pad remove NAME | press NAME BUTTON | hold NAME BUTTON FRAMES
 //   stick NAME X Y | key KEY | click OBJECT | frames N | quit
+// -data DIR sets the data folder, -frame-budget N the most frames to run.
 // BUTTON is a GamepadButton (A, B, X, Y, Start, Select, DpadLeft, ...); KEY is a Key (Escape, ...).
 using System;
 using System.Collections.Generic;
@@ -32,6 +33,8 @@ void Queue(string name, GamepadButton? button)
     InputSystem.QueueStateEvent(pad, s);
 }
 
+var data = Array.IndexOf(args, "-data");
+if (data >= 0 && data + 1 < args.Length) Application.persistentDataPath = args[data + 1];
 SceneManager.sceneBuilder = GameScenes.Build;
 Console.WriteLine("[host] data folder " + Application.persistentDataPath);
 System.IO.Directory.CreateDirectory(Application.persistentDataPath);
