@@ -1,5 +1,6 @@
 // Stand-in for the game's own types: the camera rig, sound, spawning and the world's fixtures.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -237,6 +238,21 @@ public class FogSphere : MonoBehaviour
 public class TickTrigger : MonoBehaviour
 {
     public float tickChance = 0.1f;
+
+    // Only the local character's own trigger counts; the tick latches on a frame later. There is
+    // no chance roll in the stand-in: any chance above zero latches.
+    private void OnTriggerEnter(Collider other)
+    {
+        var c = other ? other.GetComponentInParent<Character>() : null;
+        if (c && c == Character.localCharacter && tickChance > 0f) StartCoroutine(Latch());
+    }
+
+    private IEnumerator Latch()
+    {
+        yield return null;
+        var me = Character.localCharacter;
+        if (me) new GameObject("BugfixOnYou").AddComponent<Bugfix>().AttachBug(me.photonView.ViewID);
+    }
 }
 
 // Gives a status to characters within its radius.
@@ -247,6 +263,20 @@ public class StatusEmitter : MonoBehaviour
     public float radius = 1f;
     public bool inZoneWarning;
     public float extraWarningTime;
+    private float counter;
+    private bool inZone;
+
+    // The local character within the radius gets the status once for every second spent there.
+    private void Update()
+    {
+        var me = Character.localCharacter;
+        inZone = me && Vector3.Distance(me.Center, transform.position) <= radius;
+        if (!inZone) return;
+        counter += Time.deltaTime;
+        if (counter < 1f) return;
+        counter -= 1f;
+        me.refs.afflictions.AddStatus(statusType, amount);
+    }
 }
 
 // Where characters appear.
