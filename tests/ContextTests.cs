@@ -77,6 +77,9 @@ public class ContextTests
         Assert.Equal(0f, Injury(1));
         Assert.Equal(0.5f, Injury(2));
         Assert.Equal(1, Ctx.Cur);
+        // the statics it reads are its seat's while it runs, player one's again after
+        As(2, () => Assert.Equal((C(2), OfSeat<GUIManager>(2)), (Character.localCharacter, GUIManager.instance)));
+        Assert.Equal((C(1), OfSeat<GUIManager>(1)), (Character.localCharacter, GUIManager.instance));
     }
 
     [Fact]
@@ -198,9 +201,8 @@ public class ContextTests
         C(3).transform.position = new Vector3(30f, 0f, 0f);
         var aura = new Affliction_RadiateInfiniteStam { radius = 5f, character = C(1) };
         aura.UpdateEffectNetworked();
+        Assert.Equal(new[] { 2, 2, 1 }, new[] { 1, 2, 3 }.Select(k => C(k).refs.afflictions.afflictionList.Count));
         Assert.IsType<Affliction_InfiniteStamina>(C(2).refs.afflictions.afflictionList.Last());
-        Assert.Single(C(3).refs.afflictions.afflictionList);
-        Assert.Equal(2, C(1).refs.afflictions.afflictionList.Count);
     }
 
     // ------------------------------------------------------------- job 8: per-view rendering
