@@ -34,6 +34,11 @@ internal static class World
             UnityEngine.Object.DontDestroyOnLoad(loader);
             loader.AddComponent<Plugin>();
         }
+        // a setup left open by an earlier test is closed with Escape
+        Frames(2);
+        InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(Key.Escape));
+        Frames(1);
+        InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
         if (Photon.Pun.PhotonNetwork.InRoom) Photon.Pun.PhotonNetwork.LeaveRoom();
         foreach (var pad in Gamepad.all.ToList()) InputSystem.RemoveDevice(pad);
         SceneManager.LoadScene("Title");
