@@ -392,11 +392,4 @@ namespace UnityEngine
         public static void DrawTexture(Rect r, Texture t, ScaleMode m) { }
     }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public static class GUILayout
-    {
-        public static void Label(string text, params GUILayoutOption[] o) => GUI.Label(default, text);
-        public static void BeginArea(Rect r) { }
-        public static void EndArea() { }
-    }
-    public class GUILayoutOption { }
 }

@@ -187,13 +187,6 @@ namespace UnityEngine
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => transform.GetComponentsInParent<T>(includeInactive);
 
         public static GameObject Find(string name) => all.FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name);
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var g = new GameObject(type.ToString(), typeof(MeshRenderer));
-            return g;
-        }
-
-        public void SendMessage(string method) { foreach (var c in components.ToList()) c.Message(method); }
 
         internal void Kill()
         {
@@ -205,8 +198,6 @@ namespace UnityEngine
             all.Remove(this);
         }
     }
-
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
@@ -243,7 +234,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive = false) => transform.FindUp<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => transform.FindUp<T>(includeInactive).ToArray();
         public bool CompareTag(string t) => gameObject.tag == t;
-        public void SendMessage(string method) => gameObject.SendMessage(method);
 
         // The object became active in the hierarchy: Awake once, then OnEnable.
         internal virtual void Activated()

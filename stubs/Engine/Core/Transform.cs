@@ -117,8 +117,6 @@ namespace UnityEngine
 
     public partial class RectTransform : Transform
     {
-        public enum Edge { Left, Right, Top, Bottom }
-        public enum Axis { Horizontal, Vertical }
         internal Vector2 amin = new Vector2(0.5f, 0.5f), amax = new Vector2(0.5f, 0.5f), piv = new Vector2(0.5f, 0.5f), apos, size = new Vector2(100, 100);
         internal float z;
 
@@ -128,16 +126,6 @@ namespace UnityEngine
         public Vector2 anchoredPosition { get { Canvas.Fit(this); return apos; } set => apos = value; }
         public Vector2 sizeDelta { get { Canvas.Fit(this); return size; } set => size = value; }
         public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, z); set { apos = value; z = value.z; } }
-        public Vector2 offsetMin
-        {
-            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
-            set { var d = value - offsetMin; size -= d; apos += Vector2.Scale(d, Vector2.one - piv); }
-        }
-        public Vector2 offsetMax
-        {
-            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
-            set { var d = value - offsetMax; size += d; apos += Vector2.Scale(d, piv); }
-        }
 
         Rect ParentRect => parentT is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
 
@@ -152,21 +140,20 @@ namespace UnityEngine
             }
         }
 
+        // The point in the parent's rectangle that anchoredPosition is measured from.
+        Vector2 Anchor { get { var pr = ParentRect; return pr.position + Vector2.Scale(pr.size, amin + Vector2.Scale(amax - amin, piv)); } }
+
         internal override Vector3 LocalPos
         {
             get
             {
                 Canvas.Fit(this);
-                var pr = ParentRect;
-                var anchor = pr.position + Vector2.Scale(pr.size, Vector2.Lerp(amin, amax, 0) + Vector2.Scale(amax - amin, piv));
-                var p = anchor + apos;
+                var p = Anchor + apos;
                 return new Vector3(p.x, p.y, z);
             }
             set
             {
-                var pr = ParentRect;
-                var anchor = pr.position + Vector2.Scale(pr.size, amin + Vector2.Scale(amax - amin, piv));
-                apos = new Vector2(value.x, value.y) - anchor;
+                apos = new Vector2(value.x, value.y) - Anchor;
                 z = value.z;
             }
         }
@@ -183,13 +170,6 @@ namespace UnityEngine
             var m = localToWorldMatrix;
             for (int i = 0; i < 4; i++) c[i] = m.MultiplyPoint3x4(c[i]);
         }
-        public void SetSizeWithCurrentAnchors(Axis axis, float v)
-        {
-            var pr = ParentRect;
-            int i = (int)axis;
-            var s = size; s[i] = v - pr.size[i] * (amax[i] - amin[i]); size = s;
-        }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float s) { }
         public void ForceUpdateRectTransforms() { }
     }
 }

@@ -77,10 +77,6 @@ namespace UnityEngine
         public bool blocksRaycasts { get; set; } = true;
     }
 
-    public static class RectTransformUtility
-    {
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 p) => cam ? (Vector2)cam.WorldToScreenPoint(p) : (Vector2)p;
-    }
 }
 
 namespace UnityEngine.Events
@@ -207,7 +203,6 @@ namespace UnityEngine.UI
     public class ContentSizeFitter : UIBehaviour { }
     public class Mask : UIBehaviour { }
     public class RectMask2D : UIBehaviour { }
-    public static class LayoutRebuilder { public static void ForceRebuildLayoutImmediate(RectTransform r) { } }
 
     public class CanvasScaler : UIBehaviour
     {
