@@ -203,7 +203,7 @@ namespace PeakSplitScreen
                     yield return new WaitForSeconds(1.5f);
                 }
                 // Passes whenever a kiosk exists. The fog result itself is only in the log.
-                Note("fog check", kiosk != null, kiosk == null ? "no check-in kiosk" : "island reached; see the fog check lines in the log");
+                Note("fog check", kiosk is not null, kiosk is null ? "no check-in kiosk" : "island reached; see the fog check lines in the log");
                 WriteReport();
                 Application.Quit();
                 yield break;

@@ -304,10 +304,10 @@ internal static class Split {
     // That seat's wheel stick, read from the NavigateWheel action of their own asset.
     internal static Vector2 WheelVector(int seat)
     {
-        if (!actions[seat]) return Vector2.zero;
+        if (!ActionsOf(seat)) return Vector2.zero;
         // The action is fetched once, and again when the seat's asset has been replaced.
-        if (wheelActions[seat] == null || wheelActions[seat].actionMap?.asset != actions[seat])
-            wheelActions[seat] = actions[seat].FindAction("NavigateWheel");
+        if (wheelActions[seat] == null || wheelActions[seat].actionMap?.asset != ActionsOf(seat))
+            wheelActions[seat] = ActionsOf(seat).FindAction("NavigateWheel");
         return wheelActions[seat]?.ReadValue<Vector2>() ?? Vector2.zero;
     }
     private static readonly InputAction[] wheelActions = new InputAction[MaxPlayers + 1];

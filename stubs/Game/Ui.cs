@@ -23,6 +23,20 @@ public class MainMenu : MonoBehaviour
     }
 }
 
+// The pause menu's way back: leaves the room and loads the title, as the game's menu does.
+public class PauseMenu : MonoBehaviour
+{
+    public Button returnToTitleButton;
+
+    private void Start() => returnToTitleButton.onClick.AddListener(ReturnToTitle);
+
+    public void ReturnToTitle()
+    {
+        PhotonNetwork.LeaveRoom();
+        SceneManager.LoadScene(GameScenes.Title);
+    }
+}
+
 // The player's HUD.
 public class GUIManager : MonoBehaviour
 {
