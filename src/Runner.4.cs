@@ -173,7 +173,8 @@ namespace PeakSplitScreen
         }
 
         /// <summary>
-        /// Every per-player array is sized n + 1 and indexed from 1. Index 0 is unused.
+        /// Every per-player array is sized n + 1 and indexed from 1. Index 0 is unused. The wall's
+        /// stands and faces are the exception: FindClimbWall fills them from 0.
         /// </summary>
         private IEnumerator ClimbRounds(List<Gamepad> pads, int n, Action<string, bool, string> note, string dir, Character[] cs, InputControl[] climb, InputControl[] jump, InputControl[] sprint, string where)
         {
@@ -192,8 +193,8 @@ namespace PeakSplitScreen
             {
                 for (int p = 1; p <= n; p++)
                 {
-                    cs[p].photonView.RPC("WarpPlayerRPC", RpcTarget.All, stands[p], false);
-                    cs[p].data.lookValues = new Vector2(Mathf.Atan2(faces[p].x, faces[p].z) * Mathf.Rad2Deg, 0f);
+                    cs[p].photonView.RPC("WarpPlayerRPC", RpcTarget.All, stands[p - 1], false);
+                    cs[p].data.lookValues = new Vector2(Mathf.Atan2(faces[p - 1].x, faces[p - 1].z) * Mathf.Rad2Deg, 0f);
                 }
                 yield return new WaitForSeconds(1.5f);
             }

@@ -1,5 +1,6 @@
 // Stand-in for the engine's plain components and assets: cameras, canvases, audio, renderers,
-// materials, textures, physics (casts hit nothing), IMGUI (prints what is drawn) and screenshots.
+// materials, textures, physics (casts hit box colliders), IMGUI (prints what is drawn) and
+// screenshots.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -271,7 +272,13 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int GetMask(params string[] names) => names.Aggregate(0, (m, n) => m | 1 << NameToLayer(n));
-        public static int NameToLayer(string n) => Math.Abs(n.GetHashCode()) % 31;
+        // The engine's own layers, then each other name gets the next free layer from 8 on.
+        static readonly List<string> layers = new List<string> { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null };
+        public static int NameToLayer(string n)
+        {
+            if (!layers.Contains(n)) layers.Add(n);
+            return layers.IndexOf(n);
+        }
     }
 
     public struct Ray
@@ -299,7 +306,8 @@ namespace UnityEngine
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
         public Vector3 ClosestPoint(Vector3 p) => transform.position;
     }
-    public class BoxCollider : Collider { }
+    // A box of this size around its object's position, turned and scaled with it.
+    public class BoxCollider : Collider { public Vector3 size { get; set; } = Vector3.one; }
     public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; }
     public class CapsuleCollider : Collider { }
     public class MeshCollider : Collider { }
@@ -325,18 +333,50 @@ namespace UnityEngine
         public Transform transform => collider ? collider.transform : null;
     }
 
-    // No physics here: casts hit nothing.
+    // Casts only: a ray hits the nearest enabled box collider of an active object on the mask's
+    // layers (triggers too, unless the cast ignores them) and not one it starts inside. No forces,
+    // no collisions; other collider shapes are not hit.
     public static class Physics
     {
-        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
-        public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = default; return false; }
-        public static bool Raycast(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = -1) => false;
-        public static bool Raycast(Ray r, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = default; return false; }
-        public static bool Linecast(Vector3 a, Vector3 b) => false;
-        public static bool Linecast(Vector3 a, Vector3 b, out RaycastHit hit, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = default; return false; }
-        public static RaycastHit[] RaycastAll(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = -1) => new RaycastHit[0];
-        public static bool SphereCast(Vector3 o, float r, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = default; return false; }
-        public static Collider[] OverlapSphere(Vector3 p, float r, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
+        public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(o, d, max, mask, q, out hit);
+        public static bool Raycast(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = -1) => Cast(o, d, max, mask, QueryTriggerInteraction.UseGlobal, out _);
+        public static bool Raycast(Ray r, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(r.origin, r.direction, max, mask, q, out hit);
+        public static bool Linecast(Vector3 a, Vector3 b) => Linecast(a, b, out _);
+        public static bool Linecast(Vector3 a, Vector3 b, out RaycastHit hit, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(a, b - a, (b - a).magnitude, mask, q, out hit);
+
+        static bool Cast(Vector3 o, Vector3 d, float max, int mask, QueryTriggerInteraction q, out RaycastHit hit)
+        {
+            hit = default;
+            if (d.sqrMagnitude < 1e-12f) return false;
+            d = d.normalized;
+            foreach (var box in Object.FindObjectsByType<BoxCollider>(FindObjectsSortMode.None))
+            {
+                if (!box.enabled || (mask & 1 << box.gameObject.layer) == 0 || box.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
+                // In the box's own space the ray is lo + ld * t, t still in world metres; the slabs
+                // give where it enters and leaves.
+                var w = box.transform.worldToLocalMatrix;
+                Vector3 lo = w.MultiplyPoint3x4(o), ld = w.MultiplyVector(d), high = box.size / 2f, low = -high;
+                float enter = float.NegativeInfinity, exit = float.PositiveInfinity, side = 0f;
+                int axis = -1;
+                for (int i = 0; i < 3; i++)
+                {
+                    if (Math.Abs(ld[i]) < 1e-9f)
+                    {
+                        if (lo[i] < low[i] || lo[i] > high[i]) exit = float.NegativeInfinity;
+                        continue;
+                    }
+                    float t0 = (low[i] - lo[i]) / ld[i], t1 = (high[i] - lo[i]) / ld[i];
+                    if (t0 > t1) (t0, t1) = (t1, t0);
+                    if (t0 > enter) { enter = t0; axis = i; side = -Math.Sign(ld[i]); }
+                    exit = Math.Min(exit, t1);
+                }
+                if (axis < 0 || enter < 0f || enter > exit || enter > max || hit.collider && enter >= hit.distance) continue;
+                // The entered face's normal in the world: that row of the world-to-local matrix.
+                var n = axis == 0 ? new Vector3(w.m00, w.m01, w.m02) : axis == 1 ? new Vector3(w.m10, w.m11, w.m12) : new Vector3(w.m20, w.m21, w.m22);
+                hit = new RaycastHit { point = o + d * enter, normal = (n * side).normalized, distance = enter, collider = box };
+            }
+            return hit.collider;
+        }
     }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
