@@ -11,6 +11,7 @@ namespace Peak.Afflictions
         public enum AfflictionType { InfiniteStamina, RadiateInfiniteStamina }
 
         public float totalTime;
+        public float timeElapsed;
         [NonSerialized] public Character character;
 
         public abstract AfflictionType GetAfflictionType();
@@ -27,7 +28,8 @@ namespace Peak.Afflictions
         public override AfflictionType GetAfflictionType() => AfflictionType.InfiniteStamina;
     }
 
-    // Gives infinite stamina to characters near the one that has this.
+    // Gives infinite stamina to characters near the one that has this: every half second, the local
+    // character within the radius gets it for a second.
     [Serializable]
     public class Affliction_RadiateInfiniteStam : Affliction
     {
@@ -36,6 +38,14 @@ namespace Peak.Afflictions
 
         public override AfflictionType GetAfflictionType() => AfflictionType.RadiateInfiniteStamina;
 
-        public override void UpdateEffectNetworked() => refreshTick += Time.deltaTime;
+        public override void UpdateEffectNetworked()
+        {
+            refreshTick += Time.deltaTime;
+            if (refreshTick < 0.5f) return;
+            refreshTick = 0f;
+            var me = Character.localCharacter;
+            if (me && character && Vector3.Distance(me.Center, character.Center) <= radius)
+                me.refs.afflictions.AddAffliction(new Affliction_InfiniteStamina(1f), false);
+        }
     }
 }

@@ -22,6 +22,7 @@ public class Character : MonoBehaviour
 
     [NonSerialized] private PhotonView view;
     public PhotonView photonView => view ? view : view = GetComponent<PhotonView>();
+    [NonSerialized] private PlayerGhost ghost;
 
     public bool IsLocal => photonView && photonView.IsMine;
     public Vector3 Center => transform.position + Vector3.up;
@@ -36,6 +37,7 @@ public class Character : MonoBehaviour
     private void Update()
     {
         if (!IsLocal) return;
+        if (data.dead && !ghost) Haunt();
         input.Sample();
         var move = input.movementInput;
         transform.position += new Vector3(move.x, 0f, move.y) * (4f * Time.deltaTime);
@@ -60,6 +62,13 @@ public class Character : MonoBehaviour
 
     [PunRPC]
     public void RPCA_Die() => data.dead = true;
+
+    // A dead local character leaves its ghost, which everyone sets up to watch that character.
+    private void Haunt()
+    {
+        ghost = PhotonNetwork.Instantiate(GameScenes.GhostPrefab, Center, transform.rotation).GetComponent<PlayerGhost>();
+        ghost.GetComponent<PhotonView>().RPC("RPCA_InitGhost", RpcTarget.All, photonView, photonView);
+    }
 }
 
 // What the character's parts are.
@@ -159,6 +168,8 @@ public class CharacterInput : MonoBehaviour
 public class Player : MonoBehaviour
 {
     public static Player localPlayer;
+    // Tells those who wait for it (the voice client) which player is the local one.
+    public static event Action<Player> OnLocalPlayerAssigned;
 
     public ItemSlot[] itemSlots = { new ItemSlot(), new ItemSlot(), new ItemSlot() };
     public BackpackSlot backpackSlot = new BackpackSlot();
@@ -172,6 +183,7 @@ public class Player : MonoBehaviour
         if (!photonView.IsMine) return;
         localPlayer = this;
         AssignUserID((ulong)photonView.OwnerActorNr);
+        OnLocalPlayerAssigned?.Invoke(this);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -196,7 +208,9 @@ public static class PlayerHandler
     }
 }
 
-// Statuses (a level per kind) and afflictions (timed effects).
+// Statuses (a level per kind) and afflictions (timed effects). A status that rises with effects
+// plays its hurt sound at the character; the local character's afflictions take effect every
+// frame and run out after their time.
 public class CharacterAfflictions : MonoBehaviour
 {
     public enum STATUSTYPE { Injury, Hunger, Cold, Poison, Drowsy, Thorns }
@@ -214,12 +228,27 @@ public class CharacterAfflictions : MonoBehaviour
 
     public void AddStatus(STATUSTYPE statusType, float amount, bool fromRPC = false, bool playEffects = true,
         bool notify = true, bool ignoreImmunity = false, bool ignoreLimit = false)
-        => SetStatus(statusType, GetCurrentStatus(statusType) + amount);
+    {
+        SetStatus(statusType, GetCurrentStatus(statusType) + amount);
+        if (playEffects && amount > 0f)
+            SFX_Player.PlaySFX(statusType == STATUSTYPE.Poison ? injuryPoison : statusType == STATUSTYPE.Cold ? injuryIce : injurySmall, character.Center);
+    }
 
     public void AddAffliction(Affliction affliction, bool fromRPC)
     {
         affliction.character = character;
         afflictionList.Add(affliction);
+    }
+
+    private void Update()
+    {
+        if (!character || !character.IsLocal) return;
+        foreach (var affliction in afflictionList.ToList())
+        {
+            affliction.UpdateEffectNetworked();
+            affliction.timeElapsed += Time.deltaTime;
+            if (affliction.timeElapsed >= affliction.totalTime) afflictionList.Remove(affliction);
+        }
     }
 }
 
@@ -279,10 +308,10 @@ public class CharacterBackpackHandler : MonoBehaviour
     }
 }
 
-// Hides the local player's own body from their first-person view.
+// Hides the local player's own body from their first-person view: its materials are ghosted.
 public class HideTheBody : MonoBehaviour
 {
-    [SerializeField] private Character character;
+    [SerializeField] internal Character character;
     public bool isDummy;
     public Renderer body, headRend, sash, medal;
     public Renderer[] costumes;
@@ -295,8 +324,8 @@ public class HideTheBody : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Toggle(bool hide)
     {
-        if (body) body.enabled = !hide;
-        if (headRend) headRend.enabled = !hide;
+        foreach (var r in new[] { body, headRend })
+            if (r) foreach (var m in r.materials) m.SetFloat("_VertexGhost", hide ? 1f : 0f);
     }
 }
 

@@ -60,7 +60,7 @@ public class Interaction : MonoBehaviour
 // A quad that covers its camera's view (fog, overlays).
 public class CameraQuad : MonoBehaviour
 {
-    [SerializeField] private Camera cam;
+    [SerializeField] internal Camera cam;
     [SerializeField] private float distance = 0.5f;
 
     private void LateUpdate()
@@ -117,7 +117,7 @@ public class SFX_Instance : ScriptableObject
     }
 }
 
-// Plays sounds on a pool of sources.
+// Plays sounds on a pool of sources; a source comes free once its sound has played.
 public class SFX_Player : MonoBehaviour
 {
     [Serializable]
@@ -137,7 +137,14 @@ public class SFX_Player : MonoBehaviour
         if (free == null || !SFX) return null;
         free.isPlaying = true;
         SFX.PlayFromSource(position, free.source);
+        player.StartCoroutine(FreeWhenPlayed(free));
         return free;
+    }
+
+    private static IEnumerator FreeWhenPlayed(SFX_Source source)
+    {
+        while (source.source && source.source.isPlaying) yield return null;
+        source.isPlaying = false;
     }
 }
 
@@ -175,6 +182,10 @@ public class PointPing : MonoBehaviour
 public class VoiceClientHandler : MonoBehaviour
 {
     private Player localPlayer;
+
+    private void Awake() => Player.OnLocalPlayerAssigned += LocalPlayerAssigned;
+
+    private void OnDestroy() => Player.OnLocalPlayerAssigned -= LocalPlayerAssigned;
 
     private void LocalPlayerAssigned(Player player) => localPlayer = player;
 }
@@ -229,9 +240,23 @@ public class OrbFogHandler : MonoBehaviour
     public bool isMoving;
 }
 
+// The fog's sphere, its handler's current size around it: the local character outside it is in the
+// fog and gets cold.
 public class FogSphere : MonoBehaviour
 {
     public float ENABLE = 1f;
+
+    private void Update()
+    {
+        var handler = GetComponentInParent<OrbFogHandler>();
+        float size = handler ? handler.currentSize : 0f;
+        Shader.SetGlobalFloat("FogEnabled", ENABLE);
+        Shader.SetGlobalFloat("_FogSphereSize", size);
+        var me = Character.localCharacter;
+        if (!me) return;
+        me.data.isInFog = ENABLE > 0f && Vector3.Distance(me.Center, transform.position) > size;
+        if (me.data.isInFog) me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Cold, 0.05f * Time.deltaTime, playEffects: false);
+    }
 }
 
 // Puts a tick on a character that walks by.

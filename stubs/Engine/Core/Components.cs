@@ -56,6 +56,7 @@ namespace UnityEngine
 
     public class AudioListener : Behaviour { public static float volume { get; set; } = 1f; }
     public class AudioClip : Object { public float length { get; set; } }
+    // A source plays its clip for the clip's length (a looping one until stopped).
     public class AudioSource : Behaviour
     {
         public AudioClip clip { get; set; }
@@ -67,11 +68,13 @@ namespace UnityEngine
         public bool playOnAwake { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public bool isPlaying { get; private set; }
+        bool playing;
+        float startedAt;
+        public bool isPlaying => playing && clip && (loop || Time.time - startedAt < clip.length);
         public float time { get; set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
-        public void Pause() => isPlaying = false;
+        public void Play() { playing = true; startedAt = Time.time; }
+        public void Stop() => playing = false;
+        public void Pause() => playing = false;
         public void PlayOneShot(AudioClip c) { }
         public void PlayOneShot(AudioClip c, float v) { }
     }
