@@ -392,6 +392,7 @@ namespace PeakSplitScreen
                 // This seat's own amount of the fall and pass out effects.
                 if (fallVol) fallVol.weight = fall[s];
                 if (passVol) passVol.weight = pass[s];
+                PlaceWorldQuads(cam);
                 OwnQuads(s);
                 Features(s);
                 Bodies(s);

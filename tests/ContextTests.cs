@@ -197,11 +197,14 @@ public class ContextTests
         mass.TryAddAfflictionToLocalCharacter(true);
         Assert.Equal(new[] { 2, 1, 1 }, new[] { 1, 2, 3 }.Select(k => C(k).refs.afflictions.afflictionList.Count));
 
-        // the aura of player one's character gives the others within its radius infinite stamina
+        // the aura of player one's character gives everyone within its radius infinite stamina
         C(3).transform.position = new Vector3(30f, 0f, 0f);
         var aura = new Affliction_RadiateInfiniteStam { radius = 5f, character = C(1) };
         aura.UpdateEffectNetworked();
-        Assert.Equal(new[] { 2, 2, 1 }, new[] { 1, 2, 3 }.Select(k => C(k).refs.afflictions.afflictionList.Count));
+        Assert.Equal(new[] { 3, 2, 1 }, new[] { 1, 2, 3 }.Select(k => C(k).refs.afflictions.afflictionList.Count));
+        // and again only when its tick comes round
+        aura.UpdateEffectNetworked();
+        Assert.Equal(new[] { 3, 2, 1 }, new[] { 1, 2, 3 }.Select(k => C(k).refs.afflictions.afflictionList.Count));
         Assert.IsType<Affliction_InfiniteStamina>(C(2).refs.afflictions.afflictionList.Last());
     }
 

@@ -28,8 +28,8 @@ namespace Peak.Afflictions
         public override AfflictionType GetAfflictionType() => AfflictionType.InfiniteStamina;
     }
 
-    // Gives infinite stamina to characters near the one that has this: every half second, the local
-    // character within the radius gets it for a second.
+    // Gives infinite stamina to characters near the one that has this: every half second (the tick
+    // counts down and is wound up again), the local character within the radius gets it for a second.
     [Serializable]
     public class Affliction_RadiateInfiniteStam : Affliction
     {
@@ -40,9 +40,9 @@ namespace Peak.Afflictions
 
         public override void UpdateEffectNetworked()
         {
-            refreshTick += Time.deltaTime;
-            if (refreshTick < 0.5f) return;
-            refreshTick = 0f;
+            refreshTick -= Time.deltaTime;
+            if (refreshTick > 0f) return;
+            refreshTick = 0.5f;
             var me = Character.localCharacter;
             if (me && character && Vector3.Distance(me.Center, character.Center) <= radius)
                 me.refs.afflictions.AddAffliction(new Affliction_InfiniteStamina(1f), false);
