@@ -118,8 +118,10 @@ public class CharacterInput : MonoBehaviour
     public bool jumpIsPressed;
     public bool sprintIsPressed;
     public bool interactIsPressed;
+    public bool interactWasPressed;
     public bool dropIsPressed;
     public bool usePrimaryIsPressed;
+    public bool usePrimaryWasPressed;
     public bool pingIsPressed;
 
     private void Start() => Init();
@@ -148,8 +150,10 @@ public class CharacterInput : MonoBehaviour
         jumpIsPressed = action_jump != null && action_jump.IsPressed();
         sprintIsPressed = action_sprint != null && action_sprint.IsPressed();
         interactIsPressed = action_interact != null && action_interact.IsPressed();
+        interactWasPressed = action_interact != null && action_interact.WasPressedThisFrame();
         dropIsPressed = action_drop != null && action_drop.IsPressed();
         usePrimaryIsPressed = action_usePrimary != null && action_usePrimary.IsPressed();
+        usePrimaryWasPressed = action_usePrimary != null && action_usePrimary.WasPressedThisFrame();
         pingIsPressed = action_ping != null && action_ping.IsPressed();
     }
 }
@@ -223,15 +227,67 @@ public class CharacterAfflictions : MonoBehaviour
     }
 }
 
-// The held item and the inventory slot in hand.
+// The held item and the inventory slot in hand. The local character's interact picks up the
+// nearest item in reach, use runs the held item's actions, and holding drop charges a throw that
+// letting go makes.
 public class CharacterItems : MonoBehaviour
 {
+    public Character character;
     public Optionable<byte> currentSelectedSlot;
     public float lastEquippedSlotTime;
     public float throwChargeLevel;
 
+    private void Update()
+    {
+        if (!character.IsLocal) return;
+        var input = character.input;
+        if (input.interactWasPressed)
+        {
+            var near = FindObjectsByType<Item>(FindObjectsSortMode.None)
+                .Where(i => i.itemState == ItemState.Ground && Vector3.Distance(i.transform.position, character.Center) <= 2.5f)
+                .OrderBy(i => Vector3.Distance(i.transform.position, character.Center)).FirstOrDefault();
+            if (near) near.Interact(character);
+        }
+        var held = character.data.currentItem;
+        if (held && input.usePrimaryWasPressed)
+            foreach (var action in held.GetComponents<ItemAction>()) action.RunAction();
+        if (held && input.dropIsPressed) throwChargeLevel = Mathf.Min(1f, throwChargeLevel + Time.deltaTime);
+        else if (held && throwChargeLevel > 0f) Throw(held);
+        else throwChargeLevel = 0f;
+    }
+
+    // The item flies ahead, further the longer drop was held, and lands on the ground (flat at
+    // height 0 in the stand-in's scenes).
+    private void Throw(Item held)
+    {
+        SFX_Player.PlaySFX(held.throwSound, held.transform.position);
+        var ahead = Vector3.ProjectOnPlane(character.data.lookDirection, Vector3.up).normalized;
+        var landing = character.transform.position + ahead * (1f + 5f * throwChargeLevel);
+        throwChargeLevel = 0f;
+        EmptyHand();
+        held.transform.position = new Vector3(landing.x, 0f, landing.z);
+        held.itemState = ItemState.Ground;
+    }
+
+    // The held item leaves the hand and its slot.
+    public void EmptyHand()
+    {
+        var held = character.data.currentItem;
+        character.data.currentItem = null;
+        if (currentSelectedSlot.IsSome) character.player.itemSlots[currentSelectedSlot.Value].prefab = null;
+        currentSelectedSlot = Optionable<byte>.None;
+        held.holderCharacter = null;
+        held.transform.SetParent(null);
+    }
+
+    // What is in the hand goes back into its slot.
     private void EquipSlot(Optionable<byte> slotID)
     {
+        if (character.data.currentItem)
+        {
+            PhotonNetwork.Destroy(character.data.currentItem.gameObject);
+            character.data.currentItem = null;
+        }
         currentSelectedSlot = slotID;
         lastEquippedSlotTime = Time.time;
     }

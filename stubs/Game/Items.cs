@@ -16,13 +16,19 @@ public class Item : MonoBehaviour
     public ItemState itemState;
     public Character holderCharacter;
     public ItemUIData UIData = new ItemUIData();
+    public SFX_Instance pickUpSound, throwSound;
 
     [NonSerialized] private PhotonView view;
     public PhotonView photonView => view ? view : view = GetComponent<PhotonView>();
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Interact(Character interactor) => RequestPickup(interactor.photonView);
+    // The item's prefab in the item database: what an inventory or backpack slot holds.
+    protected Item Prefab => ItemDatabase.Instance.itemLookup[itemID];
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void Interact(Character interactor) => RequestPickup(interactor.photonView);
+
+    // Into a free slot and the hand, whatever was in the hand put away first; the pick-up sound
+    // plays from the hand.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RequestPickup(PhotonView characterView)
     {
@@ -32,10 +38,15 @@ public class Item : MonoBehaviour
             DenyPickupRPC();
             return;
         }
+        var slot = (byte)Array.FindIndex(character.player.itemSlots, s => s.IsEmpty());
+        character.refs.items.OnPickupAccepted(slot);
+        character.player.itemSlots[slot].prefab = Prefab;
         holderCharacter = character;
         itemState = ItemState.Held;
         character.data.currentItem = this;
-        character.refs.items.OnPickupAccepted(0);
+        transform.SetParent(character.transform, false);
+        transform.localPosition = new Vector3(0.3f, 1f, 0.5f);
+        SFX_Player.PlaySFX(pickUpSound, transform.position);
     }
 
     [PunRPC]
@@ -46,8 +57,11 @@ public class Item : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PutInBackpackRPC(byte slotID, BackpackReference backpackReference)
     {
+        if (holderCharacter) holderCharacter.refs.items.EmptyHand();
         itemState = ItemState.InBackpack;
-        holderCharacter = null;
+        backpackReference.GetData().itemSlots[slotID].prefab = Prefab;
+        backpackReference.GetVisuals().RefreshVisuals();
+        PhotonNetwork.Destroy(gameObject);
     }
 }
 
@@ -82,22 +96,32 @@ public class BackpackSlot : ItemSlot
     public int backpackType;
 }
 
-// A backpack item: stash things in it, or wear it.
+// A backpack item: stash things in it, or wear it. Interacting with it while interact is held
+// opens the backpack wheel on it.
 public class Backpack : Item
 {
+    public override void Interact(Character interactor)
+    {
+        if (interactor.input.interactIsPressed)
+            GUIManager.instance.OpenBackpackWheel(BackpackReference.GetFromBackpackItem(this), 4, 0);
+        else base.Interact(interactor);
+    }
+
     public void Stash(Character character, byte slotID)
     {
         var held = character.data.currentItem;
         if (!held) return;
-        character.data.currentItem = null;
         held.PutInBackpackRPC(slotID, BackpackReference.GetFromBackpackItem(this));
     }
 
+    // Its contents go onto the wearer's back and the pack leaves the ground.
     public void Wear(Character character)
     {
-        character.player.backpackSlot.prefab = this;
-        itemState = ItemState.InBackpack;
-        holderCharacter = character;
+        var onBack = BackpackReference.GetFromEquippedBackpack(character).GetVisuals();
+        onBack.data = BackpackReference.GetFromBackpackItem(this).GetData();
+        character.player.backpackSlot.prefab = Prefab;
+        PhotonNetwork.Destroy(gameObject);
+        onBack.RefreshVisuals();
     }
 }
 
@@ -115,6 +139,9 @@ public struct BackpackReference
     private Character wearer;
 
     public bool exists => backpack || wearer && !wearer.player.backpackSlot.IsEmpty();
+
+    // The pack lying around that this points at (none for a worn one).
+    internal Backpack item => backpack;
 
     public static BackpackReference GetFromBackpackItem(Backpack item) => new BackpackReference { backpack = item };
 
@@ -139,11 +166,32 @@ public class BackpackVisuals : MonoBehaviour
 
     public bool TryGetSpawnedItem(byte slotID, out Item item) => spawned.TryGetValue(slotID, out item) && item;
 
+    // The host makes a room item inside the pack for every filled slot and removes those of
+    // emptied ones.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RefreshVisuals() => spawned.Clear();
+    public void RefreshVisuals()
+    {
+        if (!PhotonNetwork.IsMasterClient) return;
+        for (byte i = 0; i < data.itemSlots.Length; i++)
+        {
+            var slot = data.itemSlots[i];
+            if (TryGetSpawnedItem(i, out var shown) == !slot.IsEmpty()) continue;
+            if (shown) PhotonNetwork.Destroy(shown.gameObject);
+            spawned.Remove(i);
+            if (slot.IsEmpty()) continue;
+            var inside = PhotonNetwork.InstantiateItemRoom(slot.prefab.name, transform.position, transform.rotation, true).GetComponent<Item>();
+            inside.itemState = ItemState.InBackpack;
+            inside.transform.SetParent(transform);
+            spawned[i] = inside;
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RemoveVisuals() => spawned.Clear();
+    public void RemoveVisuals()
+    {
+        foreach (var shown in spawned.Values) if (shown) PhotonNetwork.Destroy(shown.gameObject);
+        spawned.Clear();
+    }
 }
 
 // A pack shown on a character's back.
@@ -178,15 +226,24 @@ public class Action_ApplyMassAffliction : ItemAction
     }
 }
 
+// Looking through the binoculars: switches the item's renderer feature on and off.
 public class Action_ShowBinocularOverlay : ItemAction
 {
     public bool showing;
 
-    public override void RunAction() => showing = !showing;
+    public override void RunAction()
+    {
+        showing = !showing;
+        GetComponent<ItemRenderFeatureManager>().setFeatureActive(showing);
+    }
 }
 
+// Eating it poisons whoever holds it.
 public class Action_InflictPoison : ItemAction
 {
+    public float amount = 0.3f;
+
+    public override void RunAction() => GetComponent<Item>().holderCharacter.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, amount);
 }
 
 public class CactusBall : MonoBehaviour

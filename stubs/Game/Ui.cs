@@ -52,6 +52,8 @@ public class GUIManager : MonoBehaviour
 
     public void OpenBackpackWheel(BackpackReference backpackReference, int slotCount, int backpackType)
     {
+        foreach (var slice in backpackWheel.slices) slice.data.backpackReference = backpackReference;
+        backpackWheel.chosenSlice = Optionable<BackpackWheelSlice.SliceData>.None;
         backpackWheel.gameObject.SetActive(true);
         if (Character.localCharacter) Character.localCharacter.data.usingBackpackWheel = true;
     }
@@ -93,7 +95,7 @@ public class InputIcon : MonoBehaviour
 // A radial menu picked with the stick.
 public class UIWheel : MonoBehaviour
 {
-    private void Update() => TestGamepadInput();
+    protected virtual void Update() => TestGamepadInput();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void TestGamepadInput()
@@ -107,11 +109,19 @@ public class UIWheel : MonoBehaviour
     }
 }
 
-// The wheel for a backpack's slots.
+// The wheel for a backpack's slots: open while the local character holds interact; letting go
+// does what the chosen slice says.
 public class BackpackWheel : UIWheel
 {
     public BackpackWheelSlice[] slices;
     public Optionable<BackpackWheelSlice.SliceData> chosenSlice;
+
+    protected override void Update()
+    {
+        base.Update();
+        var me = Character.localCharacter;
+        if (!me || !me.input.interactIsPressed) Choose();
+    }
 
     protected override void TestSelectSliceGamepad(Vector2 direction)
     {
@@ -124,7 +134,38 @@ public class BackpackWheel : UIWheel
     public void Choose()
     {
         gameObject.SetActive(false);
+        var me = Character.localCharacter;
+        if (me)
+        {
+            me.data.usingBackpackWheel = false;
+            if (chosenSlice.IsSome) Use(chosenSlice.Value, me);
+        }
         chosenSlice = Optionable<BackpackWheelSlice.SliceData>.None;
+    }
+
+    // Wear the pack; put the held item in (the stash slice: the first free slot); or take the
+    // slot's item out into the hand.
+    private static void Use(BackpackWheelSlice.SliceData slice, Character me)
+    {
+        var bag = slice.backpackReference;
+        var slots = bag.GetData().itemSlots;
+        var held = me.data.currentItem;
+        var slotID = slice.isStashSlice ? (byte)System.Array.FindIndex(slots, s => s.IsEmpty()) : slice.slotID;
+        if (slice.isBackpackWear)
+        {
+            if (bag.item) bag.item.Wear(me);
+        }
+        else if (held)
+        {
+            if (held.UIData.canBackpack && slotID < slots.Length && slots[slotID].IsEmpty()) held.PutInBackpackRPC(slotID, bag);
+        }
+        else if (!slice.isStashSlice && !slots[slotID].IsEmpty())
+        {
+            var prefab = slots[slotID].prefab;
+            slots[slotID].prefab = null;
+            bag.GetVisuals().RefreshVisuals();
+            PhotonNetwork.InstantiateItemRoom(prefab.name, me.Center, Quaternion.identity, true).GetComponent<Item>().RequestPickup(me.photonView);
+        }
     }
 }
 

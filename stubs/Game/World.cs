@@ -94,7 +94,7 @@ public class PassOutPost : MonoBehaviour
 // Switches an item's renderer feature (the binocular view, for one).
 public class ItemRenderFeatureManager : MonoBehaviour
 {
-    [SerializeField] private ScriptableRendererFeature rendererFeature;
+    public ScriptableRendererFeature rendererFeature;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void setFeatureActive(bool active)

@@ -297,6 +297,7 @@ namespace UnityEngine.Rendering.Universal
         public bool isActive { get; private set; } = true;
         public void SetActive(bool on) => isActive = on;
     }
+    public class FullScreenPassRendererFeature : ScriptableRendererFeature { }
     public enum CameraRenderType { Base, Overlay }
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
