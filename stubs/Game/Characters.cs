@@ -37,7 +37,8 @@ public class Character : MonoBehaviour
     {
         if (!IsLocal) return;
         input.Sample();
-        var move = input.movementInput;
+        // While the backpack wheel is open the stick picks a slice instead of walking.
+        var move = data.usingBackpackWheel ? Vector2.zero : input.movementInput;
         transform.position += new Vector3(move.x, 0f, move.y) * (4f * Time.deltaTime);
     }
 
