@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 using Xunit;
 using STATUS = CharacterAfflictions.STATUSTYPE;
 
@@ -237,6 +238,41 @@ public class ContextTests
         Assert.True(fall.enabled && pass.enabled);
     }
 
+    [Fact]
+    public void EachViewGhostsItsOwnBodyAndHidesItsOwnGhost()
+    {
+        World.Session(2);
+        float Ghosted(int seat) => C(seat).GetComponentInChildren<HideTheBody>().body.sharedMaterial.GetFloat("_VertexGhost");
+        Assert.Equal(new[] { (1, (1f, 0f)), (2, (0f, 1f)) }, WhileRendering(() => (Ghosted(1), Ghosted(2))));
+        // a dead player's ghost is hidden from that player's own view alone
+        var ghost = PhotonNetwork.Instantiate("PlayerGhost", C(2).Center, Quaternion.identity).GetComponent<PlayerGhost>();
+        ghost.RPCA_InitGhost(C(2).photonView, C(1).photonView);
+        var body = ghost.PlayerRenderers[0];
+        Assert.Equal(new[] { (1, true), (2, false) }, WhileRendering(() => body.enabled));
+        Assert.True(body.enabled);
+    }
+
+    [Fact]
+    public void OverlaysAndItemFeaturesShowInTheirOwnSeatsView()
+    {
+        World.Session(2);
+        World.Frames(1);
+        // player one's fog overlay gets a copy on player two's camera; each view draws its own
+        var fog = Object.FindObjectsByType<CameraQuad>(FindObjectsSortMode.None).Select(q => q.GetComponent<Renderer>()).OrderBy(r => r.name).ToArray();
+        Assert.Equal(new[] { "Post Fog", "Post Fog (Player 2)" }, fog.Select(r => r.name));
+        Assert.Equal(Split.CamOf(2).transform, fog[1].transform.parent);
+        Assert.Equal(new[] { (1, (true, false)), (2, (false, true)) }, WhileRendering(() => (fog[0].enabled, fog[1].enabled)));
+        // binoculars held by player two switch their feature on in player two's view only
+        var binoculars = PhotonNetwork.InstantiateItemRoom("Binoculars", C(2).Center, Quaternion.identity, true).GetComponent<Item>();
+        binoculars.holderCharacter = C(2);
+        var manager = binoculars.GetComponent<ItemRenderFeatureManager>();
+        var feature = AccessTools.FieldRefAccess<ItemRenderFeatureManager, ScriptableRendererFeature>("rendererFeature")(manager);
+        As(2, () => manager.setFeatureActive(true));
+        Assert.Equal(new[] { (1, false), (2, true) }, WhileRendering(() => feature.isActive));
+        As(2, () => manager.setFeatureActive(false));
+        Assert.Equal(new[] { (1, false), (2, false) }, WhileRendering(() => feature.isActive));
+    }
+
     // ------------------------------------------------------------------------ job 9: sound
 
     [Fact]
@@ -284,6 +320,10 @@ public class ContextTests
         As(2, () => test.Invoke(wheel, null));
         Assert.True(wheel.chosenSlice.IsSome);
         Assert.Equal(0, wheel.chosenSlice.Value.slotID);
+        // player one's stick is read from the game's own asset
+        InputSystem.QueueStateEvent(pads[0], new GamepadState { leftStick = Vector2.right });
+        World.Frames(1);
+        Assert.Equal(Vector2.right, Split.WheelVector(1));
     }
 
     [Fact]
