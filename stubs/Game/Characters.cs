@@ -39,6 +39,7 @@ public class Character : MonoBehaviour
         if (!IsLocal) return;
         if (data.dead && !ghost) Haunt();
         input.Sample();
+        data.lookDirection = Quaternion.Euler(-data.lookValues.y, data.lookValues.x, 0f) * Vector3.forward;
         // While the backpack wheel is open the stick picks a slice instead of walking.
         var move = data.usingBackpackWheel ? Vector2.zero : input.movementInput;
         transform.position += new Vector3(move.x, 0f, move.y) * (4f * Time.deltaTime);
