@@ -342,7 +342,12 @@ public class CharacterSpawner : MonoBehaviour
         isSpawningPlayer = true;
         _timeLastLocalSpawnStarted = Time.time;
         var at = spawnOverride ? spawnOverride : SpawnPoint.allSpawnPoints.Where(p => p).Select(p => p.transform).FirstOrDefault();
-        PhotonNetwork.Instantiate(GameScenes.CharacterPrefab, at ? at.position : Vector3.zero, at ? at.rotation : Quaternion.identity);
+        // Bodies can't share one spot: a character arriving where another stands is set 3 m further
+        // along the spot's right, as often as it takes.
+        var spot = at ? at.position : Vector3.zero;
+        while (FindObjectsByType<Character>(FindObjectsSortMode.None).Any(c => Vector3.Distance(c.transform.position, spot) < 1f))
+            spot += (at ? at.right : Vector3.right) * 3f;
+        PhotonNetwork.Instantiate(GameScenes.CharacterPrefab, spot, at ? at.rotation : Quaternion.identity);
         hasSpawnedPlayer = true;
         isSpawningPlayer = false;
     }
