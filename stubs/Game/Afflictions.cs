@@ -17,6 +17,9 @@ namespace Peak.Afflictions
         public abstract AfflictionType GetAfflictionType();
 
         public virtual void UpdateEffectNetworked() { }
+
+        // A fresh copy with the same settings, for another character.
+        internal Affliction Copy() => (Affliction)MemberwiseClone();
     }
 
     [Serializable]

@@ -412,7 +412,8 @@ public class PlayerGhost : MonoBehaviour
     }
 }
 
-// A tick that bites the character it is attached to.
+// A tick that bites the character it is attached to: the counter runs while it holds on, and once
+// a second it poisons that character a little, with its hurt sound, where that character is local.
 public class Bugfix : MonoBehaviour
 {
     public static Dictionary<Bugfix, Character> AllAttachedBugs = new Dictionary<Bugfix, Character>();
@@ -429,7 +430,11 @@ public class Bugfix : MonoBehaviour
 
     private void LateUpdate()
     {
-        if (targetCharacter) counter += Time.deltaTime;
+        if (!targetCharacter) return;
+        var was = counter;
+        counter += Time.deltaTime;
+        if ((int)counter > (int)was && targetCharacter.photonView.IsMine)
+            targetCharacter.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 0.025f);
     }
 
     private void OnDestroy() => AllAttachedBugs.Remove(this);

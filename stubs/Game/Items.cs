@@ -209,7 +209,7 @@ public class ItemAction : MonoBehaviour
     public virtual void RunAction() { }
 }
 
-// Gives an affliction to everyone around.
+// Gives an affliction to everyone around: each character gets its own copy.
 public class Action_ApplyMassAffliction : ItemAction
 {
     public Affliction affliction;
@@ -222,7 +222,7 @@ public class Action_ApplyMassAffliction : ItemAction
     {
         var me = Character.localCharacter;
         if (me && affliction != null && (force || Vector3.Distance(me.Center, transform.position) <= radius))
-            me.refs.afflictions.AddAffliction(affliction, false);
+            me.refs.afflictions.AddAffliction(affliction.Copy(), false);
     }
 }
 
@@ -246,6 +246,7 @@ public class Action_InflictPoison : ItemAction
     public override void RunAction() => GetComponent<Item>().holderCharacter.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, amount);
 }
 
+// A ball of thorns: its CollisionModifier sticks thorns in whoever it touches.
 public class CactusBall : MonoBehaviour
 {
 }

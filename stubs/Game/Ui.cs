@@ -1,4 +1,5 @@
-// Stand-in for the game's own types: the main menu, the HUD (GUIManager and its parts) and menu windows.
+// Stand-in for the game's own types: the main menu, the pause menu with its way back to the title,
+// the HUD (GUIManager and its parts, the backpack wheel), menu windows, screen effects and transitions.
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Photon.Pun;

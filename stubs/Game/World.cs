@@ -190,31 +190,51 @@ public class VoiceClientHandler : MonoBehaviour
     private void LocalPlayerAssigned(Player player) => localPlayer = player;
 }
 
-// Something that does something to the character that touches it.
+// Something that does something to the character that touches it: a status (injury unless set)
+// with its hurt sound, given where that character is local.
 public class CollisionModifier : MonoBehaviour
 {
     public float damage;
+    public CharacterAfflictions.STATUSTYPE statusType;
+
+    private void OnCollisionEnter(Collision collision)
+    {
+        var character = collision.collider ? collision.collider.GetComponentInParent<Character>() : null;
+        if (character && character.IsLocal) Collide(character);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Collide(Character character)
     {
-        if (character && damage > 0f) character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, damage);
+        if (character && damage > 0f) character.refs.afflictions.AddStatus(statusType, damage);
     }
 }
 
-// A plant that holds and poisons the character it bites.
+// A plant that holds the character it bites for five seconds, poisoning it at the bite and once a
+// second after where that character is local, then lets it go, set down 2 m in front of the plant.
 public class VenusFlyTrap : MonoBehaviour
 {
     [SerializeField] private Character _targetPlayer;
+    private float heldFor;
 
     private void FixedUpdate()
     {
-        if (_targetPlayer && _targetPlayer.IsLocal)
-            _targetPlayer.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 0.01f);
+        if (!_targetPlayer) return;
+        var was = heldFor;
+        heldFor += Time.deltaTime;
+        if ((was == 0f || (int)heldFor > (int)was) && _targetPlayer.IsLocal)
+            _targetPlayer.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 0.05f);
+        if (heldFor < 5f) return;
+        _targetPlayer.transform.position = transform.position + transform.forward * 2f;
+        _targetPlayer = null;
     }
 
     [PunRPC]
-    public void RPC_BitePlayer(PhotonView view) => _targetPlayer = view ? view.GetComponent<Character>() : null;
+    public void RPC_BitePlayer(PhotonView view)
+    {
+        _targetPlayer = view ? view.GetComponent<Character>() : null;
+        heldFor = 0f;
+    }
 }
 
 // An orb that makes the local character drowsy while they are near it.

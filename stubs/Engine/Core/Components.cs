@@ -1,6 +1,6 @@
 // Stand-in for the engine's plain components and assets: cameras, canvases, audio, renderers,
-// materials, textures, physics (casts hit box colliders), IMGUI (prints what is drawn) and
-// screenshots.
+// materials, textures, physics (casts hit box colliders; touches send the physics messages),
+// IMGUI (prints what is drawn) and screenshots.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -336,11 +336,85 @@ namespace UnityEngine
         public Transform transform => collider ? collider.transform : null;
     }
 
-    // Casts only: a ray hits the nearest enabled box collider of an active object on the mask's
-    // layers (triggers too, unless the cast ignores them) and not one it starts inside. No forces,
-    // no collisions; other collider shapes are not hit.
+    // Casts and touches only: a ray hits the nearest enabled box collider of an active object on the
+    // mask's layers (triggers too, unless the cast ignores them) and not one it starts inside; other
+    // collider shapes are not hit. Touches send the physics messages once, when they begin (Touches).
+    // No forces, no falling.
     public static class Physics
     {
+        static HashSet<(int, int)> touching = new HashSet<(int, int)>();
+
+        // After the fixed update: a collider coming within an enabled trigger sends the trigger's
+        // object OnTriggerEnter(the other collider); two solid colliders, one with a Rigidbody,
+        // starting to touch send each side OnCollisionEnter with the other's collider. Spheres lie
+        // round their object's position; spheres and boxes only.
+        internal static void Touches()
+        {
+            var all = Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => c.enabled && (c is SphereCollider || c is BoxCollider)).ToList();
+            var now = new HashSet<(int, int)>();
+            for (int i = 0; i < all.Count; i++)
+                for (int j = i + 1; j < all.Count; j++)
+                {
+                    Collider a = all[i], b = all[j];
+                    bool solid = !a.isTrigger && !b.isTrigger;
+                    if (solid && !a.attachedRigidbody && !b.attachedRigidbody || !Overlap(a, b)) continue;
+                    var key = (Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID()));
+                    now.Add(key);
+                    if (touching.Contains(key)) continue;
+                    if (solid)
+                    {
+                        Send(a, "OnCollisionEnter", new Collision { collider = b });
+                        Send(b, "OnCollisionEnter", new Collision { collider = a });
+                    }
+                    if (a.isTrigger) Send(a, "OnTriggerEnter", b);
+                    if (b.isTrigger) Send(b, "OnTriggerEnter", a);
+                }
+            touching = now;
+        }
+
+        static void Send<T>(Collider to, string message, T arg)
+        {
+            foreach (var b in to.GetComponents<MonoBehaviour>()) if (!b.destroyed) b.Message(message, arg);
+        }
+
+        static bool Overlap(Collider a, Collider b)
+        {
+            if (a is BoxCollider && b is SphereCollider) (a, b) = (b, a);
+            if (a is SphereCollider s)
+            {
+                Vector3 p = s.transform.position;
+                float r = Radius(s);
+                if (b is SphereCollider t) return (t.transform.position - p).magnitude <= r + Radius(t);
+                // The box's point nearest the sphere's centre, found in the box's own space.
+                var box = (BoxCollider)b;
+                Vector3 local = box.transform.worldToLocalMatrix.MultiplyPoint3x4(p), h = box.size / 2f;
+                for (int i = 0; i < 3; i++) local[i] = Mathf.Clamp(local[i], -h[i], h[i]);
+                return (box.transform.localToWorldMatrix.MultiplyPoint3x4(local) - p).magnitude <= r;
+            }
+            // Two boxes are apart when their corners have a gap along one of the boxes' face
+            // directions or along an edge of one crossed with an edge of the other.
+            var x = (BoxCollider)a;
+            var y = (BoxCollider)b;
+            var ex = new[] { x.transform.right, x.transform.up, x.transform.forward };
+            var ey = new[] { y.transform.right, y.transform.up, y.transform.forward };
+            var axes = ex.Concat(ey).Concat(ex.SelectMany(e => ey.Select(f => Vector3.Cross(e, f)))).Where(v => v.sqrMagnitude > 1e-9f);
+            Vector3[] cx = Corners(x), cy = Corners(y);
+            return axes.All(v => cx.Max(c => Vector3.Dot(c, v)) >= cy.Min(c => Vector3.Dot(c, v)) && cy.Max(c => Vector3.Dot(c, v)) >= cx.Min(c => Vector3.Dot(c, v)));
+        }
+
+        static float Radius(SphereCollider s)
+        {
+            var k = s.transform.lossyScale;
+            return s.radius * Mathf.Max(Math.Abs(k.x), Math.Max(Math.Abs(k.y), Math.Abs(k.z)));
+        }
+
+        static Vector3[] Corners(BoxCollider box)
+        {
+            var h = box.size / 2f;
+            return Enumerable.Range(0, 8).Select(i => box.transform.localToWorldMatrix.MultiplyPoint3x4(
+                new Vector3(i % 2 == 0 ? -h.x : h.x, i / 2 % 2 == 0 ? -h.y : h.y, i / 4 == 0 ? -h.z : h.z))).ToArray();
+        }
+
         public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(o, d, max, mask, q, out hit);
         public static bool Raycast(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = -1) => Cast(o, d, max, mask, QueryTriggerInteraction.UseGlobal, out _);
         public static bool Raycast(Ray r, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(r.origin, r.direction, max, mask, q, out hit);

@@ -10,8 +10,9 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    // Runs engine frames: queued input, Update, coroutines, LateUpdate, rendering callbacks, OnGUI,
-    // then the destruction asked for during the frame. Time moves a fixed step a frame.
+    // Runs engine frames: queued input, Update, FixedUpdate, the physics messages, coroutines,
+    // LateUpdate, rendering callbacks, OnGUI, then the destruction asked for during the frame.
+    // Time moves a fixed step a frame.
     public static class EngineLoop
     {
         public const float Step60 = 1f / 60f;
@@ -28,6 +29,7 @@ namespace UnityEngine
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; b.Message("Start"); }
             foreach (var b in Behaviours()) if (b.started && b.isActiveAndEnabled) b.Message("Update");
             foreach (var b in Behaviours()) if (b.isActiveAndEnabled) b.Message("FixedUpdate");
+            Physics.Touches();
             RunCoroutines(false);
             foreach (var b in Behaviours()) if (b.started && b.isActiveAndEnabled) b.Message("LateUpdate");
             Application.BeforeRender();

@@ -250,23 +250,26 @@ namespace UnityEngine
             gameObject?.components.Remove(this);
         }
 
-        static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
-        internal static MethodInfo MessageOf(Type t, string name)
+        static readonly Dictionary<(Type, string, Type), MethodInfo> messages = new Dictionary<(Type, string, Type), MethodInfo>();
+        internal static MethodInfo MessageOf(Type t, string name, Type arg = null)
         {
-            if (messages.TryGetValue((t, name), out var m)) return m;
+            if (messages.TryGetValue((t, name, arg), out var m)) return m;
             for (var k = t; k != null && m == null && k != typeof(Component); k = k.BaseType)
-                m = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-            return messages[(t, name)] = m;
+                m = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, arg == null ? Type.EmptyTypes : new[] { arg }, null);
+            return messages[(t, name, arg)] = m;
         }
 
         // Calls a message method as the engine does; an exception is logged, as the engine logs it.
-        internal bool Message(string name)
+        internal bool Message(string name) => Message<object>(name, null);
+
+        // A message that takes one argument of type T (the physics messages); null T for none.
+        internal bool Message<T>(string name, T arg)
         {
-            var m = MessageOf(GetType(), name);
+            var m = MessageOf(GetType(), name, typeof(T) == typeof(object) ? null : typeof(T));
             if (m == null) return false;
             try
             {
-                var r = m.Invoke(this, null);
+                var r = m.Invoke(this, m.GetParameters().Length == 0 ? null : new object[] { arg });
                 if (r is IEnumerator e && this is MonoBehaviour mb && name == "Start") mb.StartCoroutine(e);
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
