@@ -2,9 +2,10 @@
 // component as the loader does and runs engine frames. Without -splitscreen-autotest it reads
 // what a person does from standard input, one action a line:
 //   pad add NAME | pad remove NAME | press NAME BUTTON | hold NAME BUTTON FRAMES
-//   stick NAME X Y | key KEY | click OBJECT | frames N | quit
+//   stick NAME X Y | key KEY | click OBJECT | resize W H | frames N | quit
 // -data DIR sets the data folder, -frame-budget N the most frames to run.
 // BUTTON is a GamepadButton (A, B, X, Y, Start, Select, DpadLeft, ...); KEY is a Key (Escape, ...).
+// resize W H makes the window W by H pixels.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,6 +77,7 @@ while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
                 var button = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None).FirstOrDefault(b => b.name == w[1]);
                 if (button) button.onClick.Invoke(); else Console.WriteLine("[host] no button named " + w[1]);
                 Run(1); break;
+            case "resize": Screen.width = int.Parse(w[1]); Screen.height = int.Parse(w[2]); Run(1); break;
             case "frames": Run(int.Parse(w[1])); break;
             case "quit": Application.Quit(); break;
             default: Console.WriteLine("[host] unknown action: " + w[0]); break;
