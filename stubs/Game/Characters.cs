@@ -259,8 +259,8 @@ public class CharacterAfflictions : MonoBehaviour
 }
 
 // The held item and the inventory slot in hand. The local character's interact picks up the
-// nearest item in reach, use runs the held item's actions, and holding drop charges a throw that
-// letting go makes.
+// nearest item in reach (with none, held interact opens a worn pack in reach), use runs the held
+// item's actions, and holding drop charges a throw that letting go makes.
 public class CharacterItems : MonoBehaviour
 {
     public Character character;
@@ -278,6 +278,7 @@ public class CharacterItems : MonoBehaviour
                 .Where(i => i.itemState == ItemState.Ground && Vector3.Distance(i.transform.position, character.Center) <= 2.5f)
                 .OrderBy(i => Vector3.Distance(i.transform.position, character.Center)).FirstOrDefault();
             if (near) near.Interact(character);
+            else if (input.interactIsPressed) OpenWornPack();
         }
         var held = character.data.currentItem;
         if (held && input.usePrimaryWasPressed)
@@ -285,6 +286,18 @@ public class CharacterItems : MonoBehaviour
         if (held && input.dropIsPressed) throwChargeLevel = Mathf.Min(1f, throwChargeLevel + Time.deltaTime);
         else if (held && throwChargeLevel > 0f) Throw(held);
         else throwChargeLevel = 0f;
+    }
+
+    // Held interact near characters wearing a pack (this one too) opens the backpack wheel on
+    // the nearest pack that answers it may be used by this character.
+    private void OpenWornPack()
+    {
+        var pack = FindObjectsByType<Character>(FindObjectsSortMode.None)
+            .Where(c => !c.player.backpackSlot.IsEmpty() && Vector3.Distance(c.Center, character.Center) <= 2.5f)
+            .OrderBy(c => Vector3.Distance(c.Center, character.Center))
+            .Select(c => c.refs.backpackHandler.backpackVisuals)
+            .FirstOrDefault(v => v && v.IsInteractible(character));
+        if (pack) GUIManager.instance.OpenBackpackWheel(BackpackReference.GetFromEquippedBackpack(pack.character), 4, 0);
     }
 
     // The item flies ahead, further the longer drop was held, and lands on the ground (flat at
