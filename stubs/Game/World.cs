@@ -365,7 +365,8 @@ public class CharacterSpawner : MonoBehaviour
         // Bodies can't share one spot: a character arriving where another stands is set 3 m further
         // along the spot's right, as often as it takes.
         var spot = at ? at.position : Vector3.zero;
-        while (FindObjectsByType<Character>(FindObjectsSortMode.None).Any(c => Vector3.Distance(c.transform.position, spot) < 1f))
+        var bodies = FindObjectsByType<Character>(FindObjectsSortMode.None);
+        while (bodies.Any(c => Vector3.Distance(c.transform.position, spot) < 1f))
             spot += (at ? at.right : Vector3.right) * 3f;
         PhotonNetwork.Instantiate(GameScenes.CharacterPrefab, spot, at ? at.rotation : Quaternion.identity);
         hasSpawnedPlayer = true;

@@ -260,17 +260,18 @@ namespace UnityEngine
         }
 
         // Calls a message method as the engine does; an exception is logged, as the engine logs it.
-        internal bool Message(string name) => Message<object>(name, null);
+        internal bool Message(string name) => CallMessage(MessageOf(GetType(), name), null);
 
-        // A message that takes one argument of type T (the physics messages); null T for none.
-        internal bool Message<T>(string name, T arg)
+        // A physics message, which takes the collider or the collision as its one argument.
+        internal bool Message<T>(string name, T arg) => CallMessage(MessageOf(GetType(), name, typeof(T)), new object[] { arg });
+
+        bool CallMessage(MethodInfo m, object[] args)
         {
-            var m = MessageOf(GetType(), name, typeof(T) == typeof(object) ? null : typeof(T));
             if (m == null) return false;
             try
             {
-                var r = m.Invoke(this, m.GetParameters().Length == 0 ? null : new object[] { arg });
-                if (r is IEnumerator e && this is MonoBehaviour mb && name == "Start") mb.StartCoroutine(e);
+                var r = m.Invoke(this, args);
+                if (r is IEnumerator e && this is MonoBehaviour mb && m.Name == "Start") mb.StartCoroutine(e);
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
             return true;
