@@ -118,7 +118,7 @@ internal static class DebugTools
         }
 
         // Leaving split restarts every script from t = 0 and lets each Once key fire again.
-        if (!SplitManager.Active) { _activeSince = -1f; _once.Clear(); return; }
+        if (!SplitManager.Active) { _activeSince = -1f; _levelAt = -1f; _once.Clear(); return; }
         if (_activeSince < 0f) _activeSince = Time.unscaledTime;
         // Seconds of unscaled time since split became active.
         float t = Time.unscaledTime - _activeSince;

@@ -202,7 +202,8 @@ internal static class P2Fog
 
         // `GloomSafeZone`: the nearest safe zone clears the gloom, and lit ones nearby brighten it.
         _gloom = FogSafeZoneManager.instance != null && FogSafeZoneManager.instance.isActiveAndEnabled;
-        float p = 0f;
+        // No safe zone nearby counts as fully outside one.
+        float p = 1f;
         if (GloomSafeZone.TryGetClosestSafeZone(pos, out GloomSafeZone safeZone, out float d, false))
         {
             // 0 within visualRadius, 1 at visualRadius + falloff. With radius 10 and falloff 5, d

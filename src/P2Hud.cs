@@ -273,6 +273,9 @@ namespace PeakSplitScreen
 			_p1CamData = cam.cam.GetUniversalAdditionalCameraData();
 			_p2CamData = SplitManager.P2Cam.GetUniversalAdditionalCameraData();
 			if (_p1CamData == null || _p2CamData == null) return false;
+			// Saved before anything changes, so RestoreEffects after a failure puts back the real masks.
+			_p1Mask = _p1CamData.volumeLayerMask;
+			_p2Mask = _p2CamData.volumeLayerMask;
 
 			foreach (var v in _p1Gui.GetComponentsInChildren<Volume>(true)) Move(v.gameObject, p1Layer);
 			// Layers are set directly, without recording them, because these objects are destroyed
@@ -281,8 +284,6 @@ namespace PeakSplitScreen
 			foreach (var post in UnityEngine.Object.FindObjectsByType<PassOutPost>(FindObjectsInactive.Include, FindObjectsSortMode.None)) Twin(post.gameObject, p1Layer, p2Layer);
 			foreach (var fall in UnityEngine.Object.FindObjectsByType<FallPost>(FindObjectsInactive.Include, FindObjectsSortMode.None)) Twin(fall.gameObject, p1Layer, p2Layer);
 
-			_p1Mask = _p1CamData.volumeLayerMask;
-			_p2Mask = _p2CamData.volumeLayerMask;
 			// Each camera keeps its mask, gains its own layer and loses the other player's.
 			_p1CamData.volumeLayerMask = (_p1Mask | (1 << p1Layer)) & ~(1 << p2Layer);
 			_p2CamData.volumeLayerMask = (_p2Mask | (1 << p2Layer)) & ~(1 << p1Layer);

@@ -83,9 +83,10 @@ internal static class Split {
     private static readonly Dictionary<RectTransform, (Vector2 amin, Vector2 amax, Vector2 pivot, Vector2 pos, TextAlignmentOptions align)> hintHome = new Dictionary<RectTransform, (Vector2, Vector2, Vector2, Vector2, TextAlignmentOptions)>();
     private static readonly Vector3[] corners = new Vector3[4];
 
-    // Screen size when the HUDs were last fitted, so a resized window is found without waiting
-    // for the next view rebuild.
+    // Screen size and swap when the HUDs were last fitted, so a resized window or a swap is found
+    // without waiting for the next view rebuild.
     private static Vector2Int hudScreen;
+    private static bool hudSwapped;
 
     internal static void Request(List<Gamepad> controllers, bool v)
     {
@@ -360,6 +361,8 @@ internal static class Split {
 
     private static Rect RectFor(int seat)
     {
+        // Only seats one and two trade places; seats three and four keep their own rects.
+        if (SwapRects && seat <= 2) seat = 3 - seat;
         if (Count == 2)
         {
             // Side by side when vertical, one above the other otherwise.
@@ -530,9 +533,7 @@ internal static class Split {
         // The rects are set every frame, so SwapRects takes effect at once.
         for (int seat = 1; seat <= Count; seat++)
         {
-            // Only seats one and two trade places; seats three and four keep their own rects.
-            int shown = SwapRects && seat <= 2 ? 3 - seat : seat;
-            cams[seat].rect = RectFor(shown);
+            cams[seat].rect = RectFor(seat);
         }
         RefitHuds();
     }
@@ -740,8 +741,8 @@ internal static class Split {
         }
     }
 
-    // Every 30 frames the narrow layout is applied again; after a window resize the boxes
-    // are refitted.
+    // Every 30 frames the narrow layout is applied again; after a window resize or a swap the
+    // boxes are refitted.
     private static void RefitHuds()
     {
         if (Time.frameCount % 30 == 0)
@@ -750,10 +751,11 @@ internal static class Split {
             hudFrames.RemoveAll(f => !f.box || !f.cv);
             foreach (var f in hudFrames) NarrowLayout(f.cv.GetComponentInParent<GUIManager>(true), RectFor(f.seat));
         }
-        if (hudScreen.x == Screen.width && hudScreen.y == Screen.height) return;
+        if (hudScreen.x == Screen.width && hudScreen.y == Screen.height && hudSwapped == SwapRects) return;
         hudFrames.RemoveAll(f => !f.box || !f.cv);
         foreach (var f in hudFrames) FitHud(f.box, f.cv, RectFor(f.seat));
         hudScreen = new Vector2Int(Screen.width, Screen.height);
+        hudSwapped = SwapRects;
     }
 
     private static void NarrowLayout(GUIManager g, Rect r)

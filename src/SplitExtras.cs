@@ -30,6 +30,8 @@ namespace PeakSplitScreen
         private static readonly List<FieldInfo> SwapFields = new List<FieldInfo>();
         private static readonly List<object> SwapP2 = new List<object>();
         private static object[] _swapSaved = new object[0];
+        // Stands in _swapSaved for a saved value that was null, since null there means 'not applied'.
+        private static readonly object SavedNull = new object();
 
         public static bool IsExtraRoot(Transform root)
         {
@@ -83,7 +85,7 @@ namespace PeakSplitScreen
             for (int i = 0; i < SwapFields.Count; i++)
             {
                 object p2 = SwapP2[i];
-                _swapSaved[i] = SwapFields[i].GetValue(null);
+                _swapSaved[i] = SwapFields[i].GetValue(null) ?? SavedNull;
                 // A destroyed P2 object is not applied; the static keeps its current value.
                 if (p2 is UnityEngine.Object uo && uo == null) _swapSaved[i] = null;
                 else SwapFields[i].SetValue(null, p2);
@@ -93,7 +95,7 @@ namespace PeakSplitScreen
         public static void ExitSwaps()
         {
             for (int i = 0; i < SwapFields.Count; i++)
-                if (_swapSaved[i] != null) { SwapFields[i].SetValue(null, _swapSaved[i]); _swapSaved[i] = null; }
+                if (_swapSaved[i] != null) { SwapFields[i].SetValue(null, _swapSaved[i] == SavedNull ? null : _swapSaved[i]); _swapSaved[i] = null; }
         }
 
         public static void Tick()

@@ -70,8 +70,8 @@ namespace PeakSplitScreen
 
         public static bool IsP2(Component c)
         {
-            // Nothing has been spawned yet, so no component can belong to player 2.
-            if (_p2CharRoot is null)
+            // Nothing has been spawned yet, or all was torn down, so no component can belong to player 2.
+            if (_p2CharRoot is null && _p2PlayerRoot is null)
             {
                 return false;
             }

@@ -111,6 +111,16 @@ public class SessionTests
             Assert.Equal(1280f, corners[2].x, 1f);
         }
         finally { Screen.width = 1920; }
+        // players one and two trading halves take their HUDs along
+        Split.SwapRects = true;
+        try
+        {
+            World.Frames(2);
+            box.GetWorldCorners(corners);
+            Assert.Equal(0f, corners[0].x, 1f);
+            Assert.Equal(960f, corners[2].x, 1f);
+        }
+        finally { Split.SwapRects = false; }
     }
 
     [Fact]
