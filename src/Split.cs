@@ -690,8 +690,9 @@ internal static class Split {
             hudFrames.Add((box, cv, seat));
             FitHud(box, cv, RectFor(seat));
         }
-        // The screen size is recorded so RefitHuds can spot a later resize.
+        // The screen size and swap are recorded so RefitHuds can spot a later resize or swap.
         hudScreen = new Vector2Int(Screen.width, Screen.height);
+        hudSwapped = SwapRects;
     }
 
     // Places the box on its part of the screen, scaled as the canvas would scale for a
