@@ -233,10 +233,9 @@ internal static class DebugTools
             // Set before queueing, so a missing keyboard leaves _keyDown unchanged and the change
             // is retried next tick.
             _keyDown = push;
-            var kb = Keyboard.current;
             // A full keyboard state: W alone down, or every key up. Any real key held at that
             // moment is overwritten too.
-            InputSystem.QueueStateEvent(kb, push
+            InputSystem.QueueStateEvent(Keyboard.current, push
                 ? new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.W)
                 : default(UnityEngine.InputSystem.LowLevel.KeyboardState));
         }
@@ -449,25 +448,25 @@ internal static class DebugTools
     static Vector3 _home2;
     static void FogScript(float t)
     {
-        // _levelAt is cleared while in the airport, so sp counts from the first tick after a level
+        // _levelAt is cleared while in the airport, so sinceLevel counts from the first tick after a level
         // loads.
         if (SceneManager.GetActiveScene().name == "Airport") { _levelAt = -1f;
             if (Once(t, 8f, "start")) { var k = UnityEngine.Object.FindAnyObjectByType<AirportCheckInKiosk>(); Plugin.Log.LogInfo($"[debug] starting a run, kiosk={k != null}"); if (k != null) k.StartGame(0); }
             return; }
         if (_levelAt < 0f) _levelAt = t;
-        float sp = t - _levelAt;
+        float sinceLevel = t - _levelAt;
         var p1 = Character.localCharacter;
         var p2 = SplitManager.P2Character;
         if (p1 == null || p2 == null) return;
 
-        if (Once(sp, 12f, "dump1")) FogDump("on the beach");
-        if (Once(sp, 14f, "jump")) { Plugin.Log.LogInfo("[debug] jumping to the tropics"); MapHandler.JumpToSegment(Segment.Tropics); }
+        if (Once(sinceLevel, 12f, "dump1")) FogDump("on the beach");
+        if (Once(sinceLevel, 14f, "jump")) { Plugin.Log.LogInfo("[debug] jumping to the tropics"); MapHandler.JumpToSegment(Segment.Tropics); }
         // If several zones are active, the last one found is used.
-        if (Once(sp, 26f, "wind")) { FogDump("in the tropics"); foreach (var z in UnityEngine.Object.FindObjectsByType<WindChillZone>(FindObjectsSortMode.None)) { if (z.isActiveAndEnabled) _testZone = z; } if (_testZone != null && !_testZone.windActive) _testZone.untilSwitch = -1f; Plugin.Log.LogInfo($"[debug] test zone={(_testZone != null ? _testZone.name + " bounds=" + _testZone.windZoneBounds : "none")}"); }
+        if (Once(sinceLevel, 26f, "wind")) { FogDump("in the tropics"); foreach (var z in UnityEngine.Object.FindObjectsByType<WindChillZone>(FindObjectsSortMode.None)) { if (z.isActiveAndEnabled) _testZone = z; } if (_testZone != null && !_testZone.windActive) _testZone.untilSwitch = -1f; Plugin.Log.LogInfo($"[debug] test zone={(_testZone != null ? _testZone.name + " bounds=" + _testZone.windZoneBounds : "none")}"); }
 
         // Force the zone's storm on, then warp the players into it one at a time:
         // whoever is inside must show a storm, the other must not.
-        if (sp < 72f && _testZone != null)
+        if (sinceLevel < 72f && _testZone != null)
         {
             // Rewritten every tick until 72 s, so the zone's own timers cannot switch the test
             // storm off.
@@ -477,28 +476,28 @@ internal static class DebugTools
             var b = _testZone.windZoneBounds;
             // Home positions are saved at 28 s, before the first warp at 30 s. Schedule: p2 in at
             // 30 s, swap at 50 s, p1 back at 70 s.
-            if (Once(sp, 28f, "homes")) { _home1 = p1.Center; _home2 = p2.Center; }
-            if (Once(sp, 30f, "p2in")) p2.WarpPlayer(GroundIn(b), false);
-            if (Once(sp, 50f, "swap")) { p2.WarpPlayer(_home2, false); p1.WarpPlayer(GroundIn(b), false); }
-            if (Once(sp, 70f, "p1back")) p1.WarpPlayer(_home1, false);
+            if (Once(sinceLevel, 28f, "homes")) { _home1 = p1.Center; _home2 = p2.Center; }
+            if (Once(sinceLevel, 30f, "p2in")) p2.WarpPlayer(GroundIn(b), false);
+            if (Once(sinceLevel, 50f, "swap")) { p2.WarpPlayer(_home2, false); p1.WarpPlayer(GroundIn(b), false); }
+            if (Once(sinceLevel, 70f, "p1back")) p1.WarpPlayer(_home1, false);
             // One log per 4 s bucket from 26 s, keyed by bucket number.
-            if (sp >= 26f && Once(sp, Mathf.Floor(sp / 4f) * 4f, "f" + (int)(sp / 4f)))
-                Plugin.Log.LogInfo($"[debug] fog l={sp:0} zoneActive={_testZone.windActive} intensity={_testZone.windIntensity:0.00} p1in={b.Contains(p1.Center)} p2in={b.Contains(p2.Center)} | {P2Fog.Status()}");
+            if (sinceLevel >= 26f && Once(sinceLevel, Mathf.Floor(sinceLevel / 4f) * 4f, "f" + (int)(sinceLevel / 4f)))
+                Plugin.Log.LogInfo($"[debug] fog l={sinceLevel:0} zoneActive={_testZone.windActive} intensity={_testZone.windIntensity:0.00} p1in={b.Contains(p1.Center)} p2in={b.Contains(p2.Center)} | {P2Fog.Status()}");
             // The later segment steps wait until 72 s, unless no test zone was found.
             return;
         }
 
-        if (Once(sp, 74f, "caldera")) { Plugin.Log.LogInfo("[debug] jumping to the caldera"); MapHandler.JumpToSegment(Segment.Caldera); }
-        if (Once(sp, 88f, "dump3")) FogDump("in the caldera");
-        if (Once(sp, 92f, "kiln")) { Plugin.Log.LogInfo("[debug] jumping to the kiln"); MapHandler.JumpToSegment(Segment.TheKiln); }
-        if (Once(sp, 106f, "dump4")) FogDump("in the kiln");
+        if (Once(sinceLevel, 74f, "caldera")) { Plugin.Log.LogInfo("[debug] jumping to the caldera"); MapHandler.JumpToSegment(Segment.Caldera); }
+        if (Once(sinceLevel, 88f, "dump3")) FogDump("in the caldera");
+        if (Once(sinceLevel, 92f, "kiln")) { Plugin.Log.LogInfo("[debug] jumping to the kiln"); MapHandler.JumpToSegment(Segment.TheKiln); }
+        if (Once(sinceLevel, 106f, "dump4")) FogDump("in the kiln");
 
         // Player 2 passes out, then dies.
-        if (Once(sp, 110f, "p2out")) { Plugin.Log.LogInfo($"[debug] p2 passes out at {p2.Center}"); p2.PassOutInstantly(); }
+        if (Once(sinceLevel, 110f, "p2out")) { Plugin.Log.LogInfo($"[debug] p2 passes out at {p2.Center}"); p2.PassOutInstantly(); }
         // Die runs only if Enter succeeds, and Exit runs in finally even if Die throws.
-        if (Once(sp, 118f, "p2dead")) { if (SplitContext.Enter()) { try { Character.Die(); } finally { SplitContext.Exit(); } } }
-        if (sp >= 72f && sp < 130f && Once(sp, Mathf.Floor(sp / 4f) * 4f, "g" + (int)(sp / 4f)))
-            Plugin.Log.LogInfo($"[debug] fog l={sp:0} p1={p1.Center} p2={p2.Center} p2dead={p2.data.dead} p2out={p2.data.passedOut} | {P2Fog.Status()}");
+        if (Once(sinceLevel, 118f, "p2dead")) { if (SplitContext.Enter()) { try { Character.Die(); } finally { SplitContext.Exit(); } } }
+        if (sinceLevel >= 72f && sinceLevel < 130f && Once(sinceLevel, Mathf.Floor(sinceLevel / 4f) * 4f, "g" + (int)(sinceLevel / 4f)))
+            Plugin.Log.LogInfo($"[debug] fog l={sinceLevel:0} p1={p1.Center} p2={p2.Center} p2dead={p2.data.dead} p2out={p2.data.passedOut} | {P2Fog.Status()}");
     }
 
     // Photo poses: at each of three segments, player 2 is placed in front of player 1
@@ -509,19 +508,19 @@ internal static class DebugTools
             if (Once(t, 8f, "start")) { var k = UnityEngine.Object.FindAnyObjectByType<AirportCheckInKiosk>(); if (k != null) k.StartGame(0); }
             return; }
         if (_levelAt < 0f) _levelAt = t;
-        float sp = t - _levelAt;
+        float sinceLevel = t - _levelAt;
         var p1 = Character.localCharacter;
         var p2 = SplitManager.P2Character;
         if (p1 == null || p2 == null) return;
         var stops = new[] { Segment.Beach, Segment.Tropics, Segment.Alpine };
-        // Each stop lasts 24 s. For example, sp = 50 gives stop 2 (Alpine) with s = 2. The beach
+        // Each stop lasts 24 s. For example, sinceLevel = 50 gives stop 2 (Alpine) with s = 2. The beach
         // stop needs no jump.
-        int stop = (int)(sp / 24f);
+        int stop = (int)(sinceLevel / 24f);
         if (stop >= stops.Length) return;
-        float s = sp - stop * 24f;
+        float s = sinceLevel - stop * 24f;
 
-        if (stop > 0 && Once(sp, stop * 24f, "jump" + stop)) MapHandler.JumpToSegment(stops[stop]);
-        if (Once(sp, stop * 24f + 6f, "place" + stop))
+        if (stop > 0 && Once(sinceLevel, stop * 24f, "jump" + stop)) MapHandler.JumpToSegment(stops[stop]);
+        if (Once(sinceLevel, stop * 24f + 6f, "place" + stop))
         {
             var fwd = p1.data.lookDirection_Flat;
             // A near-zero flat look direction falls back to world forward.
@@ -547,7 +546,7 @@ internal static class DebugTools
                 p1.data.lookValues = new Vector2(aim.x, aim.y);
                 p2.data.lookValues = new Vector2(back.x, back.y);
             }
-            if (Once(sp, Mathf.Floor(sp / 4f) * 4f, "ph" + (int)(sp / 4f)))
+            if (Once(sinceLevel, Mathf.Floor(sinceLevel / 4f) * 4f, "ph" + (int)(sinceLevel / 4f)))
                 Plugin.Log.LogInfo($"[debug] photo stop={stop} s={s:0} p1={p1.Center} p2={p2.Center}");
         }
     }
@@ -607,7 +606,7 @@ internal static class DebugTools
         Plugin.Log.LogInfo($"[debug] injury zone at {p2.data.groundPos}, p1 is {Vector3.Distance(Character.localCharacter.data.groundPos, p2.data.groundPos):0.0} m away");
     }
 
-    static string One(Character c)
+    static string HealthOf(Character c)
     {
         if (c == null || c.data == null) return "none";
         var a = c.refs.afflictions;
@@ -617,7 +616,7 @@ internal static class DebugTools
     }
 
     static string Health() =>
-        $"P1{{{One(Character.localCharacter)}}} P2{{{One(SplitManager.P2Character)}}} chars={Character.AllCharacters.Count} spec={(SplitManager.P2Spec != null ? SplitManager.P2Spec.name : "none")} p1spec={(MainCameraMovement.specCharacter != null ? MainCameraMovement.specCharacter.name : "none")} scene={SceneManager.GetActiveScene().name}" +
+        $"P1{{{HealthOf(Character.localCharacter)}}} P2{{{HealthOf(SplitManager.P2Character)}}} chars={Character.AllCharacters.Count} spec={(SplitManager.P2Spec != null ? SplitManager.P2Spec.name : "none")} p1spec={(MainCameraMovement.specCharacter != null ? MainCameraMovement.specCharacter.name : "none")} scene={SceneManager.GetActiveScene().name}" +
         (P2Hud.CloneGui != null && P2Hud.CloneGui.emoteWheel != null
             ? $" p2wheel={P2Hud.CloneGui.emoteWheel.activeSelf} chosen={(P2Hud.CloneGui.emoteWheel.GetComponent<EmoteWheel>() is EmoteWheel w && w.chosenEmoteData != null ? w.chosenEmoteData.emoteName : "none")}"
             : "") +
@@ -638,8 +637,8 @@ internal static class DebugTools
     {
         var p2 = SplitManager.P2Character;
         if (p2 == null || p2.data == null) return "no p2";
-        var best = SplitExtras.P2Interaction;
-        return $"held={(p2.data.currentItem != null ? p2.data.currentItem.name : "none")} slots={Slots(SplitManager.P2Player)} p1slots={Slots(Player.localPlayer)} hovered={(best != null ? best.bestInteractableName : "none")}";
+        var interaction = SplitExtras.P2Interaction;
+        return $"held={(p2.data.currentItem != null ? p2.data.currentItem.name : "none")} slots={Slots(SplitManager.P2Player)} p1slots={Slots(Player.localPlayer)} hovered={(interaction != null ? interaction.bestInteractableName : "none")}";
     }
 
     // A test item right in front of player 2's camera.
@@ -706,10 +705,10 @@ internal static class DebugTools
 
     static string Probe()
     {
-        var best = SplitExtras.P2Interaction;
+        var interaction = SplitExtras.P2Interaction;
         var mc = SplitManager.P2MainCamera;
         var p2 = SplitManager.P2Character;
-        string s = $" best={(best != null ? best.bestInteractableName : "?")} mcam={(mc != null ? $"{mc.transform.position}>{mc.transform.forward}" : "none")} p2cam={(SplitManager.P2Cam != null ? SplitManager.P2Cam.transform.position.ToString() : "none")}";
+        string s = $" best={(interaction != null ? interaction.bestInteractableName : "?")} mcam={(mc != null ? $"{mc.transform.position}>{mc.transform.forward}" : "none")} p2cam={(SplitManager.P2Cam != null ? SplitManager.P2Cam.transform.position.ToString() : "none")}";
         if (_testItem != null) s += $" item@{_testItem.transform.position} state={_testItem.itemState} block={_testItem.blockInteraction} cols={_testItem.GetComponentsInChildren<Collider>().Length} layer={_testItem.gameObject.layer}" + ColInfo();
         if (p2 != null)
             s += $" out={p2.data.passedOut} sticky={p2.data.currentStickyItem != null} interactPressed={p2.input.interactIsPressed} wasPressed={p2.input.interactWasPressed}";
@@ -770,7 +769,7 @@ internal static class DebugTools
         sb.AppendLine($"GUIManager path: {PathOf(gui.transform)}  screen={UnityEngine.Screen.width}x{UnityEngine.Screen.height}");
         sb.AppendLine($"hudCanvas={(gui.hudCanvas != null ? PathOf(gui.hudCanvas.transform) : "null")}");
 
-        foreach (var cv in ((Component)gui).transform.root.GetComponentsInChildren<Canvas>(true))
+        foreach (var cv in gui.transform.root.GetComponentsInChildren<Canvas>(true))
         {
             var sc = cv.GetComponent<CanvasScaler>();
             sb.AppendLine($"CANVAS {PathOf(cv.transform)} mode={cv.renderMode} cam={(cv.worldCamera != null ? cv.worldCamera.name : "null")} order={cv.sortingOrder} root={cv.isRootCanvas} active={cv.gameObject.activeInHierarchy} enabled={cv.enabled}" +
@@ -778,7 +777,7 @@ internal static class DebugTools
         }
 
         var counts = new System.Collections.Generic.SortedDictionary<string, int>();
-        foreach (var c in ((Component)gui).transform.root.GetComponentsInChildren<MonoBehaviour>(true))
+        foreach (var c in gui.transform.root.GetComponentsInChildren<MonoBehaviour>(true))
         {
             if (c == null) continue;
             string n = c.GetType().FullName;
@@ -787,7 +786,7 @@ internal static class DebugTools
         foreach (var kv in counts) sb.AppendLine($"TYPE {kv.Key} x{kv.Value}");
 
         // The tree goes from the HUD's root down three levels below it.
-        Tree(((Component)gui).transform.root, 0, 3, sb);
+        Tree(gui.transform.root, 0, 3, sb);
 
         sb.AppendLine($"Interaction path: {(Interaction.instance != null ? PathOf(Interaction.instance.transform) : "null")}");
         foreach (var cam in Camera.allCameras)

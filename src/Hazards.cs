@@ -65,11 +65,11 @@ namespace PeakSplitScreen
             var target = AccessTools.DeclaredMethod(t, method);
             if (target == null) { Plugin.Log.LogWarning("Hazard not found, player 2 is immune to it: " + t.Name + "." + method); return; }
             var pre = new HarmonyMethod(typeof(Hazards).GetMethod(prefix, All));
-            var post2 = new HarmonyMethod(typeof(Hazards).GetMethod(post, All));
+            var postMethod = new HarmonyMethod(typeof(Hazards).GetMethod(post, All));
             try
             {
-                if (finalizer) _h.Patch(target, prefix: pre, finalizer: post2);
-                else _h.Patch(target, prefix: pre, postfix: post2);
+                if (finalizer) _h.Patch(target, prefix: pre, finalizer: postMethod);
+                else _h.Patch(target, prefix: pre, postfix: postMethod);
             }
             catch (Exception e) { Plugin.Log.LogWarning("Could not patch " + t.Name + "." + method + ": " + e.Message); }
         }
@@ -246,14 +246,14 @@ namespace PeakSplitScreen
             {
                 // Player 2's heat counter starts at 0 for each Lava and is swapped in around Heat,
                 // as for the emitters.
-                var countdown = Counters.GetOrCreateValue(__instance);
-                float local = __instance.counter;
-                __instance.counter = countdown.value;
+                var p2Counter = Counters.GetOrCreateValue(__instance);
+                float p1Value = __instance.counter;
+                __instance.counter = p2Counter.value;
                 try { __instance.Heat(); }
                 finally
                 {
-                    countdown.value = __instance.counter;
-                    __instance.counter = local;
+                    p2Counter.value = __instance.counter;
+                    __instance.counter = p1Value;
                 }
             }
             catch (Exception e) { Report("lava heat", e); }
@@ -274,14 +274,14 @@ namespace PeakSplitScreen
             if (!Application.isPlaying || !Begin()) return;
             try
             {
-                var countdown = Counters.GetOrCreateValue(__instance);
-                float local = __instance.counter;
-                __instance.counter = countdown.value;
+                var p2Counter = Counters.GetOrCreateValue(__instance);
+                float p1Value = __instance.counter;
+                __instance.counter = p2Counter.value;
                 try { __instance.Update(); }
                 finally
                 {
-                    countdown.value = __instance.counter;
-                    __instance.counter = local;
+                    p2Counter.value = __instance.counter;
+                    __instance.counter = p1Value;
                 }
             }
             catch (Exception e) { Report("sun", e); }
@@ -322,25 +322,25 @@ namespace PeakSplitScreen
         {
             if (!__instance.Lit) return;
             // Worked out before Begin, from the state captured in the prefix.
-            bool refueled = !__state && __instance.fireHasStarted;
+            bool startedNow = !__state && __instance.fireHasStarted;
             if (!Begin()) return;
             try
             {
                 var character = Character.localCharacter;
-                var countdown = Counters.GetOrCreateValue(__instance);
+                var p2Counter = Counters.GetOrCreateValue(__instance);
                 // Player 2's buff timer is swapped in around the protection call, so the two
                 // players' timings do not reset each other.
-                float local = __instance._timebuffLastApplied;
-                __instance._timebuffLastApplied = countdown.value;
+                float p1Value = __instance._timebuffLastApplied;
+                __instance._timebuffLastApplied = p2Counter.value;
                 try { __instance.ApplyCampfireProtection(); }
                 finally
                 {
-                    countdown.value = __instance._timebuffLastApplied;
-                    __instance._timebuffLastApplied = local;
+                    p2Counter.value = __instance._timebuffLastApplied;
+                    __instance._timebuffLastApplied = p1Value;
                 }
                 // The one-time boost removes 0.2 injury and 0.2 anxiety, and only within
                 // moraleBoostRadius of a fire that started this frame.
-                if (refueled && Vector3.Distance(__instance.transform.position, character.Center) <= __instance.moraleBoostRadius)
+                if (startedNow && Vector3.Distance(__instance.transform.position, character.Center) <= __instance.moraleBoostRadius)
                 {
                     character.refs.afflictions.AdjustStatus(CharacterAfflictions.STATUSTYPE.Injury, -0.2f, false);
                     character.refs.afflictions.AdjustStatus(CharacterAfflictions.STATUSTYPE.Anxiety, -0.2f, false);
@@ -378,10 +378,10 @@ namespace PeakSplitScreen
 
         private static bool Touches(Collider c)
         {
-            var pair = SplitManager.P2Character;
+            var p2 = SplitManager.P2Character;
             // Compares roots, so any collider anywhere under player 2's hierarchy counts as
             // touching him.
-            return pair != null && ReferenceEquals(c.transform.root, pair.transform.root);
+            return p2 != null && ReferenceEquals(c.transform.root, p2.transform.root);
         }
     }
 }

@@ -51,17 +51,17 @@ namespace PeakSplitScreen
             foreach (var label in copy.GetComponentsInChildren<LocalizedText>(true))
                 UnityEngine.Object.DestroyImmediate(label);
 
-            var label_ = solo.GetComponentInChildren<TMPro.TMP_Text>(true);
-            var myLabel = copy.GetComponentInChildren<TMPro.TMP_Text>(true);
-            if (myLabel != null)
+            var soloLabel = solo.GetComponentInChildren<TMPro.TMP_Text>(true);
+            var copyLabel = copy.GetComponentInChildren<TMPro.TMP_Text>(true);
+            if (copyLabel != null)
             {
                 // Follow the capitalisation of the game's own label.
-                string source = label_ != null ? label_.text : "";
+                string source = soloLabel != null ? soloLabel.text : "";
                 // "PLAY SOLO" gives "PLAY SPLIT-SCREEN". Mixed case or an empty source keeps the
                 // label as written.
                 bool upper = source.Length > 0 && source == source.ToUpperInvariant();
                 bool lower = source.Length > 0 && source == source.ToLowerInvariant();
-                myLabel.text = upper ? Label.ToUpperInvariant() : lower ? Label.ToLowerInvariant() : Label;
+                copyLabel.text = upper ? Label.ToUpperInvariant() : lower ? Label.ToLowerInvariant() : Label;
             }
             copy.onClick.RemoveAllListeners();
             copy.onClick.AddListener(() =>
@@ -97,12 +97,12 @@ namespace PeakSplitScreen
             }
 
             FixLayout(solo, copy, parent);
-            FixIcons(copy, myLabel);
+            FixIcons(copy, copyLabel);
 
             SplitButton = copy;
             Plugin.Log.LogInfo("Menu: added split-screen button under '" + solo.name + "' (layout=" +
                 (parent.GetComponent<LayoutGroup>() != null ? parent.GetComponent<LayoutGroup>().GetType().Name : "none") + ", " +
-                $"nav={solo.navigation.mode}, label='{(myLabel != null ? myLabel.text : "?")}')");
+                $"nav={solo.navigation.mode}, label='{(copyLabel != null ? copyLabel.text : "?")}')");
         }
 
         /// <summary>Makes sure at least two player icons are shown on the copy,
@@ -115,14 +115,14 @@ namespace PeakSplitScreen
             if (icons == null || icons.childCount == 0) return;
 
             int active = 0;
-            Transform single = null;
+            Transform template = null;
             for (int i = 0; i < icons.childCount; i++)
             {
                 var icon = icons.GetChild(i);
-                if (icon.gameObject.activeSelf) { active++; if (single == null) single = icon; }
+                if (icon.gameObject.activeSelf) { active++; if (template == null) template = icon; }
             }
             // If no icon is active, the first child becomes the template to clone.
-            if (single == null) single = icons.GetChild(0);
+            if (template == null) template = icons.GetChild(0);
             for (int i = 0; i < icons.childCount && active < 2; i++)
             {
                 var icon = icons.GetChild(i);
@@ -131,7 +131,7 @@ namespace PeakSplitScreen
             // Clones are added only when switching on hidden icons gave fewer than two.
             for (; active < 2; active++)
             {
-                UnityEngine.Object.Instantiate(single, icons).gameObject.SetActive(true);
+                UnityEngine.Object.Instantiate(template, icons).gameObject.SetActive(true);
             }
 
             // Wider, so both icons have room.
@@ -154,24 +154,24 @@ namespace PeakSplitScreen
             // With a layout group, the sibling index alone places the copy.
             if (parent.GetComponent<LayoutGroup>() == null)
             {
-                float h0 = 0;
-                int si = solo.transform.GetSiblingIndex();
+                float spacing = 0;
+                int soloIndex = solo.transform.GetSiblingIndex();
                 for (int i = 0; i < parent.childCount; i++)
                 {
-                    // The solo button and the copy are skipped. h0 is the smallest vertical
+                    // The solo button and the copy are skipped. spacing is the smallest vertical
                     // distance from the solo button to another button. Distances of 1 or less are
                     // ignored, so buttons at the same height do not count.
-                    if (i == si || i == si + 1) continue;
+                    if (i == soloIndex || i == soloIndex + 1) continue;
                     var child = parent.GetChild(i) as RectTransform;
                     if (child == null || child.GetComponent<Button>() == null) continue;
-                    float center = Mathf.Abs(child.anchoredPosition.y - soloRect.anchoredPosition.y);
-                    if (center > 1 && (h0 == 0 || center < h0)) h0 = center;
+                    float distance = Mathf.Abs(child.anchoredPosition.y - soloRect.anchoredPosition.y);
+                    if (distance > 1 && (spacing == 0 || distance < spacing)) spacing = distance;
                 }
                 // With no other button, the spacing defaults to 1.2 times the solo button's
                 // height.
-                if (h0 == 0) h0 = soloRect.rect.height * 1.2f;
+                if (spacing == 0) spacing = soloRect.rect.height * 1.2f;
 
-                float step = h0 * 0.4f, pull = h0 * 0.55f;
+                float step = spacing * 0.4f, pull = spacing * 0.55f;
                 float oldY = soloRect.anchoredPosition.y;
                 for (int i = 0; i < parent.childCount; i++)
                 {
@@ -183,9 +183,9 @@ namespace PeakSplitScreen
                     else child.anchoredPosition += new Vector2(0, step);
                 }
                 // The copy goes halfway between the solo button's new y and the nearest button's
-                // new y. With h0 = 100: step 40, pull 55, so the copy sits at oldY - 57.5 inside a
+                // new y. With spacing = 100: step 40, pull 55, so the copy sits at oldY - 57.5 inside a
                 // gap of 195.
-                float yNew = (oldY + step + (oldY - h0 - pull)) * 0.5f;
+                float yNew = (oldY + step + (oldY - spacing - pull)) * 0.5f;
                 copyRect.anchoredPosition = new Vector2(soloRect.anchoredPosition.x - 12f, yNew);
                 // The copy is moved 12 units left and tilted 1.6 degrees.
                 copyRect.localRotation = Quaternion.Euler(0f, 0f, 1.6f);

@@ -301,8 +301,8 @@ namespace PeakSplitScreen
                 playing++;
                 Vector3 pos = e.tf.position;
                 // Loudness is predicted from the source's rolloff, not sampled.
-                float d1 = Loudness(e, Vector3.Distance(_ear1.position, pos));
-                float d2 = Loudness(e, Vector3.Distance(ear2.position, pos));
+                float gain1 = Loudness(e, Vector3.Distance(_ear1.position, pos));
+                float gain2 = Loudness(e, Vector3.Distance(ear2.position, pos));
                 if (e.blendCurve != null)
                 {
                     // The curve is read at P1's distance over maxDistance. For example, 10 units
@@ -310,16 +310,16 @@ namespace PeakSplitScreen
                     blend = Mathf.Clamp01(e.blendCurve.Evaluate(Vector3.Distance(_ear1.position, pos) / Mathf.Max(s.maxDistance, 0.01f)));
                 }
 
-                float total = d1 + d2;
+                float total = gain1 + gain2;
                 // Both listeners out of range; this also keeps the division below from being by
                 // zero.
                 if (total < 0.0001f)
                 {
                     continue;
                 }
-                // For example, d1 = 0.3 and d2 = 0.1 give frac2 = 0.25. InverseLerp gives 0.5, and
+                // For example, gain1 = 0.3 and gain2 = 0.1 give frac2 = 0.25. InverseLerp gives 0.5, and
                 // SmoothStep gives k = 0.5.
-                float frac2 = d2 / total;
+                float frac2 = gain2 / total;
                 // Separation fades in as P2's share of the total loudness goes from
                 // 10% to 40%.
                 float k = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.1f, 0.4f, frac2));
@@ -329,15 +329,15 @@ namespace PeakSplitScreen
                 }
 
                 // Loudness-weighted mix of both ears' sides, scaled by the 3D blend.
-                float pan = (d1 * Side(_ear1, pos) + d2 * Side(ear2, pos)) / total * blend;
+                float pan = (gain1 * Side(_ear1, pos) + gain2 * Side(ear2, pos)) / total * blend;
 
                 // Gain follows the louder listener, relative to the falloff P1 still
                 // gets from the remaining 3D blend.
-                float gain = Mathf.Lerp(1f, Mathf.Max(d1, d2), blend);
+                float gain = Mathf.Lerp(1f, Mathf.Max(gain1, gain2), blend);
                 // The part of the 3D blend left to Unity. At k = 1 the source becomes fully 2D and
                 // only the pan and gain set here apply.
-                float peak = blend * (1f - k);
-                float gainFalloff = Mathf.Lerp(1f, d1, peak);
+                float unityBlend = blend * (1f - k);
+                float gainFalloff = Mathf.Lerp(1f, gain1, unityBlend);
                 // The bases are read again each frame after Restore, so changes the game makes
                 // between frames become the new base.
                 e.baseVol = s.volume;
@@ -346,10 +346,10 @@ namespace PeakSplitScreen
                 e.baseBlend = blend;
                 e.basePan = s.panStereo;
                 // Divides out the falloff Unity still applies for P1, and never raises the volume
-                // above its base. For example, with blend 1, k 0.5, d1 0.2 and d2 0.6, gain is 0.6
+                // above its base. For example, with blend 1, k 0.5, gain1 0.2 and gain2 0.6, gain is 0.6
                 // and gainFalloff is 0.6, so the volume is unchanged.
                 s.volume = e.baseVol * Mathf.Clamp01(gain / Mathf.Max(gainFalloff, 0.0001f));
-                s.spatialBlend = peak;
+                s.spatialBlend = unityBlend;
                 // The pan is added to the source's own pan and kept in -1..1.
                 s.panStereo = Mathf.Clamp(e.basePan + pan * k, -1f, 1f);
                 e.setVol = s.volume;
@@ -358,11 +358,11 @@ namespace PeakSplitScreen
                 e.applied = true;
                 adjusted++;
                 // Debug: remember the source P2 hears most, for Status.
-                if (Plugin.DebugFakeGamepad.Value && k * d2 * e.baseVol > bestScore)
+                if (Plugin.DebugFakeGamepad.Value && k * gain2 * e.baseVol > bestScore)
                 {
-                    bestScore = k * d2 * e.baseVol;
+                    bestScore = k * gain2 * e.baseVol;
                     bestName = s.name + (s.clip != null ? "/" + s.clip.name : "") +
-                        " g1=" + d1.ToString("0.00") + " g2=" + d2.ToString("0.00") +
+                        " g1=" + gain1.ToString("0.00") + " g2=" + gain2.ToString("0.00") +
                         " vol=" + e.baseVol.ToString("0.00") + ">" + e.setVol.ToString("0.00") +
                         " pan=" + e.setPan.ToString("0.00") + " k=" + k.ToString("0.00");
                 }

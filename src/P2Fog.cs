@@ -395,7 +395,7 @@ internal static class P2Fog
         c.holder.transform.SetPositionAndRotation(anchor.position, anchor.rotation);
 
         var theirs = new List<Renderer>();
-        var originals = new List<GameObject>();
+        var clones = new List<GameObject>();
         if (parts != null)
         {
             foreach (ParticleSystem ps in parts)
@@ -407,20 +407,20 @@ internal static class P2Fog
                 if (nested) continue;
 
                 theirs.AddRange(ps.GetComponentsInChildren<Renderer>(true));
-                originals.Add(Clone(ps.gameObject, c.holder.transform));
+                clones.Add(Clone(ps.gameObject, c.holder.transform));
             }
         }
         if (quad != null)
         {
             theirs.Add(quad);
             GameObject q = Clone(quad.gameObject, c.holder.transform);
-            originals.Add(q);
+            clones.Add(q);
             c.quad = q.GetComponent<Renderer>();
         }
 
         var mine = new List<Renderer>();
         var all = new List<ParticleSystem>();
-        foreach (GameObject o in originals)
+        foreach (GameObject o in clones)
         {
             mine.AddRange(o.GetComponentsInChildren<Renderer>(true));
             all.AddRange(o.GetComponentsInChildren<ParticleSystem>(true));
@@ -642,15 +642,15 @@ internal static class P2Fog
 
         // Sun intensity is (2a − 1) × 0.5 × peak + storm, floored at 0.015. With a = 1, peak 2 and
         // full rain: 1 − 1.25 → 0.015.
-        float star = day.sun.color.a;
+        float sunAlpha = day.sun.color.a;
         float peak = Mathf.Lerp(day.currentProfile.sunIntensity, day.newProfile.sunIntensity, day.profileBlend);
-        day.sun.intensity = Mathf.Max(0.015f, (star * 2f - 1f) * 0.5f * peak + forPlayerTwo);
-        day.moon.intensity = Mathf.Max(0.015f, (1f - star * 2f) * 0.5f * peak + forPlayerTwo);
+        day.sun.intensity = Mathf.Max(0.015f, (sunAlpha * 2f - 1f) * 0.5f * peak + forPlayerTwo);
+        day.moon.intensity = Mathf.Max(0.015f, (1f - sunAlpha * 2f) * 0.5f * peak + forPlayerTwo);
         if (day.lensFlare != null)
         {
             _flareSaved = day.lensFlare.intensity;
             // Unlike the sun and moon, the flare has no floor.
-            day.lensFlare.intensity = (star - 0.5f) * 2f * day.lensFlareStr + forPlayerTwo;
+            day.lensFlare.intensity = (sunAlpha - 0.5f) * 2f * day.lensFlareStr + forPlayerTwo;
         }
     }
 
@@ -681,17 +681,17 @@ internal static class P2Fog
         // A lava renderer inside the main camera's hierarchy is carried onto Player 2's view for
         // this render and put back afterwards.
         MainCamera main = MainCamera.instance;
-        Transform other = lava.rend.transform;
-        if (main != null && other.IsChildOf(main.transform))
+        Transform lavaTransform = lava.rend.transform;
+        if (main != null && lavaTransform.IsChildOf(main.transform))
         {
-            _lavaPosSaved = other.position;
-            _lavaRotSaved = other.rotation;
+            _lavaPosSaved = lavaTransform.position;
+            _lavaRotSaved = lavaTransform.rotation;
             Transform from = main.transform;
             Transform to = cam.transform;
             // Keeps the renderer's pose relative to the camera, moved from the main camera onto
             // Player 2's.
-            other.SetPositionAndRotation(to.TransformPoint(from.InverseTransformPoint(other.position)),
-                to.rotation * (Quaternion.Inverse(from.rotation) * other.rotation));
+            lavaTransform.SetPositionAndRotation(to.TransformPoint(from.InverseTransformPoint(lavaTransform.position)),
+                to.rotation * (Quaternion.Inverse(from.rotation) * lavaTransform.rotation));
             _lavaMoved = true;
         }
     }

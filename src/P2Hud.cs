@@ -186,9 +186,9 @@ namespace PeakSplitScreen
 			SnapshotSingletons(); // must run while the clone is still under its inactive holder
 
 			// Reparented within player 2's context.
-			bool parentOff = SplitContext.Enter();
+			bool entered = SplitContext.Enter();
 			try { _clone.transform.SetParent(null, false); }
-			finally { if (parentOff) SplitContext.Exit(); }
+			finally { if (entered) SplitContext.Exit(); }
 			UnityEngine.Object.Destroy(holder);
 			// Start and later frames may still point statics at the clone, so the check repeats
 			// for ten more frames.
@@ -304,19 +304,19 @@ namespace PeakSplitScreen
 		/// <summary>
 		/// Copies a camera effect onto player 2's layer and moves the original onto player 1's.
 		/// </summary>
-		private static void Twin(GameObject original, int countedLayer, int uncountedLayer)
+		private static void Twin(GameObject original, int originalLayer, int twinLayer)
 		{
 			// Player 2's own objects get no copy, and neither do copies already made.
 			if (SplitManager.IsP2(original.transform) || EffectTwins.Contains(original)) return;
 			var twin = UnityEngine.Object.Instantiate(original);
 			twin.name = "SplitScreen P2 " + original.name;
-			twin.layer = uncountedLayer;
+			twin.layer = twinLayer;
 			// The copy starts with no weight.
 			var tv = twin.GetComponent<Volume>();
 			if (tv != null) tv.weight = 0f;
 			EffectTwins.Add(twin);
 			SplitExtras.AddRoot(twin);
-			Move(original, countedLayer);
+			Move(original, originalLayer);
 		}
 
 		private static void RestoreEffects()
@@ -404,11 +404,11 @@ namespace PeakSplitScreen
 		{
 			foreach (var name in ConfinedCanvases)
 			{
-				var old = gui.Find(name);
-				if (old == null) continue;
-				var viewport = new GameObject("SplitScreen Viewport", typeof(RectTransform)) { layer = old.gameObject.layer };
+				var canvas = gui.Find(name);
+				if (canvas == null) continue;
+				var viewport = new GameObject("SplitScreen Viewport", typeof(RectTransform)) { layer = canvas.gameObject.layer };
 				var rt = (RectTransform)viewport.transform;
-				rt.SetParent(old, false);
+				rt.SetParent(canvas, false);
 				rt.anchorMin = min;
 				rt.anchorMax = max;
 				// With zero offsets the viewport fills exactly the anchored fraction. The top
@@ -418,7 +418,7 @@ namespace PeakSplitScreen
 				var children = new List<Transform>();
 				// The children are copied to a list first, because reparenting while enumerating
 				// would change the collection.
-				foreach (Transform child in old) if (child != rt) children.Add(child);
+				foreach (Transform child in canvas) if (child != rt) children.Add(child);
 				foreach (var child in children) child.SetParent(rt, false);
 				Viewports.Add(rt);
 			}

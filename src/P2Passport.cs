@@ -37,7 +37,7 @@ internal static class P2Passport
         Customization.Type.Medal,
     };
 
-    private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
+    private const BindingFlags AnyStatic = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
 
     /// <summary>
     /// Counts nested scoped PassportManager calls, such as one patched method calling another, so
@@ -120,9 +120,9 @@ internal static class P2Passport
         try
         {
             h.Patch(m,
-                prefix    != null ? new HarmonyMethod(me.GetMethod(prefix, All)) : null,
-                postfix   != null ? new HarmonyMethod(me.GetMethod(postfix, All)) : null,
-                finalizer: finalizer != null ? new HarmonyMethod(me.GetMethod(finalizer, All)) : null);
+                prefix    != null ? new HarmonyMethod(me.GetMethod(prefix, AnyStatic)) : null,
+                postfix   != null ? new HarmonyMethod(me.GetMethod(postfix, AnyStatic)) : null,
+                finalizer: finalizer != null ? new HarmonyMethod(me.GetMethod(finalizer, AnyStatic)) : null);
         }
         catch (Exception e)
         {
@@ -257,13 +257,13 @@ internal static class P2Passport
         // Load player 2's saved cosmetics once for each new player 2.
         if (!ReferenceEquals(_loadedFor, SplitManager.P2Photon) && SplitManager.P2Photon != null)
         {
-            var svc0 = GameHandler.GetService<PersistentPlayerDataService>();
-            if (svc0 != null && Customization.Instance != null)
+            var svc = GameHandler.GetService<PersistentPlayerDataService>();
+            if (svc != null && Customization.Instance != null)
             {
                 // Recorded only after the service and Customization exist, so loading is retried
                 // on each tick until both are ready.
                 _loadedFor = SplitManager.P2Photon;
-                Load(svc0);
+                Load(svc);
             }
         }
         GivePassport();
@@ -295,10 +295,10 @@ internal static class P2Passport
             _seen = c;
             _seenAt = Time.time;
             // Remember the name of the item the game spawns in the player's hand.
-            var seed = UnityEngine.Object.FindAnyObjectByType<SpawnItemInHand>();
+            var spawner = UnityEngine.Object.FindAnyObjectByType<SpawnItemInHand>();
             // Null when nothing spawns an item in hand. No passport is then given to this
             // character.
-            _passportName = seed != null && seed.item != null ? seed.item.gameObject.name : null;
+            _passportName = spawner != null && spawner.item != null ? spawner.item.gameObject.name : null;
         }
         if (_passportName == null || ReferenceEquals(_givenTo, c)) return;
         if (Time.time - _seenAt < 3f || c.data == null || c.data.dead || c.data.passedOut) return;
@@ -309,10 +309,10 @@ internal static class P2Passport
 
         // The item is spawned inside player 2's context so that it lands in their hand. Exit only
         // runs if Enter succeeded.
-        bool e = SplitContext.Enter();
+        bool entered = SplitContext.Enter();
         try { c.refs.items.SpawnItemInHand(_passportName); }
         catch (Exception ex) { Plugin.Log.LogWarning($"Could not give player 2 a passport: {ex.Message}"); }
-        finally { if (e) SplitContext.Exit(); }
+        finally { if (entered) SplitContext.Exit(); }
 
         Plugin.Log.LogInfo($"Gave player 2 a passport ({_passportName}).");
     }
@@ -345,7 +345,7 @@ internal static class P2Passport
             // below.
             if (saved && !int.TryParse(parts[i].Trim(), out want)) want = -1;
 
-            var a = c.GetList(Order[i]);
+            var options = c.GetList(Order[i]);
             if (Order[i] == Customization.Type.Medal)
             {
                 // Only kept while all achievements are unlocked.
@@ -355,15 +355,15 @@ internal static class P2Passport
             {
                 // Falls back when the index is negative, out of range or locked. A missing list
                 // entry passes Unity's bool check, so its index is kept.
-                if (want < 0 || a == null || want >= a.Length || (a[want] && a[want].IsLocked))
+                if (want < 0 || options == null || want >= options.Length || (options[want] && options[want].IsLocked))
                     want = Order[i] == Customization.Type.Sash ? 0 : c.GetRandomUnlockedIndex(Order[i]);
                 idx[i] = want;
             }
         }
 
-        var all = svc.GetPlayerData(SplitManager.P2Photon.ActorNumber);
+        var playerData = svc.GetPlayerData(SplitManager.P2Photon.ActorNumber);
         // If player 2 has no customisation yet, a fresh object is filled in.
-        var data  = all.customizationData ?? new CharacterCustomizationData();
+        var data  = playerData.customizationData ?? new CharacterCustomizationData();
         data.currentSkin     = idx[0];
         data.currentAccessory= idx[1];
         data.currentEyes     = idx[2];
@@ -372,8 +372,8 @@ internal static class P2Passport
         data.currentHat      = idx[5];
         data.currentSash     = idx[6];
         data.currentMedal    = idx[7];
-        all.customizationData = data;
-        svc.SetPlayerData(SplitManager.P2Photon, all);
+        playerData.customizationData = data;
+        svc.SetPlayerData(SplitManager.P2Photon, playerData);
 
         // Random first picks are written straight away, so they persist into the next session.
         if (!saved) Save();
@@ -482,7 +482,7 @@ internal static class P2Passport
         var full = ((RectTransform)canvas.transform).rect.size;
         // The rect can be zero before the first layout pass; the reference size stands in until
         // then.
-        if (full.x < 1f || full.y < 1f) full = new Vector2(1280f, 720f);
+        if (full.x < 1f || full.y < 1f) full = new Vector2(ReferenceW, ReferenceH);
 
         var min = Vector2.zero;
         var max = Vector2.one;
@@ -595,8 +595,7 @@ internal static class P2Passport
             if (b != null) b.onClick.Invoke();
             else if (EventSystem.current != null)
             {
-                var ev = new PointerEventData(EventSystem.current);
-                ExecuteEvents.Execute(_selected.gameObject, ev, ExecuteEvents.pointerClickHandler);
+                ExecuteEvents.Execute(_selected.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
             }
             return;
         }

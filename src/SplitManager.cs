@@ -83,11 +83,11 @@ namespace PeakSplitScreen
 
         public static string Status()
         {
-            string st = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+            string scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
             Character p1 = Character.localCharacter;
             string s = string.Format(
                 "scene={0} offline={1} room={2} pads={3} p1={4}",
-                st,
+                scene,
                 PhotonNetwork.OfflineMode,
                 PhotonNetwork.CurrentRoom != null,
                 Gamepad.all.Count,
@@ -259,8 +259,8 @@ namespace PeakSplitScreen
             {
                 // The camera's right axis, flattened to the horizontal, is the first direction
                 // tried, so player 2 appears beside player 1 on screen.
-                Vector3 forward = Vector3.ProjectOnPlane((MainCamera.instance != null ? MainCamera.instance.transform : p1.transform).right, Vector3.up).normalized;
-                Vector3 pos = PickSpawn(p1, forward);
+                Vector3 right = Vector3.ProjectOnPlane((MainCamera.instance != null ? MainCamera.instance.transform : p1.transform).right, Vector3.up).normalized;
+                Vector3 pos = PickSpawn(p1, right);
 
                 GameObject charGo = NetSpawn("Character", pos, Quaternion.identity);
                 P2Character = charGo.GetComponent<Character>();
@@ -302,24 +302,24 @@ namespace PeakSplitScreen
         {
             Vector3 c = p1.Center;
             int mask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
-            // With right = (1,0,0), f2 = (0,0,1), the camera's forward. The order tries right,
+            // With right = (1,0,0), forward = (0,0,1), the camera's forward. The order tries right,
             // left, behind, ahead, then the four diagonals, all at 1.5 before any at 1.1.
-            Vector3 f2 = Vector3.Cross(right, Vector3.up);
-            Vector3[] dirs = new Vector3[] { right, -right, -f2, f2, (right - f2).normalized, (-right - f2).normalized, (right + f2).normalized, (f2 - right).normalized };
+            Vector3 forward = Vector3.Cross(right, Vector3.up);
+            Vector3[] dirs = new Vector3[] { right, -right, -forward, forward, (right - forward).normalized, (-right - forward).normalized, (right + forward).normalized, (forward - right).normalized };
             float[] dists = new float[] { 1.5f, 1.1f };
 
             for (int d = 0; d < dists.Length; d++)
             {
                 for (int i = 0; i < dirs.Length; i++)
                 {
-                    Vector3 far = c + dirs[i] * dists[d];
+                    Vector3 candidate = c + dirs[i] * dists[d];
                     // nothing solid between the two so the second one doesn't spawn inside the first
                     if (Physics.SphereCast(c + Vector3.up * 0.5f, 0.3f, dirs[i], out RaycastHit wall, dists[d] + 0.3f, mask, QueryTriggerInteraction.Ignore))
                     {
                         continue;
                     }
                     // Ground must lie between 1.5 above and 2.5 below the candidate point.
-                    if (!Physics.Raycast(far + Vector3.up * 1.5f, Vector3.down, out RaycastHit hit, 4f, mask, QueryTriggerInteraction.Ignore))
+                    if (!Physics.Raycast(candidate + Vector3.up * 1.5f, Vector3.down, out RaycastHit hit, 4f, mask, QueryTriggerInteraction.Ignore))
                     {
                         continue;
                     }
@@ -729,10 +729,10 @@ namespace PeakSplitScreen
             }
 
             // Saved before AddComponent so it can be put back afterwards.
-            MainCamera host = MainCamera.instance;
+            MainCamera previous = MainCamera.instance;
             P2MainCamera = go.AddComponent<MainCamera>();
             // the component registers itself as MainCamera.instance whatever camera we put it on
-            MainCamera.instance = host;
+            MainCamera.instance = previous;
 
             P2Cam = cam;
             Plugin.Log.LogInfo(string.Format("Created player 2 camera (overlay cameras in stack: {0}, target texture: {1}).", overlays, cam.targetTexture != null ? cam.targetTexture.name : "none"));
@@ -749,22 +749,22 @@ namespace PeakSplitScreen
                 {
                     return;
                 }
-                Character h = P2Character;
-                Vector3 look = h.data != null ? h.data.lookDirection : Vector3.zero;
+                Character p2 = P2Character;
+                Vector3 look = p2.data != null ? p2.data.lookDirection : Vector3.zero;
                 // With no usable look direction, the body's facing is used so LookRotation gets a
                 // nonzero vector.
                 if (look.sqrMagnitude < 0.0001f)
                 {
-                    look = h.transform.forward;
+                    look = p2.transform.forward;
                 }
-                bool p2Down = h.data != null && (h.data.fullyPassedOut || h.data.dead);
+                bool p2Down = p2.data != null && (p2.data.fullyPassedOut || p2.data.dead);
                 Quaternion rot = Quaternion.LookRotation(look);
                 // a downed player 2 watches from behind player 1, or from where they fell once
                 // player 1 is down too
                 Character p1 = SplitContext.Active ? null : Character.localCharacter;
                 // Spectating needs player 1 to be up, distinct from player 2, and read outside
                 // SplitContext.
-                bool spec = p2Down && p1 != null && p1 != h && p1.data != null && !p1.data.dead && !p1.data.fullyPassedOut;
+                bool spec = p2Down && p1 != null && p1 != p2 && p1.data != null && !p1.data.dead && !p1.data.fullyPassedOut;
                 P2Spec = spec ? p1 : null;
                 Vector3 pos;
                 if (spec)
@@ -776,11 +776,11 @@ namespace PeakSplitScreen
                 else if (p2Down)
                 {
                     // player 1 is down as well: watch from where player 2 fell
-                    pos = h.Center - look.normalized * 3.0f + Vector3.up * 0.75f;
+                    pos = p2.Center - look.normalized * 3.0f + Vector3.up * 0.75f;
                 }
                 else
                 {
-                    pos = h.GetCameraPos(-0.5f);
+                    pos = p2.GetCameraPos(-0.5f);
                 }
                 P2Cam.transform.SetPositionAndRotation(pos, rot);
             }
