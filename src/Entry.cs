@@ -31,7 +31,7 @@ public static class Entry
             PerView.Patch(H);
             // log every SpawnMyPlayerCharacter attempt, with what may block it
             H.Patch(AccessTools.Method(typeof(CharacterSpawner), nameof(CharacterSpawner.SpawnMyPlayerCharacter)),
-                prefix: new HarmonyMethod(typeof(Entry), nameof(LogSpawn)));
+                prefix: new HarmonyMethod(typeof(Entry), nameof(BeforeSpawn)));
             // Test-only hooks are decided here, once; turning test mode on later adds none of
             // them.
             if (Runner.AutoTestWanted)
@@ -148,7 +148,7 @@ public static class Entry
     }
 
     // seats two and up get their own elevator spot; then log what the game sees
-    private static void LogSpawn(CharacterSpawner __instance,
+    private static void BeforeSpawn(CharacterSpawner __instance,
         CharacterSpawner.SpawnFlavor spawnFlavor, ref Transform spawnOverride)
     {
         if (!Split.Active)
@@ -162,10 +162,10 @@ public static class Entry
             // spawn.
             spawnOverride = AirportElevators.SpotFor(Ctx.Cur) ?? spawnOverride;
         }
-        var cs = Traverse.Create(__instance);
+        var spawner = Traverse.Create(__instance);
         Debug.Log($"[SplitScreen] spawn as player {Ctx.Cur}: actor {Photon.Pun.PhotonNetwork.LocalPlayer?.ActorNumber}, " +
-            $"hasSpawnedPlayer {cs.Field("hasSpawnedPlayer").GetValue()}, " +
-            $"canSpawn {cs.Property("CanSpawnCharacters").GetValue()}, " +
+            $"hasSpawnedPlayer {spawner.Field("hasSpawnedPlayer").GetValue()}, " +
+            $"canSpawn {spawner.Property("CanSpawnCharacters").GetValue()}, " +
             $"localCharacter {(Character.localCharacter ? Character.localCharacter.name : "none")}");
     }
 }
@@ -179,7 +179,7 @@ internal static class AirportElevators
     /// Indexed by seat, so seats run from 0 to 4; each spot is parented to a lift and goes with its
     /// level.
     /// </summary>
-    private static readonly Transform[] spots = new Transform[5];
+    private static readonly Transform[] spots = new Transform[Split.MaxPlayers + 1];
 
     internal static Transform SpotFor(int seat)
     {

@@ -34,7 +34,7 @@ namespace PeakSplitScreen
             // for that seat. A failing slot is reported and skipped, and the other slots still
             // switch.
             foreach (var s in slots)
-                try { s.V[Cur] = s.Get(); s.Set(s.V[who]); }
+                try { s.Values[Cur] = s.Get(); s.Set(s.Values[who]); }
                 catch (Exception e) { Patches.Report("switching " + s.Name, e); }
             // Cur changes only after every slot has been swapped, so a setter that calls back in
             // still compares against the seat being left.
@@ -47,7 +47,7 @@ namespace PeakSplitScreen
         {
             // The live field is overwritten at once with the entry for the current seat, so the
             // array must already hold that seat's value.
-            var s = new Slot { Name = name, Get = get, Set = set, V = values, View = view, Inst = inst };
+            var s = new Slot { Name = name, Get = get, Set = set, Values = values, View = view, Inst = inst };
             set(values[Cur]);
             slots.Add(s);
         }
@@ -95,10 +95,10 @@ namespace PeakSplitScreen
         {
             for (int j = 0; j < fields.Count; j++)
             {
-                var v = new object[5];
+                var v = new object[Split.MaxPlayers + 1];
                 // values is indexed by seat and values[1] must be set. A seat whose row is null
                 // shares seat 1's object.
-                for (int i = 1; i <= 4; i++) v[i] = values[i] != null ? values[i][j] : values[1][j];
+                for (int i = 1; i <= Split.MaxPlayers; i++) v[i] = values[i] != null ? values[i][j] : values[1][j];
                 AddField(fields[j], v, true);
             }
         }
@@ -115,11 +115,11 @@ namespace PeakSplitScreen
             {
                 var f = AccessTools.Field(inst.GetType(), names[i]);
                 if (f == null) { Debug.LogWarning("[SplitScreen] spawner field missing: " + names[i]); continue; }
-                var v = new object[5];
+                var v = new object[Split.MaxPlayers + 1];
                 // Seat 1 is live here, so this is seat 1's own value and Add writes it back
                 // unchanged.
                 v[1] = f.GetValue(inst);
-                for (int k = 2; k <= 4; k++) v[k] = fresh[i];
+                for (int k = 2; k <= Split.MaxPlayers; k++) v[k] = fresh[i];
                 Add("spawner." + f.Name, () => f.GetValue(inst), x => f.SetValue(inst, x), v, false, inst: true);
             }
         }
@@ -159,7 +159,7 @@ namespace PeakSplitScreen
         }
 
         static readonly List<Slot> slots = new List<Slot>();
-        sealed class Slot { public Func<object> Get; public Action<object> Set; public object[] V; public bool View, Inst; public string Name; }
+        sealed class Slot { public Func<object> Get; public Action<object> Set; public object[] Values; public bool View, Inst; public string Name; }
 
         internal static bool Reentry;
 
@@ -304,14 +304,14 @@ namespace PeakSplitScreen
                     }
                     catch { skip++; }
                 }
-                foreach (var n in AllNested(t))
+                foreach (var nested in AllNested(t))
                 {
-                    var self = n.GetField("<>4__this", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                    var mn = n.GetMethod("MoveNext", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                    var self = nested.GetField("<>4__this", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                    var mn = nested.GetMethod("MoveNext", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     // A missing this-field is still stored as null. Such a coroutine then runs as
                     // whichever seat is live when it first steps.
-                    if (mn == null || !typeof(IEnumerator).IsAssignableFrom(n) || n.IsGenericTypeDefinition) continue;
-                    iterSelf[n] = self;
+                    if (mn == null || !typeof(IEnumerator).IsAssignableFrom(nested) || nested.IsGenericTypeDefinition) continue;
+                    iterSelf[nested] = self;
                     try { h.Patch(mn, M(nameof(PreIter)), null, null, M(nameof(Fin))); ok++; } catch { skip++; }
                 }
             }
@@ -404,7 +404,7 @@ namespace PeakSplitScreen
         static readonly string[] TimerNames = { "counter", "timeSinceLastTick", "hasBeenActiveFor", "beenBurningFor", "_life" };
 
         // Per-fixture state and accumulated time for the guest seats.
-        static readonly Dictionary<Type, (FieldInfo f, bool acc)[]> timers = new Dictionary<Type, (FieldInfo, bool)[]>();
+        static readonly Dictionary<Type, (FieldInfo f, bool isTimer)[]> timers = new Dictionary<Type, (FieldInfo, bool)[]>();
         static readonly Dictionary<(int inst, int seat, int i), object> seatTimers = new Dictionary<(int, int, int), object>();
         static readonly Dictionary<MethodBase, HarmonyLib.FastInvokeHandler> fastCall = new Dictionary<MethodBase, HarmonyLib.FastInvokeHandler>();
         static readonly object[] noArgs = new object[0];
@@ -471,18 +471,18 @@ namespace PeakSplitScreen
             try
             {
                 if (!Split.Active || Ctx.Reentry || !iterSelf.TryGetValue(__instance.GetType(), out var selfField)) return;
-                if (!iterSeat.TryGetValue(__instance, out var got))
+                if (!iterSeat.TryGetValue(__instance, out var seat))
                 {
                     // A coroutine started by a guest stays the guest's; otherwise it belongs to its component's owner.
                     var owner = OwnerObject(selfField?.GetValue(__instance));
                     // The seat is fixed the first time the coroutine steps and reused on every
                     // later step, whoever is live then. Weak keys let finished coroutines be
                     // collected.
-                    got = Ctx.Cur >= 2 ? Ctx.Cur : owner ? (object)Owners.Of(owner) : Ctx.Cur;
-                    iterSeat.Add(__instance, got);
-                    if ((int)got >= 2) Debug.Log($"[SplitScreen] coroutine for player {got}: " + __instance.GetType().Name);
+                    seat = Ctx.Cur >= 2 ? Ctx.Cur : owner ? Owners.Of(owner) : Ctx.Cur;
+                    iterSeat.Add(__instance, seat);
+                    if ((int)seat >= 2) Debug.Log($"[SplitScreen] coroutine for player {seat}: " + __instance.GetType().Name);
                 }
-                Ctx.Enter((int)got);
+                Ctx.Enter((int)seat);
             }
             catch (Exception e) { Report("PreIter " + __instance?.GetType().Name, e); }
         }
@@ -508,8 +508,8 @@ namespace PeakSplitScreen
             {
                 // Missing names, statics, and types other than float, bool and int are dropped, so
                 // a fixture may have no per-seat fields at all.
-                timers[t] = tm = TimerNames.Select(n => (f: AccessTools.Field(t, n), acc: true))
-                    .Concat(SeatStateNames.Select(n => (f: AccessTools.Field(t, n), acc: false)))
+                timers[t] = tm = TimerNames.Select(n => (f: AccessTools.Field(t, n), isTimer: true))
+                    .Concat(SeatStateNames.Select(n => (f: AccessTools.Field(t, n), isTimer: false)))
                     .Where(x => x.f != null && !x.f.IsStatic && (x.f.FieldType == typeof(float) || x.f.FieldType == typeof(bool) || x.f.FieldType == typeof(int))).ToArray();
             }
             // The handler calls the wrapped method, so Pre, this postfix and Fin run for every
@@ -517,7 +517,7 @@ namespace PeakSplitScreen
             if (!fastCall.TryGetValue(__originalMethod, out var orig))
                 fastCall[__originalMethod] = orig = HarmonyLib.MethodInvoker.GetHandler((MethodInfo)__originalMethod, true);
 
-            int here = __instance.GetInstanceID();
+            int fixtureId = __instance.GetInstanceID();
             var mine = new object[tm.Length];
             for (int i = 0; i < tm.Length; i++) mine[i] = tm[i].f.GetValue(__instance);
 
@@ -534,12 +534,12 @@ namespace PeakSplitScreen
                     // true, seat 2 starts at 2.5 and false. Later runs resume from what that seat
                     // left.
                     for (int i = 0; i < tm.Length; i++)
-                        tm[i].f.SetValue(__instance, seatTimers.TryGetValue((here, p, i), out var v) ? v : (tm[i].acc ? mine[i] : Activator.CreateInstance(tm[i].f.FieldType)));
+                        tm[i].f.SetValue(__instance, seatTimers.TryGetValue((fixtureId, p, i), out var v) ? v : (tm[i].isTimer ? mine[i] : Activator.CreateInstance(tm[i].f.FieldType)));
                     // A throwing repeat is logged and the next seat still runs. Seat 1 is restored
                     // before the seat's values are stored for its next run.
                     try { Ctx.Enter(p); orig(__instance, noArgs); }
                     catch (Exception e) { Debug.LogWarning($"[SplitScreen] {t.Name} for player {p}: {e.InnerException?.Message ?? e.Message}"); }
-                    finally { Ctx.Enter(1); for (int i = 0; i < tm.Length; i++) seatTimers[(here, p, i)] = tm[i].f.GetValue(__instance); }
+                    finally { Ctx.Enter(1); for (int i = 0; i < tm.Length; i++) seatTimers[(fixtureId, p, i)] = tm[i].f.GetValue(__instance); }
                 }
             }
             finally { for (int i = 0; i < tm.Length; i++) tm[i].f.SetValue(__instance, mine[i]); Ctx.Reentry = false; }

@@ -427,13 +427,13 @@ public partial class Runner : MonoBehaviour
         // is 3.2 lines tall.
         var size = Mathf.Max(16, Screen.height / 30);
         // Created here because GUI.skin is only usable inside OnGUI.
-        text ??= new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleCenter, wordWrap = true };
-        text.fontSize = size;
+        style ??= new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleCenter, wordWrap = true };
+        style.fontSize = size;
         var box = new Rect(Screen.width * 0.2f, Screen.height * 0.08f, Screen.width * 0.6f, size * 3.2f);
         GUI.color = new Color(0, 0, 0, 0.8f);
         GUI.DrawTexture(box, Texture2D.whiteTexture);
         GUI.color = Color.white;
-        GUI.Label(box, "CONTROLLERS\n" + hint, text);
+        GUI.Label(box, "CONTROLLERS\n" + hint, style);
     }
 
     // The backpack whose filled slots are counted: a wearer's bag (AutoTest keeps one across its

@@ -28,7 +28,7 @@ namespace PeakSplitScreen
         Step step = Step.Idle;
         int beganFrame;
         Button solo;
-        GUIStyle text;
+        GUIStyle style;
         BaseInputModule menuInput;
 
         internal void BeginSetup(Button soloButton)

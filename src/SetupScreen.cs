@@ -12,7 +12,7 @@ internal class SetupScreen : MonoBehaviour
     private int page;
     private List<Gamepad> joined;
     private bool vertical;
-    private GUIStyle text;
+    private GUIStyle style;
 
     internal static void Show(int page, List<Gamepad> joined, bool vertical)
     {
@@ -35,20 +35,19 @@ internal class SetupScreen : MonoBehaviour
 
     private void OnGUI()
     {
-        var size = Mathf.Max(16, Screen.height / 30);
-        text ??= new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleCenter, wordWrap = true };
-        text.fontSize = size;
+        style ??= new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleCenter, wordWrap = true };
+        style.fontSize = Mathf.Max(16, Screen.height / 30);
         var box = new Rect(Screen.width * 0.25f, Screen.height * 0.2f, Screen.width * 0.5f, Screen.height * 0.6f);
         GUI.color = new Color(0, 0, 0, 0.85f);
         GUI.DrawTexture(box, Texture2D.whiteTexture);
         GUI.color = Color.white;
-        GUI.Label(box, string.Join("\n", page == 1 ? Joining() : Layout()), text);
+        GUI.Label(box, string.Join("\n", page == 1 ? Joining() : Layout()), style);
     }
 
     private List<string> Joining()
     {
         var lines = new List<string> { "SPLIT THE SCREEN" };
-        for (int seat = 1; seat <= 4; seat++)
+        for (int seat = 1; seat <= Split.MaxPlayers; seat++)
             lines.Add(seat <= joined.Count ? $"Player {seat}: {joined[seat - 1].displayName}" : $"Player {seat}: press A to join");
         lines.Add(joined.Count >= 2 ? "Player 1: press Start to continue" : "Two players are needed");
         lines.Add("B or Escape: close");

@@ -58,7 +58,7 @@ internal static class Split {
     private static PlayerInput playerInput;
 
     private static int repairing;          // bit per seat whose controller needs picking again
-    private static float viewHeldSince = -1f; // when select was first seen down while idle
+    private static float selectHeldSince = -1f; // when select was first seen down while idle
 
     // The spawner's spawn state, and what it is reset to.
     private static readonly string[] SpawnerFields = { "hasSpawnedPlayer", "isSpawningPlayer", "waitingForIslandInit", "_timeLastLocalSpawnStarted", "_frameMapHandlerStarted" };
@@ -98,8 +98,6 @@ internal static class Split {
         requested = true;
     }
 
-    // ---------------------------------------------------------------------- tick
-
     // The stamina bar's upright layout is logged once.
     internal static bool LoggedBar;
     internal const float NarrowSlots = 0.62f;
@@ -119,8 +117,6 @@ internal static class Split {
     // What the hints under the slot row should say for whoever is asking.
     internal static string RepairText =>
         Active && repairing != 0 ? string.Format("Player {0}: press A on your controller", NextMissing()) : null;
-
-    // ------------------------------------------------------------------ start
 
     internal static int P1Actor => Actor[1];
 
@@ -178,8 +174,6 @@ internal static class Split {
         return 0;
     }
 
-    // ----------------------------------------------------------------- input
-
     private static void Begin()
     {
         Room room = PhotonNetwork.CurrentRoom;
@@ -212,7 +206,7 @@ internal static class Split {
 
         // The room's callback targets are told of each join by hand, as a real join would tell
         // them.
-        var inInterval = (IEnumerable)AccessTools.Field(typeof(LoadBalancingClient), "InRoomCallbackTargets")
+        var roomCallbackTargets = (IEnumerable)AccessTools.Field(typeof(LoadBalancingClient), "InRoomCallbackTargets")
             .GetValue(PhotonNetwork.NetworkingClient);
         for (int seat = 2; seat <= Count; seat++)
         {
@@ -220,7 +214,7 @@ internal static class Split {
             // The list is copied first, so a target that registers or unregisters during its
             // callback cannot break the loop. Each target's exception is caught, so one failure
             // does not keep the others from hearing of the join.
-            foreach (var target in inInterval.Cast<IInRoomCallbacks>().ToList())
+            foreach (var target in roomCallbackTargets.Cast<IInRoomCallbacks>().ToList())
                 try { target.OnPlayerEnteredRoom(players[seat]); }
                 catch (Exception e) { Debug.LogWarning(string.Format("[SplitScreen] {0} on join of player {1}: {2}", target.GetType().Name, seat, e.Message)); }
         }
@@ -269,12 +263,12 @@ internal static class Split {
                 // 2D sources are not positioned by distance, so moving them would change nothing.
                 if (!audio || !source.isPlaying || audio.spatialBlend <= 0f) continue;
 
-                Vector3 atCamera = audio.transform.position;
+                Vector3 current = audio.transform.position;
                 // The game moves a source only when it wants a new position. If the source still
                 // stands where it was placed last frame, it has not been moved since, so its real
                 // position is the one remembered. Otherwise the game moved it, and the current
                 // position is the real one.
-                Vector3 given = heard.TryGetValue(audio, out var last) && (last.placed - atCamera).sqrMagnitude < 1e-6f ? last.given : atCamera;
+                Vector3 given = heard.TryGetValue(audio, out var last) && (last.placed - current).sqrMagnitude < 1e-6f ? last.given : current;
                 int who = NearestSeat(given);
                 Transform view = cams[who].transform;
                 // The offset from the chosen seat's camera is put into that camera's local frame,
@@ -394,8 +388,6 @@ internal static class Split {
             Ctx.SetInstanceFields(spawner, SpawnerFields, SpawnerFresh);
     }
 
-    // ------------------------------------------------------------ restore
-
     // Player one's input is held to their own pad: the game's actions asset listens to it
     // alone and the PlayerInput no longer switches control schemes by itself.
 
@@ -448,12 +440,12 @@ internal static class Split {
             // 14.
             for (int seat = 1; seat <= Count; seat++) if (pads[seat] == null || !pads[seat].added) gone |= 1 << seat;
             bool held = Gamepad.all.Any(p => p.selectButton.isPressed);
-            if (!held) viewHeldSince = -1f;
-            else if (viewHeldSince < 0f) viewHeldSince = Time.realtimeSinceStartup;
+            if (!held) selectHeldSince = -1f;
+            else if (selectHeldSince < 0f) selectHeldSince = Time.realtimeSinceStartup;
             // Holding select for two seconds asks every player to pick their controller again.
-            if (held && Time.realtimeSinceStartup - viewHeldSince > 2f)
+            if (held && Time.realtimeSinceStartup - selectHeldSince > 2f)
             {
-                viewHeldSince = float.MaxValue;
+                selectHeldSince = float.MaxValue;
                 int all = 0;
                 for (int seat = 1; seat <= Count; seat++) all |= 1 << seat;
                 StartRepair(all, "refresh asked for");
@@ -465,22 +457,22 @@ internal static class Split {
         // Wait a frame after each change, so one press is not counted twice.
         if (Time.frameCount <= repairBegan + 1) return;
 
-        int seat2 = NextMissing();
+        int waitingSeat = NextMissing();
         foreach (var pad in Gamepad.all)
         {
             if (!pad.buttonSouth.wasPressedThisFrame) continue;
             bool taken = false;
             // A pad already held by a seat not under repair cannot be taken. Pads of seats still
             // waiting can be.
-            for (int i = 1; i <= Count; i++) if (i != seat2 && (repairing & (1 << i)) == 0 && pads[i] == pad) taken = true;
+            for (int i = 1; i <= Count; i++) if (i != waitingSeat && (repairing & (1 << i)) == 0 && pads[i] == pad) taken = true;
             if (taken) continue;
 
-            pads[seat2] = pad;
-            repairing &= ~(1 << seat2);
+            pads[waitingSeat] = pad;
+            repairing &= ~(1 << waitingSeat);
             // Seat one listens through the game's global asset and PlayerInput, so it is pinned
             // rather than given devices directly.
-            if (seat2 == 1) PinPlayer1(); else actions[seat2].devices = new[] { (InputDevice)pad };
-            Debug.Log(string.Format("[SplitScreen] player {0} now on {1}", seat2, pad.displayName));
+            if (waitingSeat == 1) PinPlayer1(); else actions[waitingSeat].devices = new[] { (InputDevice)pad };
+            Debug.Log(string.Format("[SplitScreen] player {0} now on {1}", waitingSeat, pad.displayName));
             repairBegan = Time.frameCount; // one at a time is enough
             return;
         }
@@ -493,9 +485,9 @@ internal static class Split {
         return 0;
     }
 
-    private static void StartRepair(int who, string why)
+    private static void StartRepair(int seats, string why)
     {
-        repairing = who;
+        repairing = seats;
         repairBegan = Time.frameCount;
         Debug.Log(string.Format("[SplitScreen] {0}: pairing again from player {1}", why, NextMissing()));
     }
@@ -554,16 +546,16 @@ internal static class Split {
         var mover = Singleton<MainCameraMovement>.Instance;
         // The rig root is the camera mover when the camera hangs under it. Otherwise the camera's
         // own object is the root.
-        GameObject arms = mover && cam.transform.IsChildOf(mover.transform)
+        GameObject rig = mover && cam.transform.IsChildOf(mover.transform)
             ? mover.gameObject : cam.gameObject;
-        var heads = new List<GameObject> { arms, gui.gameObject };
+        var heads = new List<GameObject> { rig, gui.gameObject };
         // A mover outside the rig is copied as a head of its own.
-        if (mover && !mover.transform.IsChildOf(arms.transform)) heads.Add(mover.gameObject);
+        if (mover && !mover.transform.IsChildOf(rig.transform)) heads.Add(mover.gameObject);
 
         DropPersistentClones();
         // Heads from this index on are extra singletons. Their copies go into persistentClones and
         // are destroyed on rebuild or stop.
-        int transitionsAt = heads.Count;
+        int extrasFrom = heads.Count;
 
         foreach (var extra in new Component[] { GamefeelHandler.instance, Transitions.instance })
             if (extra && !heads.Any(r => extra.transform.IsChildOf(r.transform))) heads.Add(extra.gameObject);
@@ -571,16 +563,16 @@ internal static class Split {
         var inter = Interaction.instance;
         // Interaction is not instantiated. It gets a bare component copy, and its statics are
         // collected like the heads'.
-        bool hasLobby = inter && !heads.Any(r => inter.transform.IsChildOf(r.transform));
+        bool copyInteraction = inter && !heads.Any(r => inter.transform.IsChildOf(r.transform));
 
-        var fields = Ctx.ComponentStatics(heads.Select(r => r.transform).Concat(hasLobby ? new[] { inter.transform } : Array.Empty<Transform>()));
+        var fields = Ctx.ComponentStatics(heads.Select(r => r.transform).Concat(copyInteraction ? new[] { inter.transform } : Array.Empty<Transform>()));
         var values = new object[MaxPlayers + 1][];
         values[1] = fields.Select(f => f.GetValue(null)).ToArray();
 
         cams[1] = cam.GetComponent<Camera>();
         hudFrames.Clear();
         HudTo(gui.gameObject, 1, cams[1]);
-        for (int index = transitionsAt; index < heads.Count; index++) HudTo(heads[index], 1, cams[1]);
+        for (int index = extrasFrom; index < heads.Count; index++) HudTo(heads[index], 1, cams[1]);
         PerView.SetSeatObjects(1, heads);
 
         // The heads are copied one seat at a time, with the statics emptied first, so the
@@ -597,7 +589,7 @@ internal static class Split {
                     copy.name = r.name + " (Player " + seat + ")";
                     return copy;
                 }).ToList();
-                if (hasLobby) roots.Add(CopyComponent(inter, seat));
+                if (copyInteraction) roots.Add(CopyComponent(inter, seat));
                 foreach (var r in roots) Owners.Roots[r.transform] = seat;
                 // The statics now hold this seat's copies.
                 values[seat] = fields.Select(f => f.GetValue(null)).ToArray();
@@ -611,7 +603,7 @@ internal static class Split {
                 foreach (var listener in roots[0].GetComponentsInChildren<AudioListener>(true)) listener.enabled = false;
 
                 HudTo(roots[1], seat, cams[seat]);
-                for (int index = transitionsAt; index < heads.Count; index++)
+                for (int index = extrasFrom; index < heads.Count; index++)
                 {
                     HudTo(roots[index], seat, cams[seat]);
                     persistentClones.Add(roots[index]);
