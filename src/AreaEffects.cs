@@ -27,7 +27,7 @@ internal static class AreaEffects
 
         // Bugfix.LateUpdate runs as the player its target character belongs to.
         h.Patch(AccessTools.Method(typeof(Bugfix), "LateUpdate"),
-            prefix: M(nameof(AsTickHost)), finalizer: M(nameof(Back)));
+            prefix: M(nameof(AsTickHost)), finalizer: M(nameof(RestoreSeat)));
     }
 
     private static void ForOthers(Action run)
@@ -90,7 +90,7 @@ internal static class AreaEffects
 
     private static void AsTickHost(Bugfix __instance, out int __state)
     {
-        // Set before any early return, so Back always has a seat to compare against.
+        // Set before any early return, so RestoreSeat always has a seat to compare against.
         __state = Ctx.Cur;
         if (!Split.Active || Ctx.Reentry) return;
         Character host = tickHost(__instance);
@@ -99,12 +99,12 @@ internal static class AreaEffects
         if (seat > 0 && seat != Ctx.Cur) Ctx.Enter(seat);
     }
 
-    private static Exception Back(int __state, Exception __exception)
+    private static Exception RestoreSeat(int __state, Exception __exception)
     {
         // This finalizer runs even when LateUpdate throws. Returning __exception rethrows it, and
         // a failure to restore is reported so it does not replace that exception.
         try { if (Ctx.Cur != __state) Ctx.Enter(__state); }
-        catch (Exception e) { Patches.Report("AreaEffects.Back", e); }
+        catch (Exception e) { Patches.Report("AreaEffects.RestoreSeat", e); }
         return __exception;
     }
 }

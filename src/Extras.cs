@@ -12,7 +12,7 @@ namespace PeakSplitScreen;
 internal static class Extras
 {
     // Counts how many sounds were played as each seat, for the automated test.
-    internal static readonly int[] SoundsBySeat = new int[5];
+    internal static readonly int[] SoundsBySeat = new int[Split.MaxPlayers + 1];
 
     /// <summary>
     /// Resolved once in Patch and called by reflection from PreWheel.

@@ -127,10 +127,10 @@ internal static class Menu
         // solo included.
         var column = buttons.Where(x => x.transform != ours && x.gameObject.activeInHierarchy
             && Mathf.Abs(x.transform.position.x - soloPos.x) < soloWidth * 1.5f).ToList();
-        var below = column.Select(x => x.transform.position.y - soloPos.y).Where(dy => dy > 1f).ToList();
+        var above = column.Select(x => x.transform.position.y - soloPos.y).Where(dy => dy > 1f).ToList();
         // the step is the distance to the nearest button above, else the solo's own height plus a margin
-        float step = below.Count > 0
-            ? below.Min()
+        float step = above.Count > 0
+            ? above.Min()
             : ((RectTransform)solo.transform).rect.height * solo.transform.lossyScale.y * 1.1f;
         // One unit of tolerance catches buttons level with the solo. Solo at y 100 and nearest
         // above at 160: step 60, everything from 100 up moves 60, and ours takes 100.

@@ -26,8 +26,8 @@ namespace PeakSplitScreen
         /// Indexed directly by seat number. The loops here run from 1, so five slots hold seats 1
         /// to 4.
         /// </summary>
-        private static readonly List<Renderer>[] seatRenderers = new List<Renderer>[5];
-        private static readonly List<Volume>[] seatVolumes = new List<Volume>[5];
+        private static readonly List<Renderer>[] seatRenderers = new List<Renderer>[Split.MaxPlayers + 1];
+        private static readonly List<Volume>[] seatVolumes = new List<Volume>[Split.MaxPlayers + 1];
         /// <summary>
         /// What Begin switched off for the current camera. Restore switches it back on.
         /// </summary>
@@ -58,22 +58,22 @@ namespace PeakSplitScreen
         /// <summary>
         /// Indexed by [owner seat, viewing seat]. Nothing here ever clears it.
         /// </summary>
-        internal static readonly bool[,] GhostSeen = new bool[5, 5];
+        internal static readonly bool[,] GhostSeen = new bool[Split.MaxPlayers + 1, Split.MaxPlayers + 1];
         /// <summary>
         /// Ghost transforms turned towards the current camera, with the rotation each had before.
         /// </summary>
         private static readonly List<(Transform t, Quaternion q)> turned = new List<(Transform, Quaternion)>();
 
         // A local player's body, with the materials whose ghosting is set for each camera.
-        private sealed class Body { internal HideTheBody h; internal Material[] mats; internal int ghost = -1; }
+        private sealed class Body { internal HideTheBody hider; internal Material[] mats; internal int ghost = -1; }
         private static readonly Dictionary<Character, Body> bodies = new Dictionary<Character, Body>();
         private static readonly AccessTools.FieldRef<HideTheBody, Character> bodyChar = AccessTools.FieldRefAccess<HideTheBody, Character>("character");
 
         private static readonly AccessTools.FieldRef<ItemRenderFeatureManager, ScriptableRendererFeature> featureOf =
             AccessTools.FieldRefAccess<ItemRenderFeatureManager, ScriptableRendererFeature>("rendererFeature");
-        private static readonly Dictionary<ItemRenderFeatureManager, int> featureOn = new Dictionary<ItemRenderFeatureManager, int>();
+        private static readonly Dictionary<ItemRenderFeatureManager, int> featureSeat = new Dictionary<ItemRenderFeatureManager, int>();
         private static readonly HashSet<ScriptableRendererFeature> features = new HashSet<ScriptableRendererFeature>();
-        private static readonly float[] fall = new float[5], pass = new float[5];
+        private static readonly float[] fall = new float[Split.MaxPlayers + 1], pass = new float[Split.MaxPlayers + 1];
 
         private static HarmonyMethod M(string name) => new HarmonyMethod(typeof(PerView), name);
 
@@ -136,7 +136,7 @@ namespace PeakSplitScreen
                         && !placed.Contains(q.GetComponent<Renderer>()) && !IsQuadCopy(q))
                     {
                         // The array is indexed by seat. Slots 0 and 1 stay empty.
-                        GameObject[] copies = new GameObject[5];
+                        GameObject[] copies = new GameObject[Split.MaxPlayers + 1];
                         for (int v = 2; v <= Split.Count; v++)
                         {
                             Camera c = Split.CamOf(v);
@@ -157,13 +157,13 @@ namespace PeakSplitScreen
             deadQuads.Clear();
             foreach (KeyValuePair<CameraQuad, GameObject[]> kv in quadCopies)
             {
-                CameraQuad owner = kv.Key;
+                CameraQuad original = kv.Key;
                 // A destroyed quad still works as a dictionary key. It is collected here and
                 // removed after the loop, since the dictionary cannot change while it is being
                 // walked.
-                if (!owner) { deadQuads.Add(owner); continue; }
-                Renderer src = owner.GetComponent<Renderer>();
-                bool active = owner.gameObject.activeInHierarchy;
+                if (!original) { deadQuads.Add(original); continue; }
+                Renderer src = original.GetComponent<Renderer>();
+                bool active = original.gameObject.activeInHierarchy;
                 for (int v = 2; v <= Split.Count; v++)
                 {
                     GameObject g = kv.Value[v];
@@ -222,10 +222,10 @@ namespace PeakSplitScreen
             {
                 worldQuadsAt = Time.unscaledTime;
                 worldQuads.Clear();
-                HashSet<Renderer> mine = new HashSet<Renderer>(
+                HashSet<Renderer> placed = new HashSet<Renderer>(
                     Enumerable.Range(1, Split.Count).Where(k => seatRenderers[k] != null).SelectMany(k => seatRenderers[k]));
                 worldQuads.AddRange(UnityEngine.Object.FindObjectsByType<CameraQuad>(FindObjectsInactive.Include, FindObjectsSortMode.None)
-                    .Where(q => q && Owners.Of(q) == 1 && !mine.Contains(q.GetComponent<Renderer>())));
+                    .Where(q => q && Owners.Of(q) == 1 && !placed.Contains(q.GetComponent<Renderer>())));
             }
             Transform ct = cam.transform;
             foreach (CameraQuad q in worldQuads)
@@ -253,12 +253,12 @@ namespace PeakSplitScreen
         {
             // Only readable, non-indexed properties of simple types are listed. A getter that
             // throws is left out.
-            string Props(object z) => z == null ? "none" : string.Join(", ", z.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            string Props(object target) => target == null ? "none" : string.Join(", ", target.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(p => p.CanRead && p.GetIndexParameters().Length == 0
                     && (p.PropertyType.IsPrimitive || p.PropertyType.IsEnum || p.PropertyType == typeof(string)
                         || typeof(UnityEngine.Object).IsAssignableFrom(p.PropertyType)
                         || p.PropertyType == typeof(LayerMask) || p.PropertyType == typeof(Rect)))
-                .Select(p => { try { object v = p.GetValue(z);
+                .Select(p => { try { object v = p.GetValue(target);
                     return p.Name + "=" + (v is UnityEngine.Object o ? (o ? o.name : "null") : v); } catch { return null; } })
                 .Where(x => x != null));
             Camera a = Split.CamOf(1), b = Split.CamOf(2);
@@ -268,8 +268,8 @@ namespace PeakSplitScreen
             Debug.Log("[SplitScreen] fog facts: camera differences 1 vs 2: " + string.Join(" | ",
                 pa.Zip(pb, (x, y) => x == y ? null : x + " / " + y).Where(x => x != null && !x.StartsWith("transform") && !x.StartsWith("rect") && !x.StartsWith("pixelRect") && !x.StartsWith("name"))));
             // URP keeps part of a camera's settings on its additional camera data component.
-            Component Data(Camera c) => c.GetComponents<Component>().FirstOrDefault(x => x && x.GetType().Name == "UniversalAdditionalCameraData");
-            string[] da = Props(Data(a)).Split(new[] { ", " }, StringSplitOptions.None), db = Props(Data(b)).Split(new[] { ", " }, StringSplitOptions.None);
+            Component CameraData(Camera c) => c.GetComponents<Component>().FirstOrDefault(x => x && x.GetType().Name == "UniversalAdditionalCameraData");
+            string[] da = Props(CameraData(a)).Split(new[] { ", " }, StringSplitOptions.None), db = Props(CameraData(b)).Split(new[] { ", " }, StringSplitOptions.None);
             Debug.Log("[SplitScreen] fog facts: URP camera data 1 vs 2: " + string.Join(" | ",
                 da.Zip(db, (x, y) => x == y ? null : x + " / " + y).Where(x => x != null)) + " ; camera 1 data: " + string.Join(", ", da));
             Debug.Log("[SplitScreen] fog facts: components on camera 1: " + string.Join(", ", a.GetComponents<Component>().Select(c => c.GetType().Name))
@@ -284,9 +284,9 @@ namespace PeakSplitScreen
                     q.GetComponent<Renderer>()?.sharedMaterial?.shader?.name));
             RenderPipelineAsset urp = GraphicsSettings.currentRenderPipeline;
             // The renderer data list is read by reflection. Only its first entry is inspected.
-            Array rda = urp?.GetType().GetProperty("rendererDataList", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(urp) as Array;
-            object rdata = rda != null && rda.Length > 0 ? rda.GetValue(0) : null;
-            System.Collections.IEnumerable feats = rdata?.GetType().GetProperty("rendererFeatures")?.GetValue(rdata) as System.Collections.IEnumerable;
+            Array rendererDataList = urp?.GetType().GetProperty("rendererDataList", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(urp) as Array;
+            object rendererData = rendererDataList != null && rendererDataList.Length > 0 ? rendererDataList.GetValue(0) : null;
+            System.Collections.IEnumerable feats = rendererData?.GetType().GetProperty("rendererFeatures")?.GetValue(rendererData) as System.Collections.IEnumerable;
             if (feats != null) Debug.Log("[SplitScreen] fog facts: renderer features: " + string.Join(", ", feats.Cast<ScriptableObject>().Where(f => f).Select(f =>
                 string.Format("{0} ({1}) {2}", f.name, f.GetType().Name, f.GetType().GetProperty("isActive")?.GetValue(f)))));
             // Any behaviour whose type name contains "Fog" in any letter case is logged.
@@ -358,7 +358,7 @@ namespace PeakSplitScreen
             quadsScannedAt = -100f;
             bodies.Clear();
             ghosts.Clear();
-            featureOn.Clear();
+            featureSeat.Clear();
             // Every known feature is switched off, so none stays on for all cameras.
             foreach (ScriptableRendererFeature f in features) if (f != null) f.SetActive(false);
             features.Clear();
@@ -519,18 +519,18 @@ namespace PeakSplitScreen
         {
             // Clearing the materials makes the next SetGhost gather them again and write the ghost
             // state anew.
-            foreach (Body b in bodies.Values) if (b.h == __instance) b.mats = null;
+            foreach (Body b in bodies.Values) if (b.hider == __instance) b.mats = null;
         }
 
         private static Body BodyOf(Character c)
         {
             // A cached entry whose HideTheBody was destroyed is replaced by a fresh lookup.
-            if (bodies.TryGetValue(c, out Body b) && b.h) return b;
+            if (bodies.TryGetValue(c, out Body b) && b.hider) return b;
             HideTheBody h = c.GetComponentInChildren<HideTheBody>(true);
             // Dummies and characters without a HideTheBody get null and are not cached, so they
             // are looked up again on every call.
             if (!h || h.isDummy) return null;
-            return bodies[c] = new Body { h = h };
+            return bodies[c] = new Body { hider = h };
         }
 
         // Sets _VertexGhost on the materials of the body, head, sash, medal, costumes, face and hats, and
@@ -540,7 +540,7 @@ namespace PeakSplitScreen
             int want = ghost ? 1 : 0;
             if (b.mats == null)
             {
-                HideTheBody h = b.h;
+                HideTheBody h = b.hider;
                 var rs = new List<Renderer> { h.body, h.headRend, h.sash, h.medal };
                 if (h.costumes != null) rs.AddRange(h.costumes);
                 if (h.face) rs.AddRange(h.face.GetComponentsInChildren<Renderer>());
@@ -558,8 +558,8 @@ namespace PeakSplitScreen
             b.ghost = want;
             foreach (Material m in b.mats) if (m) m.SetFloat(VertexGhost, want);
             // The shadow casters are active exactly while the body is ghosted.
-            if (b.h.shadowCaster) b.h.shadowCaster.SetActive(ghost);
-            if (b.h.shadowCasterHat) b.h.shadowCasterHat.SetActive(ghost);
+            if (b.hider.shadowCaster) b.hider.shadowCaster.SetActive(ghost);
+            if (b.hider.shadowCasterHat) b.hider.shadowCasterHat.SetActive(ghost);
         }
 
         // For this seat's camera, the seat's own body is ghosted while its player is awake and alive, and
@@ -576,16 +576,16 @@ namespace PeakSplitScreen
                 // A seat's own body is ghosted unless its player is fully passed out or dead.
                 // Another seat's body is ghosted only when this seat's character carries it. When
                 // this seat has no character, nothing else is ghosted.
-                bool mine = k == s ? !c.data.fullyPassedOut && !c.data.dead : me && c.data.carrier == me;
-                SetGhost(b, mine);
+                bool ghost = k == s ? !c.data.fullyPassedOut && !c.data.dead : me && c.data.carrier == me;
+                SetGhost(b, ghost);
             }
             // The packs this seat's own character wears are hidden from its own view.
-            if (me && !me.data.fullyPassedOut && !me.data.dead && me.refs.backpackHandler is { } hand && hand)
+            if (me && !me.data.fullyPassedOut && !me.data.dead && me.refs.backpackHandler is { } handler && handler)
             {
-                HideAll(hand.backpackVisuals);
-                HideAll(hand.fannypackVisuals);
-                HideAll(hand.jetpackVisuals);
-                HideAll(hand.rocketpackVisuals);
+                HideAll(handler.backpackVisuals);
+                HideAll(handler.fannypackVisuals);
+                HideAll(handler.jetpackVisuals);
+                HideAll(handler.rocketpackVisuals);
             }
         }
 
@@ -638,8 +638,8 @@ namespace PeakSplitScreen
             if (f == null) return true;
             features.Add(f);
             // An owner of zero or less is treated as player 1.
-            if (active) featureOn[__instance] = Math.Max(1, Owners.Of(__instance));
-            else featureOn.Remove(__instance);
+            if (active) featureSeat[__instance] = Math.Max(1, Owners.Of(__instance));
+            else featureSeat.Remove(__instance);
             // Before the views exist, the feature follows the game's request for every camera.
             if (!Split.ViewsReady) f.SetActive(active);
             // While split, the game's own switch is always skipped, and Features turns the feature
@@ -654,7 +654,7 @@ namespace PeakSplitScreen
             {
                 if (f == null) continue;
                 bool on = false;
-                foreach (KeyValuePair<ItemRenderFeatureManager, int> kv in featureOn)
+                foreach (KeyValuePair<ItemRenderFeatureManager, int> kv in featureSeat)
                     if (kv.Value == s && kv.Key && featureOf(kv.Key) == f) { on = true; break; }
                 // The feature is set only when its state differs, since this runs for every
                 // camera.
@@ -663,8 +663,8 @@ namespace PeakSplitScreen
         }
 
         internal static string FeatureReport()
-            => featureOn.Count == 0 ? "none"
-                : string.Join(", ", featureOn.Where(kv => kv.Key).Select(kv => string.Format("{0} for player {1}", featureOf(kv.Key)?.name, kv.Value)));
+            => featureSeat.Count == 0 ? "none"
+                : string.Join(", ", featureSeat.Where(kv => kv.Key).Select(kv => string.Format("{0} for player {1}", featureOf(kv.Key)?.name, kv.Value)));
 
         // While split, each stamina bar finds its own status parts if it has none, and is then refreshed.
         private static void BarUpdate(StaminaBar __instance)
@@ -704,7 +704,7 @@ namespace PeakSplitScreen
         internal static void Tick()
         {
             if (!Split.Active) return;
-            float bf = 0f, bp = 0f;
+            float maxFall = 0f, maxPass = 0f;
             for (int s = 1; s <= Split.Count; s++)
             {
                 Character c = Split.CharOf(s);
@@ -716,14 +716,14 @@ namespace PeakSplitScreen
                 fall[s] = Mathf.Lerp(fall[s], c.data.fallSeconds > 0f && !c.refs.movement.rocketActive ? 1f : 0f, Time.deltaTime);
                 // A fully passed out character gets no pass out effect.
                 pass[s] = c.data.fullyPassedOut ? 0f : c.data.passOutValue;
-                bf = Mathf.Max(bf, fall[s]);
-                bp = Mathf.Max(bp, pass[s]);
+                maxFall = Mathf.Max(maxFall, fall[s]);
+                maxPass = Mathf.Max(maxPass, pass[s]);
             }
             SyncQuadCopies();
             // Until the views are ready, player 1's amounts are used; after that, Begin sets each
             // camera's weights.
-            if (fallVol) { fallVol.enabled = bf > 0.0001f; if (!Split.ViewsReady) fallVol.weight = fall[1]; }
-            if (passVol) { passVol.enabled = bp > 0.0001f; if (!Split.ViewsReady) passVol.weight = pass[1]; }
+            if (fallVol) { fallVol.enabled = maxFall > 0.0001f; if (!Split.ViewsReady) fallVol.weight = fall[1]; }
+            if (passVol) { passVol.enabled = maxPass > 0.0001f; if (!Split.ViewsReady) passVol.weight = pass[1]; }
         }
     }
 }
