@@ -70,7 +70,7 @@ namespace PeakSplitScreen
             if (HasArg("-setup-shot"))
             {
                 // Clamped to 2–4, so "-players 1" runs with 2 and "-players 6" with 4.
-                var setupPlayers = Mathf.Clamp(ArgInt("-players", 2), 2, 4);
+                var setupPlayers = Mathf.Clamp(ArgInt("-players", 2), 2, Split.MaxPlayers);
                 var setupPads = Enumerable.Range(1, setupPlayers).Select(i => InputSystem.AddDevice<Gamepad>("SplitTestPad" + i)).ToList();
                 yield return new WaitForSeconds(6f);
                 BeginSetup(soloButton);
@@ -85,7 +85,7 @@ namespace PeakSplitScreen
                 yield return new WaitForSeconds(1f);
                 // Start is pressed only below four players. That matches the check below, which
                 // expects the layout step only for 2 or 3 players.
-                if (setupPlayers < 4)
+                if (setupPlayers < Split.MaxPlayers)
                 {
                     yield return Hold(setupPads[0], 0.2f, Vector2.zero, GamepadButton.Start);
                 }
@@ -118,7 +118,7 @@ namespace PeakSplitScreen
                 yield break;
             }
 
-            var players = Mathf.Clamp(ArgInt("-players", 2), 2, 4);
+            var players = Mathf.Clamp(ArgInt("-players", 2), 2, Split.MaxPlayers);
             // Index 0 holds null so that pads[seat] lines up with seat numbers 1..players. Every
             // per-seat loop in this method starts at 1 for this reason, and pads.Skip(1) drops the
             // placeholder before the list is handed to Split.
@@ -267,9 +267,7 @@ namespace PeakSplitScreen
             {
                 for (var s = 1; s <= players; s++)
                 {
-                    var look = default(GamepadState);
-                    look.rightStick = new Vector2(1f, 0f);
-                    InputSystem.QueueStateEvent(pads[s], look);
+                    InputSystem.QueueStateEvent(pads[s], new GamepadState { rightStick = new Vector2(1f, 0f) });
                 }
                 // One HUD screenshot is taken once less than 0.7 s of the 1.5 s look remains,
                 // about 0.8 s in.

@@ -28,65 +28,65 @@ namespace PeakSplitScreen
         /// </summary>
         private IEnumerator BackpackSwap(List<Gamepad> pads, int n, Action<string, bool, string> note, Character[] cs)
         {
-            Item proto = ItemDatabase.Instance.itemLookup.Values.FirstOrDefault((Item i) => i is Backpack);
+            Item backpackPrefab = ItemDatabase.Instance.itemLookup.Values.FirstOrDefault((Item i) => i is Backpack);
             // Prefers an item with "Sports" in its name that can go in a backpack. Otherwise it
             // takes any non-backpack item that can be stored and has a main interact, so the
             // wearer can pick it up with Interact.
-            var bag2 = ItemDatabase.Instance.itemLookup.Values.FirstOrDefault((Item i) => i && i.name.IndexOf("Sports", StringComparison.OrdinalIgnoreCase) >= 0 && i.UIData != null && i.UIData.canBackpack)
+            var contentPrefab = ItemDatabase.Instance.itemLookup.Values.FirstOrDefault((Item i) => i && i.name.IndexOf("Sports", StringComparison.OrdinalIgnoreCase) >= 0 && i.UIData != null && i.UIData.canBackpack)
                     ?? ItemDatabase.Instance.itemLookup.Values.FirstOrDefault((Item i) => i && !(i is Backpack) && i.UIData != null && i.UIData.canBackpack && i.UIData.hasMainInteract);
             Runner.LogBackpack = true;
             for (int p = 1; p <= n; p++)
             {
-                Character w = cs[p];
+                Character wearer = cs[p];
                 // Calls made as player p run inside Ctx.Enter(p), and the finally always returns
                 // to player 1, even if the call throws.
                 Ctx.Enter(p);
                 try
                 {
-                    if (w.data.currentItem)
+                    if (wearer.data.currentItem)
                     {
                         // Empties the wearer's hand so that the spawned item goes into it, ready
                         // for Stash.
                         AccessTools.Method(typeof(CharacterItems), "EquipSlot", null, null)
-                            .Invoke(w.refs.items, new object[] { Optionable<byte>.None });
+                            .Invoke(wearer.refs.items, new object[] { Optionable<byte>.None });
                     }
                 }
                 finally { Ctx.Enter(1); }
-                GameObject backpackObj = PhotonNetwork.InstantiateItemRoom(proto.name, w.Center + Vector3.up * 0.5f, Quaternion.identity, true);
+                GameObject backpackObj = PhotonNetwork.InstantiateItemRoom(backpackPrefab.name, wearer.Center + Vector3.up * 0.5f, Quaternion.identity, true);
                 // Gives the room-instantiated object a second to exist before its component is
                 // read.
                 yield return new WaitForSeconds(1f);
                 Backpack bp = backpackObj ? backpackObj.GetComponent<Backpack>() : null;
-                GameObject bagObj = PhotonNetwork.InstantiateItemRoom(bag2.name, w.Center + Vector3.up * 0.5f, Quaternion.identity, true);
+                GameObject contentObj = PhotonNetwork.InstantiateItemRoom(contentPrefab.name, wearer.Center + Vector3.up * 0.5f, Quaternion.identity, true);
                 yield return new WaitForSeconds(1f);
-                Item bagItem = bagObj ? bagObj.GetComponent<Item>() : null;
-                if (bagItem)
+                Item content = contentObj ? contentObj.GetComponent<Item>() : null;
+                if (content)
                 {
                     Ctx.Enter(p);
-                    try { bagItem.Interact(w); }
+                    try { content.Interact(wearer); }
                     finally { Ctx.Enter(1); }
                 }
                 yield return new WaitForSeconds(1.5f);
                 // Stashes into slot 0 only if the pickup put something in p's hand.
-                if (bp && w.data.currentItem)
+                if (bp && wearer.data.currentItem)
                 {
                     Ctx.Enter(p);
-                    try { bp.Stash(w, 0); }
+                    try { bp.Stash(wearer, 0); }
                     finally { Ctx.Enter(1); }
                 }
                 yield return new WaitForSeconds(1.5f);
                 if (bp)
                 {
                     Ctx.Enter(p);
-                    try { bp.Wear(w); }
+                    try { bp.Wear(wearer); }
                     finally { Ctx.Enter(1); }
                 }
                 yield return new WaitForSeconds(2f);
-                if (((ItemSlot)w.player.backpackSlot).IsEmpty())
+                if (((ItemSlot)wearer.player.backpackSlot).IsEmpty())
                     note($"player {p} puts on a full backpack", false, $"no backpack on");
                 else
                 {
-                    var bRef = BackpackReference.GetFromEquippedBackpack(w);
+                    var bRef = BackpackReference.GetFromEquippedBackpack(wearer);
                     // Recounts the filled slots on every call, so each later check sees the
                     // backpack as it is then.
                     int BagCount() => bRef.GetData().itemSlots.Count(s => !s.IsEmpty());
@@ -94,41 +94,41 @@ namespace PeakSplitScreen
                     bool hasItem = bRef.GetVisuals() && bRef.GetVisuals().TryGetSpawnedItem(0, out var _);
                     note($"player {p} puts on a full backpack and its item is inside",
                          before == 1 && hasItem,
-                         $"{bag2.name}: backpack items {before}, item made inside the backpack {hasItem}");
+                         $"{contentPrefab.name}: backpack items {before}, item made inside the backpack {hasItem}");
                     // The take and put-back checks expect the count to go from 1 to 0 and back.
                     // Any other starting count skips them for this wearer.
                     if (before != 1) continue;
                     for (int q = 1; q <= n; q++)
                     {
                         if (q == p) continue;
-                        Character who = cs[q];
+                        Character taker = cs[q];
                         Ctx.Enter(q);
                         try
                         {
-                            if (who.data.currentItem)
+                            if (taker.data.currentItem)
                                 AccessTools.Method(typeof(CharacterItems), "EquipSlot", null, null)
-                                    .Invoke(who.refs.items, new object[] { Optionable<byte>.None });
+                                    .Invoke(taker.refs.items, new object[] { Optionable<byte>.None });
                         }
                         finally { Ctx.Enter(1); }
                         // Flat facing of the wearer. If it points straight up or down, the
                         // projection is zero and world forward is used instead.
-                        Vector3 fwd = Vector3.ProjectOnPlane(w.transform.forward, Vector3.up).normalized;
+                        Vector3 fwd = Vector3.ProjectOnPlane(wearer.transform.forward, Vector3.up).normalized;
                         if (fwd == Vector3.zero) fwd = Vector3.forward;
                         // Stands the taker 1.3 m behind the wearer, where the backpack is. The ray
                         // from 2 m above to 5 m below finds the ground, and the warp lands 1.1 m
                         // above it. With no hit, the raw spot is used.
-                        Vector3 spot = w.Center - fwd * 1.3f;
+                        Vector3 spot = wearer.Center - fwd * 1.3f;
                         var hit = HelperFunctions.LineCheck(spot + Vector3.up * 2f, spot + Vector3.down * 5f, HelperFunctions.LayerType.TerrainMap, 0f, QueryTriggerInteraction.Ignore);
-                        who.photonView.RPC("WarpPlayerRPC", RpcTarget.All,
+                        taker.photonView.RPC("WarpPlayerRPC", RpcTarget.All,
                             hit.transform ? hit.point + Vector3.up * 1.1f : spot, false);
                         yield return new WaitForSeconds(1.5f);
-                        Vector3 toward = w.Center - who.Center;
+                        Vector3 toward = wearer.Center - taker.Center;
                         // Yaw in degrees from atan2(x, z). For example, toward = (1, 0, 0) gives
                         // 90. Pitch -10 looks slightly down.
-                        who.data.lookValues = new Vector2(Mathf.Atan2(toward.x, toward.z) * Mathf.Rad2Deg, -10f);
+                        taker.data.lookValues = new Vector2(Mathf.Atan2(toward.x, toward.z) * Mathf.Rad2Deg, -10f);
                         yield return new WaitForSeconds(0.5f);
                         int takeBefore = BagCount();
-                        Debug.Log($"[SplitScreen] backpack test: player {q} takes from player {p}'s backpack ({takeBefore} items), {Vector3.Distance(who.Center, w.Center):0.0} m apart");
+                        Debug.Log($"[SplitScreen] backpack test: player {q} takes from player {p}'s backpack ({takeBefore} items), {Vector3.Distance(taker.Center, wearer.Center):0.0} m apart");
                         Runner.aim = Vector2.zero;
                         // X is held for 1.5 s to open the wheel. The aim toward slot 1 is set 0.25
                         // s in, while X is still held.
@@ -137,13 +137,13 @@ namespace PeakSplitScreen
                         Ctx.Enter(q);
                         try
                         {
-                            Runner.aim = OpenWheelAimingAtSlot1(bRef, w);
+                            Runner.aim = OpenWheelAimingAtSlot1(bRef, wearer);
                         }
                         finally { Ctx.Enter(1); }
                         // This wait runs past the end of the hold, so the result of the release is
                         // in place before it is read.
                         yield return new WaitForSeconds(2.5f);
-                        var got = who.data.currentItem;
+                        var got = taker.data.currentItem;
                         note($"player {q} takes an item out of player {p}'s backpack",
                              got && BagCount() == takeBefore - 1,
                              $"player {q} holds {(got ? got.name : "nothing")}, backpack items {takeBefore} -> {BagCount()}");
@@ -157,7 +157,7 @@ namespace PeakSplitScreen
                             Ctx.Enter(q);
                             try
                             {
-                                Runner.aim = OpenWheelAimingAtSlot1(bRef, w);
+                                Runner.aim = OpenWheelAimingAtSlot1(bRef, wearer);
                             }
                             finally { Ctx.Enter(1); }
                             yield return new WaitForSeconds(2.2f);
@@ -178,14 +178,14 @@ namespace PeakSplitScreen
         /// </summary>
         private IEnumerator ClimbRounds(List<Gamepad> pads, int n, Action<string, bool, string> note, string dir, Character[] cs, InputControl[] climb, InputControl[] jump, InputControl[] sprint, string where)
         {
-            if (!Runner.FindClimbWall(cs[1].Center, n, out var stands, out var faces, out string wallOk))
+            if (!Runner.FindClimbWall(cs[1].Center, n, out var stands, out var faces, out string wallInfo))
             {
                 note(string.Concat("climbing wall found (", where, ")"), false, "no tall climbable wall with room for everyone within 90 m");
                 yield break;
             }
             else
             {
-                note(string.Concat("climbing wall found (", where, ")"), true, wallOk);
+                note(string.Concat("climbing wall found (", where, ")"), true, wallInfo);
             }
             // Warps everyone to their spot at the wall, turns them to face it, then waits 1.5 s
             // for the warp to settle.
@@ -206,13 +206,13 @@ namespace PeakSplitScreen
             ScreenCapture.CaptureScreenshot(System.IO.Path.Combine(dir, "splitscreen-test-climb-" + where + "-0.png"));
             float[] y0 = new float[n + 1], y1 = new float[n + 1];
             bool[] wasClimbing = new bool[n + 1];
-            var stamin = new float[n + 1];
+            var minStamina = new float[n + 1];
             for (int p = 1; p <= n; p++)
             {
                 // y1 starts at y0 and only rises while climbing, so the climbed height is never
                 // negative.
                 y0[p] = y1[p] = cs[p].Center.y;
-                stamin[p] = 1f;
+                minStamina[p] = 1f;
             }
             WantAll(n, Vector2.up, climb);
             bool shotTaken = false;
@@ -223,7 +223,7 @@ namespace PeakSplitScreen
                 {
                     wasClimbing[p] |= cs[p].data.isClimbing;
                     if (cs[p].data.isClimbing) y1[p] = Mathf.Max(y1[p], cs[p].Center.y);
-                    stamin[p] = Mathf.Min(stamin[p], cs[p].data.currentStamina);
+                    minStamina[p] = Mathf.Min(minStamina[p], cs[p].data.currentStamina);
                 }
                 if (!shotTaken && t > 2.5f)
                 {
@@ -235,7 +235,7 @@ namespace PeakSplitScreen
             WantAll(n, Vector2.zero);
             for (int p = 1; p <= n; p++)
                 note(string.Format("player {0} grabs the wall and climbs ({1})", p, where), wasClimbing[p] && y1[p] - y0[p] > 1f,
-                     string.Format("grabbed {0}, climbed {1:0.0} m in 4 s, stamina down to {2:0.00}", wasClimbing[p], y1[p] - y0[p], stamin[p]));
+                     string.Format("grabbed {0}, climbed {1:0.0} m in 4 s, stamina down to {2:0.00}", wasClimbing[p], y1[p] - y0[p], minStamina[p]));
             // With input released, the players must be off the wall both about 1.1 s and about 3.1
             // s later.
             yield return new WaitForSeconds(0.1f);

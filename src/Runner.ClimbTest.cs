@@ -144,7 +144,7 @@ public partial class Runner : MonoBehaviour
             // Passes only if no player's shake is missing and all are distinct. With n = 2 and
             // both resolving to one perlin, Distinct gives 1, not 2, so it fails.
             note("every player has their own screen shake",
-                Enumerable.Range(1, n).All(i => (bool)seatShake[i])
+                Enumerable.Range(1, n).All(i => seatShake[i])
                     && Enumerable.Range(1, n).Select(i => seatShake[i]).Distinct().Count() == n,
                 string.Join(", ", Enumerable.Range(1, n).Select(i => $"player {i}: {PathOf(seatShake[i] ? seatShake[i].transform : null)}")));
         }
@@ -207,10 +207,10 @@ public partial class Runner : MonoBehaviour
                     yield return null;
                 }
                 // Give the spawn a moment, then wait until nobody is passed out.
-                var measured = Time.realtimeSinceStartup;
+                var waitStart = Time.realtimeSinceStartup;
                 yield return new WaitForSeconds(5f);
-                while (Enumerable.Range(1, n).Any(j => (bool)Split.CharOf(j) && (Split.CharOf(j).data.passedOut || Split.CharOf(j).data.fullyPassedOut))
-                       && Time.realtimeSinceStartup - measured < 60f)
+                while (Enumerable.Range(1, n).Any(j => Split.CharOf(j) && (Split.CharOf(j).data.passedOut || Split.CharOf(j).data.fullyPassedOut))
+                       && Time.realtimeSinceStartup - waitStart < 60f)
                 {
                     yield return null;
                 }

@@ -43,16 +43,16 @@ namespace PeakSplitScreen
             ScreenCapture.CaptureScreenshot(Path.Combine(dir, "splitscreen-test-hudbars.png"));
             yield return new WaitForSeconds(1f);
             MethodInfo equipSlot = AccessTools.Method(typeof(CharacterItems), "EquipSlot");
-            for (int k2 = 1; k2 <= n; k2++)
+            for (int k = 1; k <= n; k++)
             {
                 // Each player is acted on inside its own Ctx.Enter, and finally always returns to
                 // 1, even when a call throws.
-                Ctx.Enter(k2);
+                Ctx.Enter(k);
                 try
                 {
                     // EquipSlot is not public, so it is called by reflection with slot 0. Failures
                     // are swallowed so one player cannot stop the rest.
-                    equipSlot.Invoke(cs[k2].refs.items, new object[] { Zorro.Core.Optionable<byte>.Some(0) });
+                    equipSlot.Invoke(cs[k].refs.items, new object[] { Zorro.Core.Optionable<byte>.Some(0) });
                 }
                 catch
                 {
@@ -73,15 +73,15 @@ namespace PeakSplitScreen
                 CharacterAfflictions.STATUSTYPE.Poison, CharacterAfflictions.STATUSTYPE.Hunger, CharacterAfflictions.STATUSTYPE.Cold, CharacterAfflictions.STATUSTYPE.Injury, CharacterAfflictions.STATUSTYPE.Drowsy
             };
             // Parallel to debuffs by index, so Poison gets 0.45 and Drowsy 0.2.
-            float[] ds = new float[] { 0.45f, 0.3f, 0.2f, 0.25f, 0.2f };
-            for (int k3 = 1; k3 <= n; k3++)
+            float[] amounts = new float[] { 0.45f, 0.3f, 0.2f, 0.25f, 0.2f };
+            for (int k = 1; k <= n; k++)
             {
-                Ctx.Enter(k3);
+                Ctx.Enter(k);
                 try
                 {
                     for (int i = 0; i < debuffs.Length; i++)
                     {
-                        cs[k3].refs.afflictions.SetStatus(debuffs[i], ds[i], true);
+                        cs[k].refs.afflictions.SetStatus(debuffs[i], amounts[i], true);
                     }
                 }
                 finally
@@ -94,14 +94,14 @@ namespace PeakSplitScreen
             ScreenCapture.CaptureScreenshot(Path.Combine(dir, "splitscreen-test-hudbars-statuses.png"));
             yield return new WaitForSeconds(1f);
             // There is no catch here, so a throw ends the routine once context is back on 1.
-            for (int k4 = 1; k4 <= n; k4++)
+            for (int k = 1; k <= n; k++)
             {
-                Ctx.Enter(k4);
+                Ctx.Enter(k);
                 try
                 {
                     foreach (CharacterAfflictions.STATUSTYPE t in debuffs)
                     {
-                        cs[k4].refs.afflictions.SetStatus(t, 0f, true);
+                        cs[k].refs.afflictions.SetStatus(t, 0f, true);
                     }
                 }
                 finally

@@ -18,18 +18,18 @@ public partial class Runner
 	private IEnumerator HazardTest(List<Gamepad> pads, int n, Action<string, bool, string> note, string dir)
 	{
 		// Get on the island.
-		var airport = UnityEngine.Object.FindAnyObjectByType<AirportCheckInKiosk>();
-		if (airport == null)
+		var kiosk = UnityEngine.Object.FindAnyObjectByType<AirportCheckInKiosk>();
+		if (kiosk == null)
 		{
 			note("island", false, "no check-in kiosk");
 			yield break;
 		}
-		var island = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
-		airport.StartGame(0);
+		var fromScene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+		kiosk.StartGame(0);
 		var deadline = Time.realtimeSinceStartup + 300f;
-		while (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == island && Time.realtimeSinceStartup < deadline)
+		while (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == fromScene && Time.realtimeSinceStartup < deadline)
 			yield return null;
-		if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == island)
+		if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == fromScene)
 		{
 			note("island", false, "the island didn't load within 5 minutes");
 			yield break;
@@ -203,20 +203,20 @@ public partial class Runner
 		yield return new WaitForSeconds(1f);
 
 		// ── Test: each negative status plays its hurt sound for the player it hits ──
-		var foods = new[]
+		var hurtStatuses = new[]
 		{
 			(CharacterAfflictions.STATUSTYPE.Poison, "poison"),
 			(CharacterAfflictions.STATUSTYPE.Injury, "injury"),
 			(CharacterAfflictions.STATUSTYPE.Cold, "cold"),
 		};
-		foreach (var (status, statusName) in foods)
+		foreach (var (status, statusName) in hurtStatuses)
 		{
 			for (var j = 1; j <= n; j++)
 			{
-				var cfs = cs[j].refs.afflictions;
+				var afflictions = cs[j].refs.afflictions;
 				// Poison and Cold have their own sounds; any other status falls back to
 				// injurySmall.
-				var expected = status == CharacterAfflictions.STATUSTYPE.Poison ? cfs.injuryPoison : status == CharacterAfflictions.STATUSTYPE.Cold ? cfs.injuryIce : cfs.injurySmall;
+				var expected = status == CharacterAfflictions.STATUSTYPE.Poison ? afflictions.injuryPoison : status == CharacterAfflictions.STATUSTYPE.Cold ? afflictions.injuryIce : afflictions.injurySmall;
 				Sounds.Clear();
 				// Sounds are collected only while listening is true. From their use below, each
 				// entry holds the sound, where it was asked, whether it started, and the player it
@@ -227,7 +227,7 @@ public partial class Runner
 				Ctx.Enter(j);
 				try
 				{
-					cfs.AddStatus(status, 0.05f, false, true, true, false, false);
+					afflictions.AddStatus(status, 0.05f, false, true, true, false, false);
 				}
 				finally
 				{
@@ -256,17 +256,17 @@ public partial class Runner
 		}
 
 		// ── Test: each player eats poisonous food, then gets a cactus dropped on them ──
-		var shroom = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.itemLookup.Values
+		var poisonFood = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.itemLookup.Values
 			.FirstOrDefault(i => i && i.GetComponentInChildren<Action_InflictPoison>(true));
-		var thorn = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.itemLookup.Values
+		var cactus = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.itemLookup.Values
 			.FirstOrDefault(i => i && i.GetComponentInChildren<CactusBall>(true));
 		for (var k = 1; k <= n; k++)
 		{
-			var victimC = cs[k];
+			var victim = cs[k];
 			var useButton = ControlFor(k, pads[k], "UsePrimary");
-			if (shroom)
+			if (poisonFood)
 			{
-				var spawned = PhotonNetwork.InstantiateItemRoom(shroom.name, victimC.Center + Vector3.up * 0.5f, Quaternion.identity, true);
+				var spawned = PhotonNetwork.InstantiateItemRoom(poisonFood.name, victim.Center + Vector3.up * 0.5f, Quaternion.identity, true);
 				yield return new WaitForSeconds(1f);
 				var item = spawned ? spawned.GetComponent<Item>() : null;
 				if (item)
@@ -274,7 +274,7 @@ public partial class Runner
 					Ctx.Enter(k);
 					try
 					{
-						item.Interact(victimC);
+						item.Interact(victim);
 					}
 					finally
 					{
@@ -284,10 +284,10 @@ public partial class Runner
 				yield return new WaitForSeconds(1.5f);
 				Sounds.Clear();
 				listening = true;
-				var poisonBefore = victimC.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison);
+				var poisonBefore = victim.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison);
 				// held only goes into the report; the pass depends on poison rising and a sound
 				// started as this player.
-				var held = (bool)victimC.data.currentItem;
+				var held = (bool)victim.data.currentItem;
 				var until = Time.realtimeSinceStartup + 4f;
 				while (Time.realtimeSinceStartup < until)
 				{
@@ -299,30 +299,30 @@ public partial class Runner
 				InputSystem.QueueStateEvent(pads[k], default(GamepadState));
 				yield return new WaitForSeconds(6f);
 				listening = false;
-				var heardNearby = Sounds.Where(x => Vector3.Distance(x.Item2, victimC.Center) < 8f).ToList();
+				var heardNearby = Sounds.Where(x => Vector3.Distance(x.Item2, victim.Center) < 8f).ToList();
 				note(
 					$"player {k} eats poisonous food and hears it",
-					victimC.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison) > poisonBefore
-						& heardNearby.Any(x => x.Item3 && Split.CharOf(x.Item4) == victimC),
-					$"{shroom.name}: held {held}, poison {poisonBefore:0.00} -> {victimC.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison):0.00}; sounds near player {k}: "
+					victim.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison) > poisonBefore
+						& heardNearby.Any(x => x.Item3 && Split.CharOf(x.Item4) == victim),
+					$"{poisonFood.name}: held {held}, poison {poisonBefore:0.00} -> {victim.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison):0.00}; sounds near player {k}: "
 					+ string.Join(", ", heardNearby.GroupBy(x => x.Item1.name).Select(
 						g => g.Key + " " + g.Count(x => x.Item3) + "/" + g.Count() + " started (as player " + g.First().Item4 + ")")));
 				Clear(k, CharacterAfflictions.STATUSTYPE.Poison);
 			} // ends poisonous food
 
-			if (thorn)
+			if (cactus)
 			{
 				Sounds.Clear();
 				listening = true;
-				var thornsBefore = victimC.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Thorns);
-				PhotonNetwork.InstantiateItemRoom(thorn.name, victimC.Center + Vector3.up * 1.2f, Quaternion.identity, true);
+				var thornsBefore = victim.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Thorns);
+				PhotonNetwork.InstantiateItemRoom(cactus.name, victim.Center + Vector3.up * 1.2f, Quaternion.identity, true);
 				yield return new WaitForSeconds(3f);
 				listening = false;
-				var heardThorns = Sounds.Where(x => Vector3.Distance(x.Item2, victimC.Center) < 8f).ToList();
-				var thornsAfter = victimC.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Thorns);
+				var heardThorns = Sounds.Where(x => Vector3.Distance(x.Item2, victim.Center) < 8f).ToList();
+				var thornsAfter = victim.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Thorns);
 				note(
 					$"player {k} gets stuck by a cactus and hears it",
-					thornsAfter > thornsBefore && heardThorns.Any(x => x.Item3 && Split.CharOf(x.Item4) == victimC),
+					thornsAfter > thornsBefore && heardThorns.Any(x => x.Item3 && Split.CharOf(x.Item4) == victim),
 					$"thorns {thornsBefore:0.00} -> {thornsAfter:0.00}; sounds near player {k}: "
 					+ string.Join(", ", heardThorns.GroupBy(x => x.Item1.name).Select(
 						g => g.Key + " " + g.Count(x => x.Item3) + "/" + g.Count() + " started (as player " + g.First().Item4 + ")")));
@@ -350,7 +350,7 @@ public partial class Runner
 			me.photonView.RPC("WarpPlayerRPC", RpcTarget.All, spot, false);
 			yield return new WaitForSeconds(1.5f);
 			// With a single player there are no others, and the report shows 99 m.
-			var others = Enumerable.Range(1, n).Where(j => j != k).Select(j => Vector3.Distance(cs[j].Center, me.Center)).DefaultIfEmpty(99f).Min();
+			var nearestOther = Enumerable.Range(1, n).Where(j => j != k).Select(j => Vector3.Distance(cs[j].Center, me.Center)).DefaultIfEmpty(99f).Min();
 			var cloud = new GameObject("SplitScreen test poison cloud");
 			cloud.transform.position = me.Center;
 			var emitter = cloud.AddComponent<StatusEmitter>();
@@ -370,7 +370,7 @@ public partial class Runner
 			note(
 				$"player {k} alone in a poison cloud gets poisoned and hears it",
 				after > before + 0.05f && heard.Any(x => x.Item3 && Split.CharOf(x.Item4) == me),
-				string.Format("others {0:0} m away; poison {1:0.00} -> {2:0.00} in 5 s; sounds near player {3}: ", others, before, after, k)
+				string.Format("others {0:0} m away; poison {1:0.00} -> {2:0.00} in 5 s; sounds near player {3}: ", nearestOther, before, after, k)
 				+ string.Join(", ", heard.GroupBy(x => x.Item1.name).Select(g => g.Key + " " + g.Count(x => x.Item3) + "/" + g.Count() + " started")));
 			Clear(k, CharacterAfflictions.STATUSTYPE.Poison);
 			yield return new WaitForSeconds(0.5f);
@@ -387,10 +387,10 @@ public partial class Runner
 			var me = cs[k];
 			var trapView = trap.GetComponentInParent<PhotonView>() ?? trap.GetComponentInChildren<PhotonView>();
 			// Let the previous player go first.
-			var freed = Time.realtimeSinceStartup;
+			var waitStart = Time.realtimeSinceStartup;
 			// Waits up to 10 s for any earlier victim to be released, then another 6 s before
 			// warping the next player onto the trap.
-			while (trapVictimOf(trap) && Time.realtimeSinceStartup - freed < 10f)
+			while (trapVictimOf(trap) && Time.realtimeSinceStartup - waitStart < 10f)
 				yield return null;
 			yield return new WaitForSeconds(6f);
 			me.photonView.RPC("WarpPlayerRPC", RpcTarget.All, trap.transform.position + Vector3.up * 1.5f, false);

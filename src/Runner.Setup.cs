@@ -22,7 +22,7 @@ public partial class Runner : MonoBehaviour
     private bool vertical = true;
     internal static readonly bool AutoTestWanted = Environment.GetCommandLineArgs().Any(a => a == "-splitscreen-autotest");
 
-    internal static readonly List<(SFX_Instance sound, Vector3 pos, bool local, int body)> Sounds = [];
+    internal static readonly List<(SFX_Instance sound, Vector3 pos, bool started, int seat)> Sounds = [];
 
     private static readonly AccessTools.FieldRef<VenusFlyTrap, Character> trapVictimOf =
         AccessTools.FieldRefAccess<VenusFlyTrap, Character>("_targetPlayer");
@@ -33,10 +33,10 @@ public partial class Runner : MonoBehaviour
     private static readonly Dictionary<string, int> shakeFrom = [];
 
     // Each player's camera shake, by player number.
-    private static readonly PerlinShake[] seatShake = new PerlinShake[5];
+    private static readonly PerlinShake[] seatShake = new PerlinShake[Split.MaxPlayers + 1];
     private static readonly Dictionary<InputControl, GamepadButton> buttonOf = [];
-    private static readonly Vector2[] wantStick = new Vector2[5];
-    private static readonly InputControl[][] wantPress = new InputControl[5][];
+    private static readonly Vector2[] wantStick = new Vector2[Split.MaxPlayers + 1];
+    private static readonly InputControl[][] wantPress = new InputControl[Split.MaxPlayers + 1][];
 
     /// <summary>
     /// Feeds the pad the same fake state every frame until the time runs out. It uses real time, so
@@ -80,7 +80,7 @@ public partial class Runner : MonoBehaviour
         for (var pl = 1; pl <= n; pl++) cs[pl].data.lookValues = new Vector2(Yaw(faces[pl - 1]), 20f);
         yield return new WaitForSeconds(0.8f);
         // Only players 2 and up climb; player 1 stays on the ground to carry.
-        for (var pl = 2; pl <= n; pl++) Want(pl, Vector2.up, [climb[pl]]);
+        for (var pl = 2; pl <= n; pl++) Want(pl, Vector2.up, climb[pl]);
         yield return new WaitForSeconds(2f);
 
         var wasClimbing = new bool[n + 1];
@@ -101,7 +101,7 @@ public partial class Runner : MonoBehaviour
                 Ctx.Enter(1);
             }
         }
-        WantAll(n, Vector2.zero, null, []);
+        WantAll(n, Vector2.zero);
         // Starts at float.MaxValue so the first sample always becomes the darkest.
         var darkest = Enumerable.Repeat(float.MaxValue, n + 1).ToArray();
         var light = new float[n + 1];
@@ -184,7 +184,7 @@ public partial class Runner : MonoBehaviour
             $"carrying {carried}, player 2 {(p2.data.isClimbing ? "STILL ON THE WALL" : "off the wall")}, {after - before} shakes on player 1's camera in 4 s, camera off by up to {off:0.0} degrees (average {(frames > 0 ? sum / frames : 0f):0.00})");
 
         var from = cs[1].Center;
-        Want(1, Vector2.down, []);
+        Want(1, Vector2.down);
         off = 0f;
         for (var t = 0f; t < 2.5f; t += Time.deltaTime)
         {
@@ -192,7 +192,7 @@ public partial class Runner : MonoBehaviour
             off = Mathf.Max(off, t > 0.5f ? CamOff(1) : 0f);
             yield return null;
         }
-        Want(1, Vector2.zero, []);
+        Want(1, Vector2.zero);
         note("player 1 walks carrying player 2", Vector3.Distance(from, cs[1].Center) > 1f && p2.data.isCarried,
             $"walked {Vector3.Distance(from, cs[1].Center):0.0} m, still carrying {p2.data.isCarried}, camera off by up to {off:0.0} degrees");
         // Drops only if player 1 still holds someone.
@@ -237,14 +237,14 @@ public partial class Runner : MonoBehaviour
         var forward = Vector3.ProjectOnPlane(c.data.lookDirection, Vector3.up).normalized;
         // Looking straight up or down projects to zero, so it falls back to world forward.
         if (forward == Vector3.zero) forward = Vector3.forward;
-        var ground = c.Center.y - 1f;
+        var footY = c.Center.y - 1f;
         // Tries 8 directions 45 degrees apart, 1.5 m out. A spot counts if a downward ray from 1 m
         // above hits within 0.8 m of foot level (centre minus 1 m) and the spot is in line of
         // sight. For example, with the centre at y 10, a hit at 9.5 is kept and one at 8.1 is not.
         for (var i = 0; i < 8; i++)
         {
             var point = c.Center + Quaternion.Euler(0, i * 45f, 0) * forward * 1.5f;
-            if (Physics.Raycast(point + Vector3.up, Vector3.down, out var down, 4f) && Mathf.Abs(down.point.y - ground) < 0.8f &&
+            if (Physics.Raycast(point + Vector3.up, Vector3.down, out var down, 4f) && Mathf.Abs(down.point.y - footY) < 0.8f &&
                 !Physics.Linecast(c.Center, point)) return down.point + Vector3.up;
         }
         // With no spot found, it returns a point straight ahead without checking the floor.
@@ -370,14 +370,14 @@ public partial class Runner : MonoBehaviour
         {
             case Step.Join:
                 foreach (var gamepad in Gamepad.all)
-                    if (gamepad.buttonSouth.wasPressedThisFrame && !joined.Contains(gamepad) && joined.Count < 4)
+                    if (gamepad.buttonSouth.wasPressedThisFrame && !joined.Contains(gamepad) && joined.Count < Split.MaxPlayers)
                     {
                         joined.Add(gamepad);
                         RealPads.Claim(gamepad);
                     }
                 // Needs two players. The first joiner's Start continues, and a fourth join
                 // continues at once.
-                if (joined.Count >= 2 && (joined[0].startButton.wasPressedThisFrame || joined.Count == 4)) Continue();
+                if (joined.Count >= 2 && (joined[0].startButton.wasPressedThisFrame || joined.Count == Split.MaxPlayers)) Continue();
                 break;
             case Step.Layout:
                 var first = joined[0];
@@ -448,7 +448,7 @@ public partial class Runner : MonoBehaviour
         public BackpackReference bag;
     }
 
-    private static int FilledSlots(ref BagLocals a) => a.bag.GetData().itemSlots.Count(s => s != null && !s.IsEmpty());
+    private static int FilledSlots(ref BagLocals pack) => pack.bag.GetData().itemSlots.Count(s => s != null && !s.IsEmpty());
 
-    private static int FilledSlots(ref HeldBagLocals a) => a.bag.GetData().itemSlots.Count(x => x != null && !x.IsEmpty());
+    private static int FilledSlots(ref HeldBagLocals pack) => pack.bag.GetData().itemSlots.Count(x => x != null && !x.IsEmpty());
 }

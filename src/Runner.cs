@@ -152,11 +152,11 @@ namespace PeakSplitScreen
                 var top = around + new Vector3(dx, 30f, dz);
                 var ground = HelperFunctions.LineCheck(top, top + Vector3.down * 70f, HelperFunctions.LayerType.TerrainMap, 0f, QueryTriggerInteraction.Ignore);
                 if (!ground.transform || Vector3.Angle(ground.normal, Vector3.up) > 20f) continue;
-                var baseY = ground.point;
+                var floorPoint = ground.point;
                 for (int k = 0; k < 16; k++)
                 {
                     var dir = Quaternion.Euler(0, k * 22.5f, 0) * Vector3.forward;
-                    var hit = WallAt(baseY + Vector3.up * 1.3f, dir, 2.5f);
+                    var hit = WallAt(floorPoint + Vector3.up * 1.3f, dir, 2.5f);
                     if (!hit.transform) continue;
                     // Keys on collider and direction, so each wall face from each heading counts
                     // once even when many grid points reach it.
@@ -175,31 +175,31 @@ namespace PeakSplitScreen
                     // Faces under 6 m, meaning fewer than two probes held, are dropped.
                     if (tall < 6f) continue;
                     var side = Vector3.Cross(Vector3.up, face).normalized;
-                    var sSt = new Vector3[n]; var sCt = new Vector3[n];
+                    var seatStands = new Vector3[n]; var seatFaces = new Vector3[n];
                     bool ok = true;
                     for (int i = 0; i < n && ok; i++)
                     {
                         // Places the n seats side by side 1.7 m apart, centred on the hit. For n =
                         // 3 the offsets are -1.7, 0 and 1.7 m.
                         var start = hit.point + side * ((i - (n - 1) / 2f) * 1.7f) + face * 1.6f;
-                        var g = HelperFunctions.LineCheck(start + Vector3.up * 1f, start + Vector3.down * 2.5f, HelperFunctions.LayerType.TerrainMap, 0f, QueryTriggerInteraction.Ignore);
+                        var floor = HelperFunctions.LineCheck(start + Vector3.up * 1f, start + Vector3.down * 2.5f, HelperFunctions.LayerType.TerrainMap, 0f, QueryTriggerInteraction.Ignore);
                         // Every seat needs flat floor within 0.6 m of the first floor height and
                         // wall facing within 35° of the first face. Otherwise the whole candidate
                         // fails.
-                        if (!g.transform || Mathf.Abs(g.point.y - baseY.y) > 0.6f || Vector3.Angle(g.normal, Vector3.up) > 25f) { ok = false; break; }
-                        var w = WallAt(g.point + Vector3.up * 1.3f, -face, 2.5f);
-                        if (!w.transform) { ok = false; break; }
-                        var wf = Vector3.ProjectOnPlane(w.normal, Vector3.up).normalized;
-                        if (Vector3.Angle(wf, face) > 35f) { ok = false; break; }
-                        sSt[i] = g.point + Vector3.up * 1.1f + Vector3.ProjectOnPlane(w.point - g.point, Vector3.up) + wf * 0.9f;
-                        sCt[i] = -wf;
+                        if (!floor.transform || Mathf.Abs(floor.point.y - floorPoint.y) > 0.6f || Vector3.Angle(floor.normal, Vector3.up) > 25f) { ok = false; break; }
+                        var wall = WallAt(floor.point + Vector3.up * 1.3f, -face, 2.5f);
+                        if (!wall.transform) { ok = false; break; }
+                        var wallFace = Vector3.ProjectOnPlane(wall.normal, Vector3.up).normalized;
+                        if (Vector3.Angle(wallFace, face) > 35f) { ok = false; break; }
+                        seatStands[i] = floor.point + Vector3.up * 1.1f + Vector3.ProjectOnPlane(wall.point - floor.point, Vector3.up) + wallFace * 0.9f;
+                        seatFaces[i] = -wallFace;
                     }
                     if (!ok || !seen.Add(id)) continue;
                     string path = PathOf(hit.collider.transform);
                     bool natural = Regex.IsMatch(path, "rock|climb|boulder|cliff|stone|mountain", RegexOptions.IgnoreCase);
                     // The 1000 bonus for a natural-looking path outweighs any height or distance
                     // term. A natural 12 m wall 50 m away scores 1000 + 120 - 10 = 1110.
-                    found.Add(((natural ? 1000f : 0f) + tall * 10f - Vector3.Distance(baseY, around) * 0.2f, sSt, sCt, path, tall));
+                    found.Add(((natural ? 1000f : 0f) + tall * 10f - Vector3.Distance(floorPoint, around) * 0.2f, seatStands, seatFaces, path, tall));
                 }
             }
             foreach (var f in found.OrderByDescending(f => f.score).Take(8))
