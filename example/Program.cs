@@ -17,8 +17,8 @@ using UnityEngine.UI;
 
 var pads = new Dictionary<string, (Gamepad pad, Vector2 stick)>();
 var budget = 200_000;
-var i = Array.IndexOf(args, "-frame-budget");
-if (i >= 0 && i + 1 < args.Length) budget = int.Parse(args[i + 1]);
+var budgetArg = Array.IndexOf(args, "-frame-budget");
+if (budgetArg >= 0 && budgetArg + 1 < args.Length) budget = int.Parse(args[budgetArg + 1]);
 int frames = 0;
 
 void Run(int n)
@@ -34,12 +34,12 @@ void Queue(string name, GamepadButton? button)
     InputSystem.QueueStateEvent(pad, s);
 }
 
-var data = Array.IndexOf(args, "-data");
-if (data >= 0 && data + 1 < args.Length) Application.persistentDataPath = args[data + 1];
+var dataArg = Array.IndexOf(args, "-data");
+if (dataArg >= 0 && dataArg + 1 < args.Length) Application.persistentDataPath = args[dataArg + 1];
 SceneManager.sceneBuilder = GameScenes.Build;
 Console.WriteLine("[host] data folder " + Application.persistentDataPath);
 System.IO.Directory.CreateDirectory(Application.persistentDataPath);
-SceneManager.LoadScene("Title");
+SceneManager.LoadScene(GameScenes.Title);
 var loader = new GameObject("BepInEx_Manager");
 UnityEngine.Object.DontDestroyOnLoad(loader);
 loader.AddComponent<PeakSplitScreen.Plugin>();
@@ -55,32 +55,32 @@ Run(2);
 string line;
 while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
 {
-    var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-    if (w.Length == 0 || w[0].StartsWith("#")) continue;
+    var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    if (words.Length == 0 || words[0].StartsWith("#")) continue;
     Console.WriteLine("[host] > " + line);
     try
     {
-        switch (w[0])
+        switch (words[0])
         {
-            case "pad" when w[1] == "add": pads[w[2]] = (InputSystem.AddDevice<Gamepad>(w[2]), Vector2.zero); Run(1); break;
-            case "pad" when w[1] == "remove": InputSystem.RemoveDevice(pads[w[2]].pad); pads.Remove(w[2]); Run(1); break;
-            case "press": Queue(w[1], Enum.Parse<GamepadButton>(w[2], true)); Run(1); Queue(w[1], null); Run(1); break;
+            case "pad" when words[1] == "add": pads[words[2]] = (InputSystem.AddDevice<Gamepad>(words[2]), Vector2.zero); Run(1); break;
+            case "pad" when words[1] == "remove": InputSystem.RemoveDevice(pads[words[2]].pad); pads.Remove(words[2]); Run(1); break;
+            case "press": Queue(words[1], Enum.Parse<GamepadButton>(words[2], true)); Run(1); Queue(words[1], null); Run(1); break;
             case "hold":
-                for (int k = 0; k < int.Parse(w[3]); k++) { Queue(w[1], Enum.Parse<GamepadButton>(w[2], true)); Run(1); }
-                Queue(w[1], null); Run(1); break;
+                for (int k = 0; k < int.Parse(words[3]); k++) { Queue(words[1], Enum.Parse<GamepadButton>(words[2], true)); Run(1); }
+                Queue(words[1], null); Run(1); break;
             case "stick":
-                pads[w[1]] = (pads[w[1]].pad, new Vector2(float.Parse(w[2]), float.Parse(w[3])));
-                Queue(w[1], null); Run(1); break;
-            case "key": InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(Enum.Parse<Key>(w[1], true))); Run(1);
+                pads[words[1]] = (pads[words[1]].pad, new Vector2(float.Parse(words[2]), float.Parse(words[3])));
+                Queue(words[1], null); Run(1); break;
+            case "key": InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(Enum.Parse<Key>(words[1], true))); Run(1);
                 InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState()); Run(1); break;
             case "click":
-                var button = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None).FirstOrDefault(b => b.name == w[1]);
-                if (button) button.onClick.Invoke(); else Console.WriteLine("[host] no button named " + w[1]);
+                var button = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None).FirstOrDefault(b => b.name == words[1]);
+                if (button) button.onClick.Invoke(); else Console.WriteLine("[host] no button named " + words[1]);
                 Run(1); break;
-            case "resize": Screen.width = int.Parse(w[1]); Screen.height = int.Parse(w[2]); Run(1); break;
-            case "frames": Run(int.Parse(w[1])); break;
+            case "resize": Screen.width = int.Parse(words[1]); Screen.height = int.Parse(words[2]); Run(1); break;
+            case "frames": Run(int.Parse(words[1])); break;
             case "quit": Application.Quit(); break;
-            default: Console.WriteLine("[host] unknown action: " + w[0]); break;
+            default: Console.WriteLine("[host] unknown action: " + words[0]); break;
         }
     }
     catch (Exception e) when (e is IndexOutOfRangeException or KeyNotFoundException or FormatException or ArgumentException)

@@ -1,4 +1,4 @@
-// Jobs 7 to 10: game callbacks run as their seat, each camera sees its own seat's things, sounds are
+// Game callbacks run as their seat, each camera sees its own seat's things, sounds are
 // heard and played as the nearest seat, and the wheel, backpacks and voice act per seat.
 using System.Collections.Generic;
 using System.Linq;
@@ -19,9 +19,9 @@ namespace Tests;
 
 public class ContextTests
 {
-    static Character C(int seat) => Split.CharOf(seat);
+    static Character CharOf(int seat) => Split.CharOf(seat);
 
-    static float Status(int seat, STATUS s) => C(seat).refs.afflictions.GetCurrentStatus(s);
+    static float Status(int seat, STATUS s) => CharOf(seat).refs.afflictions.GetCurrentStatus(s);
 
     // The one T under seat k's copies (or player one's originals).
     static T OfSeat<T>(int seat) where T : Component =>
@@ -65,13 +65,13 @@ public class ContextTests
         return seen.Skip(seen.Count - Split.Count).OrderBy(x => x.Item1).ToList();
     }
 
-    // ------------------------------------------------------------------ job 7: per-seat context
+    // ------------------------------------------------------------------ per-seat context
 
     [Fact]
     public void EachSeatsHudRunsAsThatSeat()
     {
         World.Session(2);
-        C(2).refs.afflictions.SetStatus(STATUS.Injury, 0.5f);
+        CharOf(2).refs.afflictions.SetStatus(STATUS.Injury, 0.5f);
         World.Frames(1);
         // each stamina bar reads Character.localCharacter in its Update: seat 2's copy shows seat 2
         float Injury(int seat) => OfSeat<StaminaBar>(seat).afflictions.Single(a => a.afflictionType == STATUS.Injury).size;
@@ -79,18 +79,18 @@ public class ContextTests
         Assert.Equal(0.5f, Injury(2));
         Assert.Equal(1, Ctx.Cur);
         // the statics it reads are its seat's while it runs, player one's again after
-        As(2, () => Assert.Equal((C(2), OfSeat<GUIManager>(2)), (Character.localCharacter, GUIManager.instance)));
-        Assert.Equal((C(1), OfSeat<GUIManager>(1)), (Character.localCharacter, GUIManager.instance));
+        As(2, () => Assert.Equal((CharOf(2), OfSeat<GUIManager>(2)), (Character.localCharacter, GUIManager.instance)));
+        Assert.Equal((CharOf(1), OfSeat<GUIManager>(1)), (Character.localCharacter, GUIManager.instance));
     }
 
     [Fact]
     public void AThrowingGameCallbackStillGivesTheSeatBack()
     {
         World.Session(2);
-        var mine = C(2).refs.afflictions;
-        C(2).refs.afflictions = null;   // seat 2's stamina bar throws in its Update
+        var mine = CharOf(2).refs.afflictions;
+        CharOf(2).refs.afflictions = null;   // seat 2's stamina bar throws in its Update
         try { World.Frames(1); }
-        finally { C(2).refs.afflictions = mine; }
+        finally { CharOf(2).refs.afflictions = mine; }
         Assert.Equal(1, Ctx.Cur);
         World.Frames(1);
         Assert.DoesNotContain(World.Log, l => l.Contains("was still running as player"));
@@ -108,7 +108,7 @@ public class ContextTests
         var part = new GameObject("coil").transform;
         part.SetParent(item.transform);
         Assert.Equal(1, Owners.Of(part));
-        item.holderCharacter = C(2);
+        item.holderCharacter = CharOf(2);
         Assert.Equal(2, Owners.Of(part));
         // a view with no id yet follows whichever seat is running
         var loose = new GameObject("loose", typeof(PhotonView)).transform;
@@ -121,16 +121,16 @@ public class ContextTests
     {
         World.Session(2);
         // started by a guest on player one's object: the guest's on every later step
-        var world = new GameObject("tick nest").AddComponent<TickTrigger>();
-        As(2, () => world.StartCoroutine("Latch"));
+        var onPlayerOne = new GameObject("tick nest").AddComponent<TickTrigger>();
+        As(2, () => onPlayerOne.StartCoroutine("Latch"));
         World.Frames(2);
-        Assert.Equal(new[] { C(2) }, Ticked);
+        Assert.Equal(new[] { CharOf(2) }, Ticked);
         // started by player one on seat 2's object: the object's owner's
-        var copy = new GameObject("tick nest 2").AddComponent<TickTrigger>();
-        copy.transform.SetParent(Split.CamOf(2).transform);
-        copy.StartCoroutine("Latch");
+        var onSeatTwo = new GameObject("tick nest 2").AddComponent<TickTrigger>();
+        onSeatTwo.transform.SetParent(Split.CamOf(2).transform);
+        onSeatTwo.StartCoroutine("Latch");
         World.Frames(2);
-        Assert.Equal(new[] { C(2), C(2) }, Ticked);
+        Assert.Equal(new[] { CharOf(2), CharOf(2) }, Ticked);
     }
 
     [Fact]
@@ -140,13 +140,13 @@ public class ContextTests
         // a trigger entered by seat 2's character, called while player one is live
         var trigger = new GameObject("tick grass").AddComponent<TickTrigger>();
         trigger.tickChance = 1f;
-        var body = C(2).gameObject.AddComponent<CapsuleCollider>();
+        var body = CharOf(2).gameObject.AddComponent<CapsuleCollider>();
         AccessTools.Method(typeof(TickTrigger), "OnTriggerEnter").Invoke(trigger, new object[] { body });
         World.Frames(2);
-        Assert.Equal(new[] { C(2) }, Ticked);
+        Assert.Equal(new[] { CharOf(2) }, Ticked);
         // a flytrap holding seat 2's character bites as seat 2
         var trap = new GameObject("flytrap").AddComponent<VenusFlyTrap>();
-        trap.RPC_BitePlayer(C(2).photonView);
+        trap.RPC_BitePlayer(CharOf(2).photonView);
         World.Frames(2);
         Assert.True(Status(2, STATUS.Poison) > 0f);
         Assert.Equal(0f, Status(1, STATUS.Poison));
@@ -156,9 +156,9 @@ public class ContextTests
     public void AFixtureRunsAgainForEachSeatWithItsOwnTimers()
     {
         World.Session(2);
-        Assert.True(Vector3.Distance(C(1).Center, C(2).Center) > 5f);
+        Assert.True(Vector3.Distance(CharOf(1).Center, CharOf(2).Center) > 5f);
         var cloud = new GameObject("poison cloud");
-        cloud.transform.position = C(2).Center;
+        cloud.transform.position = CharOf(2).Center;
         var emitter = cloud.AddComponent<StatusEmitter>();
         emitter.statusType = STATUS.Poison;
         emitter.amount = 0.1f;
@@ -184,7 +184,7 @@ public class ContextTests
     public void AreaEffectsReachEveryPlayer()
     {
         World.Session(3);
-        for (int k = 1; k <= 3; k++) C(k).transform.position = new Vector3(k, 0f, 0f);
+        for (int k = 1; k <= 3; k++) CharOf(k).transform.position = new Vector3(k, 0f, 0f);
         var go = new GameObject("orb");
         go.transform.position = Vector3.up;
         go.AddComponent<OrbThatMakesYouSleepy>().Tick();
@@ -193,23 +193,23 @@ public class ContextTests
         var mass = go.AddComponent<Action_ApplyMassAffliction>();
         mass.affliction = new Affliction_InfiniteStamina(5f);
         mass.TryAddAfflictionToLocalCharacter(false);
-        Assert.All(new[] { 1, 2, 3 }, k => Assert.Single(C(k).refs.afflictions.afflictionList));
+        Assert.All(new[] { 1, 2, 3 }, k => Assert.Single(CharOf(k).refs.afflictions.afflictionList));
         // a forced call is for the local character alone
         mass.TryAddAfflictionToLocalCharacter(true);
-        Assert.Equal(new[] { 2, 1, 1 }, new[] { 1, 2, 3 }.Select(k => C(k).refs.afflictions.afflictionList.Count));
+        Assert.Equal(new[] { 2, 1, 1 }, new[] { 1, 2, 3 }.Select(k => CharOf(k).refs.afflictions.afflictionList.Count));
 
         // the aura of player one's character gives everyone within its radius infinite stamina
-        C(3).transform.position = new Vector3(30f, 0f, 0f);
-        var aura = new Affliction_RadiateInfiniteStam { radius = 5f, character = C(1) };
+        CharOf(3).transform.position = new Vector3(30f, 0f, 0f);
+        var aura = new Affliction_RadiateInfiniteStam { radius = 5f, character = CharOf(1) };
         aura.UpdateEffectNetworked();
-        Assert.Equal(new[] { 3, 2, 1 }, new[] { 1, 2, 3 }.Select(k => C(k).refs.afflictions.afflictionList.Count));
+        Assert.Equal(new[] { 3, 2, 1 }, new[] { 1, 2, 3 }.Select(k => CharOf(k).refs.afflictions.afflictionList.Count));
         // and again only when its tick comes round
         aura.UpdateEffectNetworked();
-        Assert.Equal(new[] { 3, 2, 1 }, new[] { 1, 2, 3 }.Select(k => C(k).refs.afflictions.afflictionList.Count));
-        Assert.IsType<Affliction_InfiniteStamina>(C(2).refs.afflictions.afflictionList.Last());
+        Assert.Equal(new[] { 3, 2, 1 }, new[] { 1, 2, 3 }.Select(k => CharOf(k).refs.afflictions.afflictionList.Count));
+        Assert.IsType<Affliction_InfiniteStamina>(CharOf(2).refs.afflictions.afflictionList.Last());
     }
 
-    // ------------------------------------------------------------- job 8: per-view rendering
+    // ------------------------------------------------------------- per-view rendering
 
     [Fact]
     public void EachCameraHidesTheOtherSeatsObjects()
@@ -229,8 +229,8 @@ public class ContextTests
         World.Session(2);
         var fall = Object.FindAnyObjectByType<FallPost>().GetComponent<Volume>();
         var pass = Object.FindAnyObjectByType<PassOutPost>().GetComponent<Volume>();
-        C(2).data.passOutValue = 0.7f;
-        C(1).data.fallSeconds = 1f;
+        CharOf(2).data.passOutValue = 0.7f;
+        CharOf(1).data.fallSeconds = 1f;
         var seen = WhileRendering(() => (fall.weight, pass.weight), frames: 3);
         Assert.True(seen[0].seen.Item1 > 0f);
         Assert.Equal(0f, seen[0].seen.Item2);
@@ -242,11 +242,11 @@ public class ContextTests
     public void EachViewGhostsItsOwnBodyAndHidesItsOwnGhost()
     {
         World.Session(2);
-        float Ghosted(int seat) => C(seat).GetComponentInChildren<HideTheBody>().body.sharedMaterial.GetFloat("_VertexGhost");
+        float Ghosted(int seat) => CharOf(seat).GetComponentInChildren<HideTheBody>().body.sharedMaterial.GetFloat("_VertexGhost");
         Assert.Equal(new[] { (1, (1f, 0f)), (2, (0f, 1f)) }, WhileRendering(() => (Ghosted(1), Ghosted(2))));
         // a dead player's ghost is hidden from that player's own view alone
-        var ghost = PhotonNetwork.Instantiate("PlayerGhost", C(2).Center, Quaternion.identity).GetComponent<PlayerGhost>();
-        ghost.RPCA_InitGhost(C(2).photonView, C(1).photonView);
+        var ghost = PhotonNetwork.Instantiate(GameScenes.GhostPrefab, CharOf(2).Center, Quaternion.identity).GetComponent<PlayerGhost>();
+        ghost.RPCA_InitGhost(CharOf(2).photonView, CharOf(1).photonView);
         var body = ghost.PlayerRenderers[0];
         Assert.Equal(new[] { (1, true), (2, false) }, WhileRendering(() => body.enabled));
         Assert.True(body.enabled);
@@ -263,8 +263,8 @@ public class ContextTests
         Assert.Equal(Split.CamOf(2).transform, fog[1].transform.parent);
         Assert.Equal(new[] { (1, (true, false)), (2, (false, true)) }, WhileRendering(() => (fog[0].enabled, fog[1].enabled)));
         // binoculars held by player two switch their feature on in player two's view only
-        var binoculars = PhotonNetwork.InstantiateItemRoom("Binoculars", C(2).Center, Quaternion.identity, true).GetComponent<Item>();
-        binoculars.holderCharacter = C(2);
+        var binoculars = PhotonNetwork.InstantiateItemRoom("Binoculars", CharOf(2).Center, Quaternion.identity, true).GetComponent<Item>();
+        binoculars.holderCharacter = CharOf(2);
         var manager = binoculars.GetComponent<ItemRenderFeatureManager>();
         var feature = AccessTools.FieldRefAccess<ItemRenderFeatureManager, ScriptableRendererFeature>("rendererFeature")(manager);
         As(2, () => manager.setFeatureActive(true));
@@ -273,13 +273,13 @@ public class ContextTests
         Assert.Equal(new[] { (1, false), (2, false) }, WhileRendering(() => feature.isActive));
     }
 
-    // ------------------------------------------------------------------------ job 9: sound
+    // ------------------------------------------------------------------------ sound
 
     [Fact]
     public void APlayingSoundIsHeardAsTheNearestSeatHearsIt()
     {
         World.Session(2);
-        C(2).data.lookValues = new Vector2(90f, 0f);   // seat 2 looks along +x, player one along +z
+        CharOf(2).data.lookValues = new Vector2(90f, 0f);   // seat 2 looks along +x, player one along +z
         World.Frames(2);
         Transform one = Split.CamOf(1).transform, two = Split.CamOf(2).transform;
         var s = Object.FindAnyObjectByType<SFX_Player>().sources[0];
@@ -304,7 +304,7 @@ public class ContextTests
         Assert.Equal(1, Ctx.Cur);
     }
 
-    // ------------------------------------------------------------------------ job 10: extras
+    // ------------------------------------------------------------------------ extras
 
     [Fact]
     public void TheWheelFollowsTheSeatsOwnStick()
@@ -332,14 +332,14 @@ public class ContextTests
         World.Session(2);
         // the visuals run as player one
         Probe(AccessTools.Method(typeof(BackpackVisuals), nameof(BackpackVisuals.RefreshVisuals)));
-        As(2, () => { C(2).refs.backpackHandler.backpackVisuals.RefreshVisuals(); Assert.Equal(2, Ctx.Cur); });
+        As(2, () => { CharOf(2).refs.backpackHandler.backpackVisuals.RefreshVisuals(); Assert.Equal(2, Ctx.Cur); });
         Assert.Equal(1, inside.Single().seat);
         // the sync runs as its seat with host rights lent for the call alone
         var sync = AccessTools.Method(typeof(CharacterBackpackHandler), "LateUpdate");
         Probe(sync);
         As(2, () =>
         {
-            sync.Invoke(C(2).refs.backpackHandler, null);
+            sync.Invoke(CharOf(2).refs.backpackHandler, null);
             Assert.Equal((2, 1, true), inside.Single());
             Assert.Equal(0, Net.HostRights);
             Assert.False(PhotonNetwork.IsMasterClient);
@@ -357,9 +357,9 @@ public class ContextTests
         var voice = new GameObject("voice").AddComponent<VoiceClientHandler>();
         var assign = AccessTools.Method(typeof(VoiceClientHandler), "LocalPlayerAssigned");
         var assigned = AccessTools.FieldRefAccess<VoiceClientHandler, Player>("localPlayer");
-        As(2, () => assign.Invoke(voice, new object[] { C(2).player }));
+        As(2, () => assign.Invoke(voice, new object[] { CharOf(2).player }));
         Assert.Null(assigned(voice));
-        assign.Invoke(voice, new object[] { C(1).player });
-        Assert.Equal(C(1).player, assigned(voice));
+        assign.Invoke(voice, new object[] { CharOf(1).player });
+        Assert.Equal(CharOf(1).player, assigned(voice));
     }
 }

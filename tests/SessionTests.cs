@@ -181,9 +181,7 @@ public class SessionTests
     public void LeavingTheRoomEndsTheSessionAndPutsEverythingBack()
     {
         World.Session(3);
-        var cam = Split.CamOf(1);
-        var p1 = Character.localCharacter;
-        SceneManager.LoadScene("Title");
+        SceneManager.LoadScene(GameScenes.Title);
         World.Frames(1);
         Assert.False(Split.Active);
         Assert.Contains("[SplitScreen] stopped", World.Log);
@@ -192,8 +190,8 @@ public class SessionTests
         Assert.Equal(1, Ctx.Cur);
         // leaving the room in the airport ends it as well
         World.Session(2);
-        cam = Split.CamOf(1);
-        p1 = Character.localCharacter;
+        var cam = Split.CamOf(1);
+        var p1 = Character.localCharacter;
         PhotonNetwork.LeaveRoom();
         World.Frames(1);
         Assert.False(Split.Active);

@@ -43,9 +43,9 @@ public class SetupTests
     public void AFourthJoinStartsAtOnceWithoutTheLayoutPage()
     {
         OpenSetup();
-        foreach (var pad in Enumerable.Range(1, 4).Select(i => World.Pad("P" + i)).ToList()) World.Press(pad, GamepadButton.A);
+        foreach (var pad in Enumerable.Range(1, Split.MaxPlayers).Select(i => World.Pad("P" + i)).ToList()) World.Press(pad, GamepadButton.A);
         Assert.True(World.Until(() => Split.ViewsReady));
-        Assert.Equal(4, Split.Count);
+        Assert.Equal(Split.MaxPlayers, Split.Count);
     }
 
     [Fact]

@@ -18,7 +18,7 @@ public class StartTests
         // patched, the Runner added and kept across scenes
         Assert.Contains(Harmony.GetAllPatchedMethods(), m => m.DeclaringType == typeof(MainMenu) && m.Name == "Start");
         Assert.True(Runner.I);
-        SceneManager.LoadScene("Airport");
+        SceneManager.LoadScene(GameScenes.Airport);
         Assert.True(Runner.I);
         Assert.True(Object.FindAnyObjectByType<Runner>());
     }
@@ -53,7 +53,7 @@ public class StartTests
     public void AMixedCaseSignGivesAMixedCaseLabel()
     {
         World.Title();
-        SceneManager.LoadScene("Title");
+        SceneManager.LoadScene(GameScenes.Title);
         World.Solo.GetComponentInChildren<TMP_Text>().text = "Play solo";
         World.Frames(2);
         var split = World.Solo.transform.parent.Find("SplitTheScreenButton");

@@ -29,7 +29,7 @@ internal static class World
             Application.Printer = (m, t) => Log.Add(m);
             GUI.Shown = null;
             SceneManager.sceneBuilder = GameScenes.Build;
-            SceneManager.LoadScene("Title");
+            SceneManager.LoadScene(GameScenes.Title);
             var loader = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(loader);
             loader.AddComponent<Plugin>();
@@ -41,7 +41,7 @@ internal static class World
         InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
         if (Photon.Pun.PhotonNetwork.InRoom) Photon.Pun.PhotonNetwork.LeaveRoom();
         foreach (var pad in Gamepad.all.ToList()) InputSystem.RemoveDevice(pad);
-        SceneManager.LoadScene("Title");
+        SceneManager.LoadScene(GameScenes.Title);
         Frames(3);
         Log.Clear();
     }
