@@ -115,9 +115,6 @@ public class CharacterData : MonoBehaviour
 public class CharacterInput : MonoBehaviour
 {
     public static InputAction action_move;
-    public static InputAction action_look;
-    public static InputAction action_jump;
-    public static InputAction action_sprint;
     public static InputAction action_interact;
     public static InputAction action_drop;
     public static InputAction action_usePrimary;
@@ -125,13 +122,9 @@ public class CharacterInput : MonoBehaviour
     public static InputAction[] action_selectSlot;
 
     public Vector2 movementInput;
-    public Vector2 lookInput;
-    public bool jumpIsPressed;
-    public bool sprintIsPressed;
     public bool interactIsPressed;
     public bool interactWasPressed;
     public bool dropIsPressed;
-    public bool usePrimaryIsPressed;
     public bool usePrimaryWasPressed;
     public bool pingIsPressed;
 
@@ -143,9 +136,6 @@ public class CharacterInput : MonoBehaviour
         var actions = InputSystem.actions;
         if (!actions) return;
         action_move = actions.FindAction("Move");
-        action_look = actions.FindAction("Look");
-        action_jump = actions.FindAction("Jump");
-        action_sprint = actions.FindAction("Sprint");
         action_interact = actions.FindAction("Interact");
         action_drop = actions.FindAction("Drop");
         action_usePrimary = actions.FindAction("UsePrimary");
@@ -157,13 +147,9 @@ public class CharacterInput : MonoBehaviour
     public void Sample()
     {
         movementInput = action_move != null ? action_move.ReadValue<Vector2>() : Vector2.zero;
-        lookInput = action_look != null ? action_look.ReadValue<Vector2>() : Vector2.zero;
-        jumpIsPressed = action_jump != null && action_jump.IsPressed();
-        sprintIsPressed = action_sprint != null && action_sprint.IsPressed();
         interactIsPressed = action_interact != null && action_interact.IsPressed();
         interactWasPressed = action_interact != null && action_interact.WasPressedThisFrame();
         dropIsPressed = action_drop != null && action_drop.IsPressed();
-        usePrimaryIsPressed = action_usePrimary != null && action_usePrimary.IsPressed();
         usePrimaryWasPressed = action_usePrimary != null && action_usePrimary.WasPressedThisFrame();
         pingIsPressed = action_ping != null && action_ping.IsPressed();
     }

@@ -69,7 +69,6 @@ public class Item : MonoBehaviour
 [Serializable]
 public class ItemUIData
 {
-    public string itemName;
     public bool canBackpack = true;
     public bool hasMainInteract = true;
 }

@@ -296,7 +296,7 @@ public class TickTrigger : MonoBehaviour
     {
         yield return null;
         var me = Character.localCharacter;
-        if (me) new GameObject("BugfixOnYou").AddComponent<Bugfix>().AttachBug(me.photonView.ViewID);
+        if (me) new GameObject(GameScenes.BugPrefab).AddComponent<Bugfix>().AttachBug(me.photonView.ViewID);
     }
 }
 

@@ -11,13 +11,9 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = System.Version.TryParse(Version, out var v) ? v : null;
         }
 
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 }

@@ -15,9 +15,9 @@ namespace UnityEngine
         internal static GameObject Clone(GameObject src, Transform parent, bool worldStays)
         {
             var map = new Dictionary<Object, Object>();
-            var copy = Tree(src, map);
+            var copy = CopyTree(src, map);
             foreach (var kv in map.ToList())
-                if (kv.Key is Component c) Fields(c, (Component)kv.Value, map);
+                if (kv.Key is Component c) CopyFields(c, (Component)kv.Value, map);
             copy.name = src.name + "(Clone)";
             copy.transform.SetParent(parent, worldStays);
             if (!worldStays && parent == null) { copy.transform.localPosition = src.transform.position; copy.transform.localRotation = src.transform.rotation; }
@@ -27,7 +27,7 @@ namespace UnityEngine
             return copy;
         }
 
-        static GameObject Tree(GameObject src, Dictionary<Object, Object> map)
+        static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map)
         {
             var g = new GameObject(src.name, true) { active = src.active, layer = src.layer, tag = src.tag };
             map[src] = g;
@@ -39,22 +39,22 @@ namespace UnityEngine
             }
             foreach (var child in src.transform.children)
             {
-                var cg = Tree(child.gameObject, map);
+                var cg = CopyTree(child.gameObject, map);
                 cg.transform.parentT = g.transform;
                 g.transform.children.Add(cg.transform);
             }
             return g;
         }
 
-        static bool Engine(Type t) => t.Assembly == typeof(Cloner).Assembly;
+        static bool IsEngineType(Type t) => t.Assembly == typeof(Cloner).Assembly;
 
-        static void Fields(Component src, Component dst, Dictionary<Object, Object> map)
+        static void CopyFields(Component src, Component dst, Dictionary<Object, Object> map)
         {
             for (var t = src.GetType(); t != null && t != typeof(Object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized || f.Name.EndsWith("k__BackingField") && !Engine(t)) continue;
-                    if (!Engine(t) && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                    if (f.IsNotSerialized || f.Name.EndsWith("k__BackingField") && !IsEngineType(t)) continue;
+                    if (!IsEngineType(t) && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                     var ft = f.FieldType;
                     if (ft.Assembly == typeof(object).Assembly && !ft.IsValueType && ft != typeof(string) && !ft.IsArray
                         && !(ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>))) continue;

@@ -8,8 +8,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-
     public partial class Camera : Behaviour
     {
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
@@ -18,14 +16,9 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
-        public bool orthographic { get; set; }
         public float aspect => rect.width * Screen.width / Math.Max(1f, rect.height * Screen.height);
-        public Color backgroundColor { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public RenderTexture targetTexture { get; set; }
         public Rect pixelRect => new Rect(rect.x * Screen.width, rect.y * Screen.height, rect.width * Screen.width, rect.height * Screen.height);
-        public int pixelWidth => (int)pixelRect.width;
-        public int pixelHeight => (int)pixelRect.height;
         public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
         public static Camera current { get; internal set; }
 
@@ -51,8 +44,6 @@ namespace UnityEngine
             return transform.TransformPoint(new Vector3((v.x - 0.5f) * 2f * v.z * t * aspect, (v.y - 0.5f) * 2f * v.z * t, v.z));
         }
         public Ray ViewportPointToRay(Vector3 v) => new Ray(transform.position, ViewportToWorldPoint(new Vector3(v.x, v.y, 1f)) - transform.position);
-        public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(new Vector3((p.x - pixelRect.x) / pixelRect.width, (p.y - pixelRect.y) / pixelRect.height, 0));
-        public void Render() { }
     }
 
     public class AudioListener : Behaviour { public static float volume { get; set; } = 1f; }
@@ -76,8 +67,6 @@ namespace UnityEngine
         public void Play() { playing = true; startedAt = Time.time; }
         public void Stop() => playing = false;
         public void Pause() => playing = false;
-        public void PlayOneShot(AudioClip c) { }
-        public void PlayOneShot(AudioClip c, float v) { }
     }
 
     public class Shader : Object
@@ -109,15 +98,6 @@ namespace UnityEngine
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetFloat(string n, float v) => SetFloat(Shader.PropertyToID(n), v);
         public void SetFloat(int id, float v) => floats[id] = v;
-        public bool HasProperty(string n) => true;
-        public bool HasProperty(int id) => true;
-        public void SetColor(string n, Color c) { }
-        public void SetColor(int id, Color c) { }
-        public Color GetColor(string n) => color;
-        public void SetVector(string n, Vector4 v) { }
-        public void SetTexture(string n, Texture t) { }
-        public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
     }
 
     public sealed class MaterialPropertyBlock
@@ -128,8 +108,6 @@ namespace UnityEngine
         public void SetFloat(int id, float v) => floats[id] = v;
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
         public float GetFloat(string n) => GetFloat(Shader.PropertyToID(n));
-        public void SetColor(string n, Color c) { }
-        public void SetColor(int id, Color c) { }
         public bool isEmpty => floats.Count == 0;
         internal void CopyTo(MaterialPropertyBlock o) { o.floats.Clear(); foreach (var kv in floats) o.floats[kv.Key] = kv.Value; }
     }
@@ -137,16 +115,15 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
         public Material[] sharedMaterials { get; set; } = new Material[0];
-        bool own;
+        bool ownsMaterials;
         public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
         public Material[] materials
         {
             get
             {
-                if (!own) { sharedMaterials = sharedMaterials.Select(m => m ? new Material(m) : m).ToArray(); own = true; }
+                if (!ownsMaterials) { sharedMaterials = sharedMaterials.Select(m => m ? new Material(m) : m).ToArray(); ownsMaterials = true; }
                 return sharedMaterials;
             }
             set => sharedMaterials = value;
@@ -156,28 +133,15 @@ namespace UnityEngine
         public void SetPropertyBlock(MaterialPropertyBlock b) { if (b == null) block.Clear(); else b.CopyTo(block); }
         public bool HasPropertyBlock() => !block.isEmpty;
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
-        public int sortingOrder { get; set; }
         public bool forceRenderingOff { get; set; }
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
-    public class LineRenderer : Renderer { }
-    public class ParticleSystemRenderer : Renderer { }
     public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
     public class Mesh : Object { public int vertexCount { get; set; } }
     public static class SystemInfo
     {
         public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
         public static bool graphicsUVStartsAtTop => false;
-    }
-    public class Light : Behaviour { public float intensity { get; set; } = 1f; public Color color { get; set; } = Color.white; }
-    public class Animator : Behaviour
-    {
-        public void SetBool(string n, bool v) { }
-        public void SetFloat(string n, float v) { }
-        public void SetTrigger(string n) { }
-        public void Play(string n) { }
     }
 
     public struct Bounds
@@ -199,13 +163,9 @@ namespace UnityEngine
         public Texture2D(int w, int h, TextureFormat f, bool mips) : this(w, h) { }
         static Texture2D white;
         public static Texture2D whiteTexture => white ??= Filled(4, 4, Color.white);
-        public static Texture2D blackTexture => Filled(4, 4, Color.black);
         static Texture2D Filled(int w, int h, Color c) { var t = new Texture2D(w, h); for (int i = 0; i < t.px.Length; i++) t.px[i] = c; return t; }
         public Color32[] GetPixels32() => (Color32[])px.Clone();
-        public Color GetPixel(int x, int y) => px[y * width + x];
-        public void SetPixel(int x, int y, Color c) => px[y * width + x] = c;
         public void Apply() { }
-        public byte[] EncodeToPNG() => Png.Encode(width, height, px);
     }
     public class Sprite : Object { public Texture2D texture { get; set; } public Rect rect { get; set; } }
 
@@ -247,27 +207,26 @@ namespace UnityEngine
             }
             uint a = 1, b = 0;
             foreach (var d in data) { a = (a + d) % 65521; b = (b + a) % 65521; }
-            Be(z, (b << 16) | a);
+            WriteUInt32BigEndian(z, (b << 16) | a);
             var o = new MemoryStream();
             o.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
-            var hdr = new MemoryStream(); Be(hdr, (uint)w); Be(hdr, (uint)h); hdr.Write(new byte[] { 8, 6, 0, 0, 0 }, 0, 5);
+            var hdr = new MemoryStream(); WriteUInt32BigEndian(hdr, (uint)w); WriteUInt32BigEndian(hdr, (uint)h); hdr.Write(new byte[] { 8, 6, 0, 0, 0 }, 0, 5);
             Chunk(o, "IHDR", hdr.ToArray()); Chunk(o, "IDAT", z.ToArray()); Chunk(o, "IEND", new byte[0]);
             return o.ToArray();
         }
-        static void Be(Stream s, uint v) { s.WriteByte((byte)(v >> 24)); s.WriteByte((byte)(v >> 16)); s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v); }
+        static void WriteUInt32BigEndian(Stream s, uint v) { s.WriteByte((byte)(v >> 24)); s.WriteByte((byte)(v >> 16)); s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v); }
         static void Chunk(Stream s, string type, byte[] d)
         {
-            Be(s, (uint)d.Length);
+            WriteUInt32BigEndian(s, (uint)d.Length);
             var td = System.Text.Encoding.ASCII.GetBytes(type).Concat(d).ToArray();
             s.Write(td, 0, td.Length);
             uint crc = 0xffffffff;
             foreach (var x in td) { crc ^= x; for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xedb88320 ^ (crc >> 1) : crc >> 1; }
-            Be(s, ~crc);
+            WriteUInt32BigEndian(s, ~crc);
         }
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
 
     public struct LayerMask
     {
@@ -288,7 +247,6 @@ namespace UnityEngine
     {
         public Vector3 origin, direction;
         public Ray(Vector3 o, Vector3 d) { origin = o; direction = d.normalized; }
-        public Vector3 GetPoint(float d) => origin + direction * d;
     }
 
     public struct RaycastHit
@@ -298,7 +256,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     public class Collider : Component
@@ -307,26 +264,17 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
-        public Vector3 ClosestPoint(Vector3 p) => transform.position;
     }
     // A box of this size around its object's position, turned and scaled with it.
     public class BoxCollider : Collider { public Vector3 size { get; set; } = Vector3.one; }
     public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; }
     public class CapsuleCollider : Collider { }
-    public class MeshCollider : Collider { }
 
     public class Rigidbody : Component
     {
-        public Vector3 velocity { get; set; }
-        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
-        public Vector3 angularVelocity { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void AddForce(Vector3 f, ForceMode m = ForceMode.Force) { }
-        public void MovePosition(Vector3 p) => transform.position = p;
     }
 
     public class Collision
@@ -467,7 +415,6 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
-        public bool richText { get; set; } = true;
         public GUIStyleState normal { get; set; } = new GUIStyleState();
     }
     public class GUIStyleState { public Color textColor { get; set; } = Color.white; public Texture2D background { get; set; } }
@@ -477,7 +424,6 @@ namespace UnityEngine
         public GUIStyle box { get; } = new GUIStyle();
         public GUIStyle button { get; } = new GUIStyle();
     }
-    public class GUIContent { public string text; public GUIContent(string t) { text = t; } }
 
     // What a frame draws with IMGUI; the screen's stand-in prints it when it changes.
     public static class GUI
@@ -486,8 +432,6 @@ namespace UnityEngine
         static string last = "";
         public static GUISkin skin { get; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static int depth { get; set; }
         public static bool enabled { get; set; } = true;
         // Called with every changed screen (each drawn text on a line); printed to the console by default.
@@ -502,11 +446,7 @@ namespace UnityEngine
         static void Put(Rect r, string text) { if (!string.IsNullOrEmpty(text)) frame.Add(text); }
         public static void Label(Rect r, string text) => Put(r, text);
         public static void Label(Rect r, string text, GUIStyle s) => Put(r, text);
-        public static void Box(Rect r, string text) => Put(r, text);
-        public static void Box(Rect r, string text, GUIStyle s) => Put(r, text);
         public static bool Button(Rect r, string text) { Put(r, "[" + text + "]"); return false; }
         public static void DrawTexture(Rect r, Texture t) { }
-        public static void DrawTexture(Rect r, Texture t, ScaleMode m) { }
     }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 }

@@ -57,8 +57,8 @@ namespace UnityEngine
                 {
                     if (c.done || !b.gameObject.activeInHierarchy) continue;
                     if (endOfFrame != c.waiting is WaitForEndOfFrame) continue;
-                    if (c.waiting is WaitForSeconds w && Time.time < c.resume) continue;
-                    if (c.waiting is WaitForSecondsRealtime wr && Time.realtimeSinceStartup < c.resume) continue;
+                    if (c.waiting is WaitForSeconds && Time.time < c.resume) continue;
+                    if (c.waiting is WaitForSecondsRealtime && Time.realtimeSinceStartup < c.resume) continue;
                     if (c.waiting is Coroutine inner && !inner.done) continue;
                     if (c.waiting is CustomYieldInstruction ci && ci.keepWaiting) continue;
                     Step(c);
@@ -106,11 +106,7 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime => EngineLoop.Step60;
         public static float realtimeSinceStartup { get; private set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
         public static float timeScale { get; set; } = 1f;
-        public static float timeSinceLevelLoad => time;
         internal static void Advance()
         {
             frameCount++;
@@ -131,9 +127,6 @@ namespace UnityEngine
         public static void LogError(object m) => Application.Log(m?.ToString() ?? "Null", LogType.Error);
         public static void LogError(object m, Object context) => LogError(m);
         public static void LogException(Exception e) => Application.Log(e.ToString(), LogType.Exception);
-        public static void LogFormat(string f, params object[] a) => Log(string.Format(f, a));
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c, float d = 0f) { }
     }
 
     public static class Application
@@ -144,11 +137,8 @@ namespace UnityEngine
         public static event Action quitting;
         public static bool runInBackground { get; set; }
         public static bool isPlaying => true;
-        public static bool isFocused => true;
         public static string version => "1.0";
-        public static int targetFrameRate { get; set; } = -1;
         public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "splitscreen-run-" + System.Diagnostics.Process.GetCurrentProcess().Id);
-        public static string dataPath => persistentDataPath;
         // Where log lines go besides logMessageReceived; the console by default.
         public static Action<string, LogType> Printer = (m, t) => Console.WriteLine(t == LogType.Log ? m : t + ": " + m);
 
@@ -159,24 +149,17 @@ namespace UnityEngine
         }
         internal static void BeforeRender() => onBeforeRender?.Invoke();
         public static void Quit() { if (!EngineLoop.QuitRequested) quitting?.Invoke(); EngineLoop.QuitRequested = true; }
-        public static void Quit(int code) => Quit();
-        public static void OpenURL(string url) { }
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static bool fullScreen { get; set; }
-        public static float dpi => 96f;
     }
 
     public struct Scene
     {
         public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
-        public bool isLoaded => true;
-        public bool IsValid() => name != null;
     }
 }
 
@@ -188,35 +171,18 @@ namespace UnityEngine.SceneManagement
     {
         static Scene active = new Scene { name = "" };
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
         // Builds a scene's objects by name: the stand-in game sets it.
         public static Action<string> sceneBuilder;
         public static Scene GetActiveScene() => active;
-        public static int sceneCount => 1;
 
         public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
         public static void LoadScene(string name, LoadSceneMode mode)
         {
-            var old = active;
             if (mode == LoadSceneMode.Single)
                 foreach (var g in GameObject.all.Where(g => g.transform.parentT == null && !g.keep).ToList()) Object.DestroyImmediate(g);
-            active = new Scene { name = name, buildIndex = old.buildIndex + 1 };
-            if (old.name != "") sceneUnloaded?.Invoke(old);
+            active = new Scene { name = name };
             sceneBuilder?.Invoke(name);
-            activeSceneChanged?.Invoke(old, active);
             sceneLoaded?.Invoke(active, mode);
         }
-        public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode = LoadSceneMode.Single) { LoadScene(name, mode); return new AsyncOperation(); }
-    }
-}
-
-namespace UnityEngine
-{
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone => true;
-        public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
     }
 }

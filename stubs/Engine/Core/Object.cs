@@ -10,7 +10,6 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 
@@ -20,7 +19,6 @@ namespace UnityEngine
         readonly int id = ++lastId;
         string objectName = "";
         internal bool destroyed;
-        public HideFlags hideFlags { get; set; }
 
         public string name { get => GetName(); set => SetName(value); }
         internal virtual string GetName() => objectName;
@@ -49,12 +47,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var o = (T)Copy(original, null);
-            (o as GameObject ?? (o as Component)?.gameObject)?.transform.SetPositionAndRotation(position, rotation);
-            return o;
-        }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var o = (T)Copy(original, parent);
             (o as GameObject ?? (o as Component)?.gameObject)?.transform.SetPositionAndRotation(position, rotation);
             return o;
         }
@@ -97,20 +89,14 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, mode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode mode) where T : Object
             => Live(typeof(T), inactive == FindObjectsInactive.Include).Cast<T>().ToArray();
-        public static Object[] FindObjectsByType(Type t, FindObjectsSortMode mode) => Live(t, false).ToArray();
         public static T FindAnyObjectByType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
         public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => Live(typeof(T), inactive == FindObjectsInactive.Include).Cast<T>().FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T FindObjectOfType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindAnyObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 
-        static IEnumerable<Object> Live(Type t, bool inactive)
+        static IEnumerable<Object> Live(Type t, bool includeInactive)
         {
             foreach (var g in GameObject.all.ToList())
             {
-                if (g.destroyed || !inactive && !g.activeInHierarchy) continue;
+                if (g.destroyed || !includeInactive && !g.activeInHierarchy) continue;
                 if (t.IsInstanceOfType(g)) yield return g;
                 foreach (var c in g.components)
                     if (!c.destroyed && t.IsInstanceOfType(c)) yield return c;
@@ -159,9 +145,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type t)
         {
-            foreach (var req in t.GetCustomAttributes<RequireComponent>(true))
-                foreach (var r in new[] { req.m_Type0, req.m_Type1 })
-                    if (r != null && !GetComponent(r)) AddComponent(r);
             var c = (Component)Activator.CreateInstance(t, true);
             Attach(c);
             if (activeInHierarchy) c.Activated();
@@ -176,8 +159,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type t) => components.FirstOrDefault(c => !c.destroyed && t.IsInstanceOfType(c));
-        public Component GetComponent(string type) => components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == type);
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null && !(c is Object o && !o); }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
         public void GetComponents<T>(List<T> into) { into.Clear(); into.AddRange(GetComponents<T>()); }
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
@@ -199,20 +180,6 @@ namespace UnityEngine
         }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1;
-        public RequireComponent(Type t) { m_Type0 = t; }
-        public RequireComponent(Type t, Type u) { m_Type0 = t; m_Type1 = u; }
-    }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float a, float b) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string h) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string h) { } }
-
     public partial class Component : Object
     {
         public GameObject gameObject { get; internal set; }
@@ -224,7 +191,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type t) => gameObject.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public void GetComponents<T>(List<T> into) => gameObject.GetComponents(into);
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.FindIn<T>(includeInactive, true).FirstOrDefault();
@@ -270,8 +236,7 @@ namespace UnityEngine
             if (m == null) return false;
             try
             {
-                var r = m.Invoke(this, args);
-                if (r is IEnumerator e && this is MonoBehaviour mb && m.Name == "Start") mb.StartCoroutine(e);
+                if (m.Invoke(this, args) is IEnumerator e && this is MonoBehaviour mb && m.Name == "Start") mb.StartCoroutine(e);
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
             return true;
@@ -316,7 +281,6 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float s) { seconds = s; } }
     public sealed class WaitForSecondsRealtime : YieldInstruction { internal readonly float seconds; public WaitForSecondsRealtime(float s) { seconds = s; } }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public class CustomYieldInstruction : IEnumerator
     {
         public virtual bool keepWaiting => false;
@@ -324,8 +288,6 @@ namespace UnityEngine
         public bool MoveNext() => keepWaiting;
         public void Reset() { }
     }
-    public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> f; public WaitUntil(Func<bool> f) { this.f = f; } public override bool keepWaiting => !f(); }
-    public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> f; public WaitWhile(Func<bool> f) { this.f = f; } public override bool keepWaiting => f(); }
 
     public partial class MonoBehaviour : Behaviour
     {
@@ -342,11 +304,7 @@ namespace UnityEngine
         }
         public Coroutine StartCoroutine(string method) => StartCoroutine((IEnumerator)GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null));
         public void StopCoroutine(Coroutine c) { if (c != null) { c.done = true; routines.Remove(c); } }
-        public void StopCoroutine(IEnumerator e) { foreach (var c in routines.Where(r => r.stack.Contains(e)).ToList()) StopCoroutine(c); }
         public void StopAllCoroutines() { foreach (var c in routines.ToList()) StopCoroutine(c); }
-        public void Invoke(string method, float time) => StartCoroutine(Later(method, time));
-        IEnumerator Later(string method, float time) { yield return new WaitForSeconds(time); Message(method); }
-        public static void print(object m) => Debug.Log(m);
 
         internal override void Kill() { StopAllCoroutines(); base.Kill(); }
     }

@@ -7,15 +7,14 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
 
     public partial class Transform : Component, IEnumerable
     {
         [NonSerialized] internal Transform parentT;
         [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
-        internal Vector3 lp;
-        internal Quaternion lr = Quaternion.identity;
-        internal Vector3 ls = Vector3.one;
+        internal Vector3 localPos;
+        internal Quaternion localRot = Quaternion.identity;
+        internal Vector3 localScl = Vector3.one;
 
         public Transform parent { get => parentT; set => SetParent(value); }
         public Transform root => parentT == null ? this : parentT.root;
@@ -29,8 +28,6 @@ namespace UnityEngine
             parentT.children.Remove(this);
             parentT.children.Insert(Mathf.Clamp(i, 0, parentT.children.Count), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -45,7 +42,7 @@ namespace UnityEngine
             {
                 position = wp; rotation = wr;
                 var ps = p ? p.lossyScale : Vector3.one;
-                ls = new Vector3(Div(wsc.x, ps.x), Div(wsc.y, ps.y), Div(wsc.z, ps.z));
+                localScl = new Vector3(Div(wsc.x, ps.x), Div(wsc.y, ps.y), Div(wsc.z, ps.z));
             }
         }
         static float Div(float a, float b) => Math.Abs(b) < 1e-8f ? a : a / b;
@@ -61,13 +58,13 @@ namespace UnityEngine
             return t;
         }
 
-        internal virtual Vector3 LocalPos { get => lp; set => lp = value; }
+        internal virtual Vector3 LocalPos { get => localPos; set => localPos = value; }
         public Vector3 localPosition { get => LocalPos; set => LocalPos = value; }
-        public Quaternion localRotation { get => lr; set => lr = value; }
-        public Vector3 localScale { get => ls; set => ls = value; }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
+        public Quaternion localRotation { get => localRot; set => localRot = value; }
+        public Vector3 localScale { get => localScl; set => localScl = value; }
+        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
 
-        public Matrix4x4 localToWorldMatrix => parentT == null ? Matrix4x4.TRS(localPosition, lr, ls) : parentT.localToWorldMatrix * Matrix4x4.TRS(localPosition, lr, ls);
+        public Matrix4x4 localToWorldMatrix => parentT == null ? Matrix4x4.TRS(localPosition, localRot, localScl) : parentT.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRot, localScl);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 position
@@ -77,55 +74,44 @@ namespace UnityEngine
         }
         public Quaternion rotation
         {
-            get => parentT == null ? lr : parentT.rotation * lr;
-            set => lr = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
+            get => parentT == null ? localRot : parentT.rotation * localRot;
+            set => localRot = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 lossyScale => parentT == null ? ls : Vector3.Scale(parentT.lossyScale, ls);
+        public Vector3 lossyScale => parentT == null ? localScl : Vector3.Scale(parentT.lossyScale, localScl);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; lr = r; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void Rotate(Vector3 e) => lr = lr * Quaternion.Euler(e);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void LookAt(Vector3 p) => rotation = Quaternion.LookRotation(p - position);
-        public void LookAt(Transform t) => LookAt(t.position);
 
-        internal IEnumerable<T> FindIn<T>(bool inactive, bool self)
+        internal IEnumerable<T> FindIn<T>(bool includeInactive, bool self)
         {
-            if (!inactive && !gameObject.activeInHierarchy) yield break;
+            if (!includeInactive && !gameObject.activeInHierarchy) yield break;
             foreach (var c in gameObject.components.ToList()) if (!c.destroyed && c is T t) yield return t;
             foreach (var child in children.ToList())
-                foreach (var x in child.FindIn<T>(inactive, true)) yield return x;
+                foreach (var x in child.FindIn<T>(includeInactive, true)) yield return x;
         }
-        internal IEnumerable<T> FindUp<T>(bool inactive)
+        internal IEnumerable<T> FindUp<T>(bool includeInactive)
         {
             for (var t = this; t != null; t = t.parentT)
-                if (inactive || t.gameObject.activeInHierarchy)
+                if (includeInactive || t.gameObject.activeInHierarchy)
                     foreach (var c in t.gameObject.components.ToList()) if (!c.destroyed && c is T x) yield return x;
         }
     }
 
     public partial class RectTransform : Transform
     {
-        internal Vector2 amin = new Vector2(0.5f, 0.5f), amax = new Vector2(0.5f, 0.5f), piv = new Vector2(0.5f, 0.5f), apos, size = new Vector2(100, 100);
+        internal Vector2 rawAnchorMin = new Vector2(0.5f, 0.5f), rawAnchorMax = new Vector2(0.5f, 0.5f), rawPivot = new Vector2(0.5f, 0.5f), rawAnchoredPosition, size = new Vector2(100, 100);
         internal float z;
 
-        public Vector2 anchorMin { get { Canvas.Fit(this); return amin; } set => amin = value; }
-        public Vector2 anchorMax { get { Canvas.Fit(this); return amax; } set => amax = value; }
-        public Vector2 pivot { get { Canvas.Fit(this); return piv; } set => piv = value; }
-        public Vector2 anchoredPosition { get { Canvas.Fit(this); return apos; } set => apos = value; }
+        public Vector2 anchorMin { get { Canvas.Fit(this); return rawAnchorMin; } set => rawAnchorMin = value; }
+        public Vector2 anchorMax { get { Canvas.Fit(this); return rawAnchorMax; } set => rawAnchorMax = value; }
+        public Vector2 pivot { get { Canvas.Fit(this); return rawPivot; } set => rawPivot = value; }
+        public Vector2 anchoredPosition { get { Canvas.Fit(this); return rawAnchoredPosition; } set => rawAnchoredPosition = value; }
         public Vector2 sizeDelta { get { Canvas.Fit(this); return size; } set => size = value; }
-        public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, z); set { apos = value; z = value.z; } }
 
         Rect ParentRect => parentT is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
 
@@ -135,25 +121,25 @@ namespace UnityEngine
             {
                 Canvas.Fit(this);
                 var pr = ParentRect;
-                var s = Vector2.Scale(amax - amin, pr.size) + size;
-                return new Rect(-piv.x * s.x, -piv.y * s.y, s.x, s.y);
+                var s = Vector2.Scale(rawAnchorMax - rawAnchorMin, pr.size) + size;
+                return new Rect(-rawPivot.x * s.x, -rawPivot.y * s.y, s.x, s.y);
             }
         }
 
         // The point in the parent's rectangle that anchoredPosition is measured from.
-        Vector2 Anchor { get { var pr = ParentRect; return pr.position + Vector2.Scale(pr.size, amin + Vector2.Scale(amax - amin, piv)); } }
+        Vector2 Anchor { get { var pr = ParentRect; return pr.position + Vector2.Scale(pr.size, rawAnchorMin + Vector2.Scale(rawAnchorMax - rawAnchorMin, rawPivot)); } }
 
         internal override Vector3 LocalPos
         {
             get
             {
                 Canvas.Fit(this);
-                var p = Anchor + apos;
+                var p = Anchor + rawAnchoredPosition;
                 return new Vector3(p.x, p.y, z);
             }
             set
             {
-                apos = new Vector2(value.x, value.y) - Anchor;
+                rawAnchoredPosition = new Vector2(value.x, value.y) - Anchor;
                 z = value.z;
             }
         }
@@ -170,6 +156,5 @@ namespace UnityEngine
             var m = localToWorldMatrix;
             for (int i = 0; i < 4; i++) c[i] = m.MultiplyPoint3x4(c[i]);
         }
-        public void ForceUpdateRectTransforms() { }
     }
 }

@@ -15,12 +15,8 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
-        public float planeDistance { get; set; } = 100f;
-        public bool overrideSorting { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public bool isRootCanvas => !transform.parentT || !transform.parentT.GetComponentInParent<Canvas>(true);
-        public Canvas rootCanvas => isRootCanvas ? this : transform.parentT.GetComponentInParent<Canvas>(true).rootCanvas;
-        public static void ForceUpdateCanvases() => FitAll();
 
         [ThreadStatic] static bool fitting;
 
@@ -37,16 +33,16 @@ namespace UnityEngine
                 var sc = rt.gameObject.GetComponent<CanvasScaler>();
                 float s = sc ? sc.ScaleFor(new Vector2(Screen.width, Screen.height)) : 1f;
                 cv.scaleFactor = s;
-                rt.amin = rt.amax = Vector2.zero;
-                rt.piv = new Vector2(0.5f, 0.5f);
+                rt.rawAnchorMin = rt.rawAnchorMax = Vector2.zero;
+                rt.rawPivot = new Vector2(0.5f, 0.5f);
                 rt.size = new Vector2(Screen.width / s, Screen.height / s);
-                rt.ls = new Vector3(s, s, s);
-                rt.lr = Quaternion.identity;
+                rt.localScl = new Vector3(s, s, s);
+                rt.localRot = Quaternion.identity;
                 var p = rt.parentT;
                 var want = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
                 var local = p ? p.worldToLocalMatrix.MultiplyPoint3x4(want) : want;
-                rt.apos = local; rt.z = 0;
-                if (p) { var ps = p.lossyScale; rt.ls = new Vector3(s / ps.x, s / ps.y, s / ps.z); }
+                rt.rawAnchoredPosition = local; rt.z = 0;
+                if (p) { var ps = p.lossyScale; rt.localScl = new Vector3(s / ps.x, s / ps.y, s / ps.z); }
             }
             finally { fitting = false; }
         }
@@ -59,7 +55,6 @@ namespace UnityEngine
 
     public class CanvasRenderer : Component
     {
-        public float GetAlpha() => alpha;
         public void SetAlpha(float a) => alpha = a;
         float alpha = 1f;
         public float GetInheritedAlpha()
@@ -68,13 +63,10 @@ namespace UnityEngine
             foreach (var g in GetComponentsInParent<CanvasGroup>(true)) a *= g.alpha;
             return a;
         }
-        public bool cull { get; set; }
     }
     public class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 
 }
@@ -89,17 +81,14 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction a) => calls.Add(a);
-        public void RemoveListener(UnityAction a) => calls.Remove(a);
         public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (var c in calls.ToList()) c(); }
-        public int GetPersistentEventCount() => calls.Count;
     }
     [Serializable]
     public class UnityEvent<T0>
     {
         readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> a) => calls.Add(a);
-        public void RemoveListener(UnityAction<T0> a) => calls.Remove(a);
         public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 v) { foreach (var c in calls.ToList()) c(v); }
     }
@@ -115,8 +104,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get; set; }
         public BaseInputModule currentInputModule => GetComponents<BaseInputModule>().FirstOrDefault(m => m.enabled) ?? GetComponent<BaseInputModule>();
         public GameObject currentSelectedGameObject { get; private set; }
-        public GameObject firstSelectedGameObject { get; set; }
-        public bool sendNavigationEvents { get; set; } = true;
         public void SetSelectedGameObject(GameObject g) => currentSelectedGameObject = g;
         protected virtual void OnEnable() { if (current == null) current = this; }
         protected virtual void OnDisable() { if (current == this) current = null; }
@@ -132,22 +119,16 @@ namespace UnityEngine.UI
         public Color color { get; set; } = Color.white;
         public RectTransform rectTransform => transform as RectTransform;
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
-        public bool raycastTarget { get; set; } = true;
         public Canvas canvas => GetComponentInParent<Canvas>(true);
         public Material material { get; set; }
-        public void CrossFadeAlpha(float a, float d, bool ignoreTimeScale) => canvasRenderer.SetAlpha(a);
-        public void SetAllDirty() { }
     }
     public class MaskableGraphic : Graphic { }
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
-        public float fillAmount { get; set; } = 1f;
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
     }
-    public class RawImage : MaskableGraphic { public Texture texture { get; set; } }
 
     [Serializable]
     public struct Navigation
@@ -156,15 +137,12 @@ namespace UnityEngine.UI
         public Mode mode { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
-        public Selectable selectOnLeft { get; set; }
-        public Selectable selectOnRight { get; set; }
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
     public class Selectable : UIBehaviour
     {
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
@@ -175,13 +153,6 @@ namespace UnityEngine.UI
         [Serializable] public class ButtonClickedEvent : Events.UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
-    public class Toggle : Selectable
-    {
-        [Serializable] public class ToggleEvent : Events.UnityEvent<bool> { }
-        public bool isOn { get; set; }
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-    }
-    public class Slider : Selectable { public float value { get; set; } }
 
     public abstract class LayoutGroup : UIBehaviour
     {
@@ -192,17 +163,9 @@ namespace UnityEngine.UI
     {
         public float spacing { get; set; }
         public bool childForceExpandWidth { get; set; } = true;
-        public bool childForceExpandHeight { get; set; } = true;
         public bool childControlWidth { get; set; } = true;
-        public bool childControlHeight { get; set; } = true;
     }
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class GridLayoutGroup : LayoutGroup { }
-    public class LayoutElement : UIBehaviour { public bool ignoreLayout { get; set; } }
-    public class ContentSizeFitter : UIBehaviour { }
-    public class Mask : UIBehaviour { }
-    public class RectMask2D : UIBehaviour { }
 
     public class CanvasScaler : UIBehaviour
     {
@@ -250,10 +213,6 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public float fontSize { get; set; } = 36f;
         public FontStyles fontStyle { get; set; }
-        public bool enableAutoSizing { get; set; }
-        public bool enableWordWrapping { get; set; } = true;
-        public void SetText(string t) => text = t;
-        public void ForceMeshUpdate() { }
     }
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text { }
@@ -261,7 +220,6 @@ namespace TMPro
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
     public struct ScriptableRenderContext { }
@@ -305,7 +263,6 @@ namespace UnityEngine.Rendering.Universal
         public List<Camera> cameraStack { get; } = new List<Camera>();
         public bool renderPostProcessing { get; set; }
         public int volumeLayerMask { get; set; } = 1;
-        public Transform volumeTrigger { get; set; }
     }
 }
 

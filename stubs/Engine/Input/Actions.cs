@@ -101,7 +101,6 @@ namespace UnityEngine.InputSystem
         public Guid id { get; internal set; } = Guid.NewGuid();
         public InputActionMap actionMap { get; internal set; }
         public bool enabled { get; private set; }
-        public bool triggered => WasPressedThisFrame();
 
         // The bound controls on the devices this action listens to.
         public ReadOnlyArray<InputControl> controls
@@ -171,8 +170,6 @@ namespace UnityEngine.InputSystem
             if (map.enabled) a.Enable();
             return a;
         }
-
-        public static void AddBinding(this InputAction action, string path) => action.paths.Add(path);
     }
 
     public class PlayerInput : MonoBehaviour

@@ -9,7 +9,7 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputControl> kids = new List<InputControl>();
         internal bool held;
-        internal int pressedFrame = -1, releasedFrame = -1;
+        internal int pressedFrame = -1;
 
         public string name { get; private set; }
         public string displayName { get; internal set; }
@@ -37,18 +37,18 @@ namespace UnityEngine.InputSystem
         internal virtual void Build() { }
         internal abstract float Actuation();
 
-        // Called after new state arrives: records the frame a press or release happened.
+        // Called after new state arrives: records the frame a press happened.
         internal void Track(int frame)
         {
             bool now = Actuation() >= 0.5f;
-            if (now != held) { held = now; if (now) pressedFrame = frame; else releasedFrame = frame; }
+            if (now != held) { held = now; if (now) pressedFrame = frame; }
             foreach (var k in kids) k.Track(frame);
         }
 
         internal void Forget()
         {
             held = false;
-            pressedFrame = releasedFrame = -1;
+            pressedFrame = -1;
             foreach (var k in kids) k.Forget();
         }
 
@@ -76,13 +76,9 @@ namespace UnityEngine.InputSystem.Controls
     {
         public bool isPressed => Actuation() >= 0.5f;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
     }
 
-    public class KeyControl : ButtonControl
-    {
-        public Key keyCode { get; internal set; }
-    }
+    public class KeyControl : ButtonControl { }
 
     // A direction part of a stick: the stick's value along one half axis.
     internal sealed class StickPartControl : ButtonControl

@@ -13,7 +13,6 @@ namespace UnityEngine.InputSystem
     {
         protected InputDevice() { device = this; }
 
-        public int deviceId { get; internal set; }
         public bool added { get; internal set; }
         public bool enabled { get; internal set; } = true;
         internal override float Actuation() => 0f;
@@ -110,8 +109,6 @@ namespace UnityEngine.InputSystem
         readonly KeyControl[] keys = new KeyControl[(int)Key.F12 + 1];
         public KeyControl this[Key key] => keys[(int)key];
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl spaceKey => this[Key.Space];
 
         public Keyboard()
         {
@@ -120,7 +117,6 @@ namespace UnityEngine.InputSystem
                 var n = k.ToString();
                 n = n.StartsWith("Digit") ? n.Substring(5) : char.ToLowerInvariant(n[0]) + n.Substring(1);
                 keys[(int)k] = Add<KeyControl>(n);
-                keys[(int)k].keyCode = k;
             }
         }
 
@@ -179,7 +175,6 @@ namespace UnityEngine.InputSystem.LowLevel
             else high = state ? high | bit : high & ~bit;
         }
         public void Press(Key key) => Set(key, true);
-        public void Release(Key key) => Set(key, false);
         internal bool IsKeyDown(Key key) => (((int)key < 64 ? low : high) & (1UL << ((int)key & 63))) != 0;
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine.InputSystem
         static readonly List<InputDevice> list = new List<InputDevice>();
         static readonly List<(InputDevice device, object state)> queue = new List<(InputDevice, object)>();
         static InputActionAsset projectActions;
-        static int lastId;
 
         static InputSystem()
         {
@@ -47,7 +46,6 @@ namespace UnityEngine.InputSystem
             var unique = baseName;
             for (int i = 1; list.Any(x => string.Equals(x.name, unique, StringComparison.OrdinalIgnoreCase)); i++) unique = baseName + i;
             d.Setup(unique, null);
-            d.deviceId = ++lastId;
             d.added = true;
             list.Add(d);
             d.OnAdded();
@@ -84,8 +82,8 @@ namespace UnityEngine.InputSystem
             queue.Add((device, state));
         }
 
-        // Applies the queued state events in order and records which controls were pressed or
-        // released this frame (Time.frameCount). Runs at the start of each frame.
+        // Applies the queued state events in order and records which controls were pressed this
+        // frame (Time.frameCount). Runs at the start of each frame.
         public static void Update()
         {
             var events = queue.ToList();

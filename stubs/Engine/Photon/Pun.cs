@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using ExitGames.Client.Photon;
 using Photon.Realtime;
 using UnityEngine;
 
@@ -89,8 +88,6 @@ namespace Photon.Pun
             return true;
         }
 
-        public static bool JoinOrCreateRoom(string roomName) => CreateRoom(roomName);
-
         public static bool LeaveRoom(bool becomeInactive = true)
         {
             var room = CurrentRoom;
@@ -114,9 +111,6 @@ namespace Photon.Pun
 
         public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
             => Spawn(prefabName, position, rotation, LocalPlayer.ActorNumber);
-
-        public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
-            => Spawn(prefabName, position, rotation, 0);
 
         // The game's room-item spawn: a room object; the flag changes nothing here.
         public static GameObject InstantiateItemRoom(string prefabName, Vector3 position, Quaternion rotation, bool flag)
@@ -156,9 +150,6 @@ namespace Photon.Pun
             [MethodImpl(MethodImplOptions.NoInlining)]
             get => OwnerActorNr == 0 ? PhotonNetwork.IsMasterClient : AmOwner;
         }
-
-        public void TransferOwnership(Player newOwner) => TransferOwnership(newOwner?.ActorNumber ?? 0);
-        public void TransferOwnership(int newOwnerId) => OwnerActorNr = newOwnerId;
 
         public static PhotonView Find(int viewID) => viewID == 0 ? null
             : FindObjectsByType<PhotonView>(FindObjectsInactive.Include, FindObjectsSortMode.None).FirstOrDefault(v => v.ViewID == viewID);
@@ -201,22 +192,5 @@ namespace Photon.Pun
                 if (args[i] == null ? ps[i].ParameterType.IsValueType : !ps[i].ParameterType.IsInstanceOfType(args[i])) return false;
             return true;
         }
-    }
-
-    public class MonoBehaviourPun : MonoBehaviour
-    {
-        public PhotonView photonView => GetComponent<PhotonView>();
-    }
-
-    // Registered as a callback target while enabled.
-    public class MonoBehaviourPunCallbacks : MonoBehaviourPun, IInRoomCallbacks
-    {
-        public virtual void OnEnable() => PhotonNetwork.AddCallbackTarget(this);
-        public virtual void OnDisable() => PhotonNetwork.RemoveCallbackTarget(this);
-        public virtual void OnPlayerEnteredRoom(Player newPlayer) { }
-        public virtual void OnPlayerLeftRoom(Player otherPlayer) { }
-        public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) { }
-        public virtual void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) { }
-        public virtual void OnMasterClientSwitched(Player newMasterClient) { }
     }
 }
